@@ -1,0 +1,35 @@
+using System.Data.SqlClient;
+using System.Collections.Concurrent;
+
+namespace BusinessService
+{
+    public class AdInStation
+    {
+        private int m_businessId;
+        private ConcurrentDictionary<int, AdStationContent> m_adStationContentMap = new ConcurrentDictionary<int, AdStationContent>();
+
+        public AdInStation(int i_businessId)
+        {
+            m_businessId = i_businessId;
+        }
+
+        /// <param name="i_adContentMap">this is the content in the out package</param>
+        public void update(ConcurrentDictionary<int, AdPackageContent> i_adContentMap)
+        {
+            // Adds an entry for every content id in the out package; ids already present keep
+            // their existing entry, and ids no longer in the package are never removed.
+            foreach (int i in i_adContentMap.Keys)
+            {
+                AdStationContent o = m_adStationContentMap.GetOrAdd(i, (key) => new AdStationContent());
+            }
+        }
+
+        public void buildStatment(ref string i_sqlStatment)
+        {
+            foreach (AdStationContent i in m_adStationContentMap.Values)
+            {
+
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace BusinessService
+{
+    public class AdStationContent
+    {
+    }
+}
