@@ -88,9 +88,6 @@ namespace BusinessService
                         if ((DateTime.Now - dataCaching.lastUse).TotalSeconds > 30)
                         {
                             keys.Add(key);
-                        }
-                        // This block runs for every entry, not only the expired ones, so all
-                        // cached data is released and recent keys stay with empty contents.
                         if(dataCaching.pks != null)
                         {
                             dataCaching.pks.Clear();
@@ -100,6 +97,7 @@ namespace BusinessService
                         {
                             dataCaching.data.RemoveAll();
                             dataCaching.data = null;
+                        }
                         }
                     }
                 }

@@ -43,7 +43,7 @@ namespace BusinessService
         public bool TestDB()
         {
             String _query = String.Format("select * from resources LIMIT 1");
-            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=VelveTra_BusinessesA;Encoding=UNICODE";
+            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=VelveTra_BusinessesA;Encoding=UTF8";
             NpgsqlConnection _connection = null;
             try
             {
@@ -596,7 +596,7 @@ namespace BusinessService
             _xmlReturnDocument.AppendChild (_xmlReturnDocument.CreateElement ("Result"));
             _xmlReturnDocument.DocumentElement.SetAttribute("businessResource", i_businessResource);
             String _query = "SELECT * FROM resources WHERE resource_public=True AND resource_name LIKE '%' || @search || '%'";
-            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UNICODE";
+            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UTF8";
             NpgsqlConnection _connection = null;
             try
             {
@@ -655,7 +655,7 @@ namespace BusinessService
             _xmlReturnDocument.AppendChild (_xmlReturnDocument.CreateElement ("Result"));
             String _query = String.Format ("SELECT * FROM player_data WHERE player_data_public=True");
             NpgsqlConnection _connection = null;
-            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UNICODE";
+            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UTF8";
             try
             {
                 _connection = new NpgsqlConnection(_connectionString);
@@ -711,7 +711,7 @@ namespace BusinessService
             _xmlReturnDocument.AppendChild(_xmlReturnDocument.CreateElement("Result"));
             String _query = String.Format("SELECT * FROM player_data WHERE player_data_public=True");
             NpgsqlConnection _connection = null;
-            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UNICODE";
+            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UTF8";
             try
             {
                 _connection = new NpgsqlConnection(_connectionString);
@@ -789,7 +789,7 @@ namespace BusinessService
                 WHERE bs.change_type!=3");
 
             NpgsqlConnection _connection = null;
-            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UNICODE";
+            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UTF8";
             try
             {
                 _connection = new NpgsqlConnection(_connectionString);

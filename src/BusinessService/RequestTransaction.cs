@@ -112,9 +112,9 @@ namespace BusinessService
                             {
                                 dataSet = GetData(sql, i_connection);
                             }
-                            catch (Npgsql.NpgsqlException npgSqlException)
+                            catch (Npgsql.PostgresException npgSqlException)
                             {
-                                if (npgSqlException.Code == "42P01")
+                                if (npgSqlException.SqlState == "42P01")
                                 {
                                     // the table does not exist, it can be after restore backup
                                     // skip it
@@ -299,9 +299,9 @@ namespace BusinessService
                         {
                             dataSet = GetData(sql, i_connection);
                         }
-                        catch (Npgsql.NpgsqlException npgSqlException)
+                        catch (Npgsql.PostgresException npgSqlException)
                         {
-                            if (npgSqlException.Code == "42P01")
+                            if (npgSqlException.SqlState == "42P01")
                             {
                                 // the table does not exist, it can be after restore backup
                                 // skip it

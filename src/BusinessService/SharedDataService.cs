@@ -47,7 +47,7 @@ namespace BusinessService
             string sql = "SELECT * FROM resources WHERE change_type!=3 AND resource_public=True AND resource_name LIKE @search";
 
 
-            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database="+ usename + ";" + "Encoding=UNICODE";
+            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database="+ usename + ";" + "Encoding=UTF8";
 
             NpgsqlConnection connection = null;
             try
@@ -123,7 +123,7 @@ namespace BusinessService
             string usename = ConfigurationManager.AppSettings["dataBaseName"];
             string sql = string.Format("SELECT * FROM player_data WHERE player_data_public=True");
 
-            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + usename + ";" + "Encoding=UNICODE";
+            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + usename + ";" + "Encoding=UTF8";
 
             NpgsqlConnection connection = null;
             try
@@ -233,7 +233,7 @@ namespace BusinessService
 
             string sql = string.Format("SELECT * FROM resources WHERE business_id={0}  and change_type!=3 and (shortcut is null or shortcut=false)", i_businessId);
 
-            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=VelveTra_BusinessesA;" + "Encoding=UNICODE";
+            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=VelveTra_BusinessesA;" + "Encoding=UTF8";
 
             NpgsqlConnection connection = null;
             try
@@ -296,7 +296,7 @@ namespace BusinessService
             string sql = string.Format("SELECT * FROM player_data WHERE business_id={0}  and change_type!=3", i_businessId);
 
 
-            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=VelveTra_BusinessesA;" + "Encoding=UNICODE";
+            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=VelveTra_BusinessesA;" + "Encoding=UTF8";
 
             NpgsqlConnection connection = null;
             try

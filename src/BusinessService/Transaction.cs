@@ -4,7 +4,6 @@ using System.Web.Caching;
 
 using Npgsql;
 
-using paypal.util;
 
 namespace BusinessService
 {

@@ -361,7 +361,7 @@ namespace BusinessService
             {
                 // The command timeout is 3600 seconds, so a long purge or commit statement is
                 // allowed up to one hour.
-                string connString = string.Format("Server=localhost;User Id=postgres;Password={0};Database={1};Encoding=UNICODE;CommandTimeout=3600;Timeout=1024", m_postgresPassword, m_businessDbName);
+                string connString = string.Format("Server=localhost;User Id=postgres;Password={0};Database={1};Encoding=UTF8;CommandTimeout=3600;Timeout=1024", m_postgresPassword, m_businessDbName);
                 NpgsqlConnection connection = new NpgsqlConnection(connString);
                 connection.Open();
                 return connection;

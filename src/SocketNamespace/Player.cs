@@ -33,8 +33,7 @@ public class Player
 	private string m_appVersion;
 	private string m_localAddress;
 	/// <summary>
-	/// A station is deleted after this many idle hours. allowDeleteStation can only raise the
-	/// value, never lower it.
+	/// A station may be deleted after this many idle hours, as allowDeleteStation's caller asks.
 	/// </summary>
 	private int m_maxDeleteTime = 12;
 	private string m_status = "";
@@ -175,9 +174,7 @@ public class Player
 				HttpContext.Current.Session["businessId"] = m_businessId;
 				HttpContext.Current.Session["branchStationId"] = m_branchStationId;
 				HttpContext.Current.Session["appVersion"] = m_appVersion;
-				// This second write under the "appVersion" key replaces the value set on the line
-				// above.
-				HttpContext.Current.Session["appVersion"] = m_airVersion;
+				HttpContext.Current.Session["airVersion"] = m_airVersion;
     		}
     	}
      	m_socketPacket = null;
@@ -375,7 +372,7 @@ public class Player
      */
 	public bool allowDeleteStation(int i_hours)
    	{
-   		m_maxDeleteTime = Math.Max(m_maxDeleteTime, i_hours);
+   		m_maxDeleteTime = i_hours;
     	int idleTime = (int)((DateTime.Now - m_receiveTime).TotalSeconds);
         return idleTime > 3600 * m_maxDeleteTime;
    	}
@@ -406,11 +403,10 @@ public class Player
 		try
 		{
 	        // "*" or an empty string matches any version. Otherwise the app version must begin
-	        // with i_appVer and be strictly longer. For example, "2.1" matches "2.1.5" but not
-	        // "2.1".
+	        // with i_appVer. For example, "2.1" matches "2.1.5" and "2.1".
 	        if (connected && i_appVer != null && i_appVer.Length > 0 && i_appVer != "*")
 	        {
-	        	if (m_appVersion != null && m_appVersion.Length > i_appVer.Length)
+	        	if (m_appVersion != null && m_appVersion.Length >= i_appVer.Length)
 	        	{
 		        	string sub = m_appVersion.Substring(0, i_appVer.Length);
 		        	if (sub != i_appVer)

@@ -69,6 +69,7 @@ namespace SocketNamespace
             populatePlayers();
             new Thread(new ParameterizedThreadStart(socketThread)).Start(socketDomain);
             new Thread(new ParameterizedThreadStart(stationsHistoryThread)).Start();
+            new Thread(new ParameterizedThreadStart(notificationThread)).Start();
         }
 
         private void socketThread(object state)
@@ -340,7 +341,7 @@ namespace SocketNamespace
         private string getConnectionString()
         {
             string dataBaseName = System.Configuration.ConfigurationManager.AppSettings["dataBaseName"];
-            return string.Format("Server=localhost;User Id=postgres;Password={0};Database={1};Encoding=UNICODE",
+            return string.Format("Server=localhost;User Id=postgres;Password={0};Database={1};Encoding=UTF8",
                 m_postgresPassword, dataBaseName);
         }
 
