@@ -10,6 +10,9 @@ WEBSERVICE_PASSWORD=velvetra-ws
 export DEBIAN_FRONTEND=noninteractive
 apt-get update -qq
 apt-get install -y -qq mono-complete mono-fastcgi-server4 nginx-light postgresql python3-aiosmtpd curl >/dev/null
+command -v npm >/dev/null || apt-get install -y -qq nodejs npm >/dev/null
+# the local S3 stand-in (@20minutes/s3rver, from npm)
+npm install --prefix "$ROOT/stubs/s3" --no-audit --no-fund --silent
 
 # PostgreSQL: the cluster, the postgres password, the business database and its schema
 PGVERSION=$(ls /etc/postgresql | sort -n | tail -1)

@@ -1,17 +1,19 @@
 #!/usr/bin/env bash
 # Starts the service on http://127.0.0.1:8080/ (after setup.sh): the Graph API stand-in, the mail
-# sink, fastcgi-mono-server4 with the site and the master sign-in stand-in, and nginx in front.
+# sink, the S3 stand-in, fastcgi-mono-server4 with the site and the master sign-in stand-in, and
+# nginx in front.
 # A second run restarts them. Logs, the mail sink's output and the event log go to run/.
 set -euo pipefail
 cd "$(dirname "$0")"
 ROOT=$(pwd)
 RUN=$ROOT/run
-mkdir -p "$RUN/eventlog" "$ROOT/stubs/master/bin" "$ROOT/src/BusinessService/App_Data/resources"
+mkdir -p "$RUN/eventlog" "$RUN/s3" "$ROOT/stubs/master/bin" "$ROOT/src/BusinessService/App_Data/resources"
 cp "$ROOT"/src/BusinessService/bin/*.dll "$ROOT/stubs/master/bin/"
 
 pkill -f fastcgi-mono-server4 || true
 pkill -f "stubs/graph/server.py" || true
 pkill -f "aiosmtpd" || true
+pkill -f "stubs/s3/server.js" || true
 pkill nginx || true
 sleep 1
 PGVERSION=$(ls /etc/postgresql | sort -n | tail -1)
@@ -19,8 +21,11 @@ pg_ctlcluster "$PGVERSION" main start 2>/dev/null || true
 
 export MONO_IOMAP=all
 export MONO_EVENTLOG_TYPE=local:$RUN/eventlog
+# AWSSDK.S3 reads these: where the amazon settings are set, S3 is the local stand-in
+export AWS_ENDPOINT_URL_S3=http://127.0.0.1:4568 AWS_REGION=us-east-1
 nohup python3 "$ROOT/stubs/graph/server.py" 8090 >"$RUN/graph.log" 2>&1 &
 nohup /usr/bin/python3 -u -m aiosmtpd -n -l 127.0.0.1:2525 >"$RUN/mail.log" 2>&1 &
+nohup node "$ROOT/stubs/s3/server.js" "$RUN/s3" >"$RUN/s3.log" 2>&1 &
 nohup fastcgi-mono-server4 "/applications=/:$ROOT/src/BusinessService,/WebService:$ROOT/stubs/master" \
     /socket=tcp:127.0.0.1:9000 >"$RUN/fastcgi.log" 2>&1 &
 

@@ -376,7 +376,7 @@ namespace BusinessService
                                 string[] filePaths = Directory.GetFiles(fileDir);
                                 foreach (string filePath in filePaths)
                                 {
-                                    int lastslash = filePath.LastIndexOf('\\');
+                                    int lastslash = filePath.LastIndexOfAny(new char[] { '\\', '/' });
                                     string fileName = filePath.Substring(lastslash + 1);
                                     int dot = fileName.IndexOf('.');
                                     string prefix = fileName.Substring(0, dot);
@@ -407,7 +407,7 @@ namespace BusinessService
                                     filePaths = Directory.GetFiles(fileDir);
                                     foreach (string filePath in filePaths)
                                     {
-                                        int lastslash = filePath.LastIndexOf('\\');
+                                        int lastslash = filePath.LastIndexOfAny(new char[] { '\\', '/' });
                                         string fileName = filePath.Substring(lastslash + 1);
                                         int dot = fileName.IndexOf('.');
                                         string prefix = fileName.Substring(0, dot);
@@ -562,7 +562,7 @@ namespace BusinessService
                     string[] filePaths = Directory.GetFiles(fileDir);
                     foreach (string filePath in filePaths)
                     {
-                        int lastslash = filePath.LastIndexOf('\\');
+                        int lastslash = filePath.LastIndexOfAny(new char[] { '\\', '/' });
                         string fileName = filePath.Substring(lastslash + 1);
                         string targetFilePath = iconDir + @"\" + fileName;
                         try

@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace BusinessService.Tests
+{
+    // The service's own timers: the purge a minute after start, the station history after ten
+    // minutes and the notification mail when a station goes OFF after five idle minutes.
+    public class PurgeTests
+    {
+        [Fact]
+        public void RowsDeletedOverTenDaysAgoArePurged()
+        {
+            DateTime deadline = Service.started.AddSeconds(150);
+            while (Service.query("SELECT cleanup FROM changelists WHERE business_id=@b AND changelist_id=1", "b", Service.BUSINESS)[0] != "True" && DateTime.Now < deadline)
+                Thread.Sleep(5000);
+            Assert.Equal(new List<string> { "True", "False" }, Service.query("SELECT cleanup FROM changelists WHERE business_id=@b ORDER BY changelist_id", "b", Service.BUSINESS));
+            Assert.Equal(new List<string> { "1", "3" }, Service.query("SELECT resource_id FROM resources WHERE business_id=@b ORDER BY resource_id", "b", Service.BUSINESS));
+        }
+    }
+
+    public class StationHistoryTests
+    {
+        [Fact]
+        public void ActiveStationsAreCountedPerBusinessAndDay()
+        {
+            DateTime deadline = Service.started.AddSeconds(660);
+            while (DateTime.Now < deadline)
+            {
+                Service.soap("StationService.asmx", "updatePlayerStatus", "i_businessId", Service.BUSINESS, "i_branchStationId", 2, "i_status", "playing",
+                    "i_totalMemory", 100, "i_wd", "1", "i_runningTime", 5, "i_os", "linux", "i_cachingStatus", "done");
+                Thread.Sleep(30000);
+            }
+            Assert.Equal(new List<string> { "1" }, Service.query("SELECT legacy FROM stations_legacy_history WHERE business_id=@b AND date=CURRENT_DATE", "b", Service.BUSINESS));
+        }
+    }
+
+    public class NotificationTests
+    {
+        [Fact]
+        public void StationGoingOffSendsOneMail()
+        {
+            string mailLog = Path.Combine(Service.ROOT, "run/mail.log");
+            DateTime deadline = Service.started.AddSeconds(420);
+            while (!File.ReadAllText(mailLog).Contains("Stations notification") && DateTime.Now < deadline)
+                Thread.Sleep(10000);
+            string mail = File.ReadAllText(mailLog);
+            Assert.Contains("Subject: Stations notification", mail);
+            Assert.Contains("3. Silent : OFF", mail);
+            Assert.Equal(mail.IndexOf("Subject: Stations notification"), mail.LastIndexOf("Subject: Stations notification"));
+        }
+    }
+}
