@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -13,11 +14,27 @@ namespace BusinessService.Tests
         [Fact]
         public void RowsDeletedOverTenDaysAgoArePurged()
         {
+            // The tests' in-process TransactionManagers purge too: the service's own pass is the one
+            // in its event log.
             DateTime deadline = Service.started.AddSeconds(150);
-            while (Service.query("SELECT cleanup FROM changelists WHERE business_id=@b AND changelist_id=1", "b", Service.BUSINESS)[0] != "True" && DateTime.Now < deadline)
+            while (!(Service.query("SELECT cleanup FROM changelists WHERE business_id=@b AND changelist_id=1", "b", Service.BUSINESS)[0] == "True" &&
+                serviceLog().Contains("Postgres cleanupThread start")) && DateTime.Now < deadline)
                 Thread.Sleep(5000);
+            Assert.Contains("Postgres cleanupThread start", serviceLog());
+            Assert.DoesNotContain("cleanupThread fail", serviceLog());
             Assert.Equal(new List<string> { "True", "False" }, Service.query("SELECT cleanup FROM changelists WHERE business_id=@b ORDER BY changelist_id", "b", Service.BUSINESS));
             Assert.Equal(new List<string> { "1", "3" }, Service.query("SELECT resource_id FROM resources WHERE business_id=@b ORDER BY resource_id", "b", Service.BUSINESS));
+        }
+
+        private static string serviceLog()
+        {
+            StringBuilder log = new StringBuilder();
+            foreach (string file in Directory.GetFiles(Path.Combine(Service.ROOT, "run/eventlog"), "*.log", SearchOption.AllDirectories))
+            {
+                if (File.GetLastWriteTime(file) >= Service.started)
+                    log.Append(File.ReadAllText(file));
+            }
+            return log.ToString();
         }
     }
 
@@ -29,11 +46,11 @@ namespace BusinessService.Tests
             DateTime deadline = Service.started.AddSeconds(660);
             while (DateTime.Now < deadline)
             {
-                Service.soap("StationService.asmx", "updatePlayerStatus", "i_businessId", Service.BUSINESS, "i_branchStationId", 2, "i_status", "playing",
+                Service.soap("StationService.asmx", "updatePlayerStatus", "i_businessId", 1002, "i_branchStationId", 1, "i_status", "playing",
                     "i_totalMemory", 100, "i_wd", "1", "i_runningTime", 5, "i_os", "linux", "i_cachingStatus", "done");
                 Thread.Sleep(30000);
             }
-            Assert.Equal(new List<string> { "1" }, Service.query("SELECT legacy FROM stations_legacy_history WHERE business_id=@b AND date=CURRENT_DATE", "b", Service.BUSINESS));
+            Assert.Equal(new List<string> { "1" }, Service.query("SELECT legacy FROM stations_legacy_history WHERE business_id=1002 AND date=CURRENT_DATE"));
         }
     }
 
