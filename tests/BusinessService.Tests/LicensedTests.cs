@@ -264,8 +264,7 @@ namespace BusinessService.Tests
 
         // Job 26: with the amazon settings set, files go to the bucket of the S3 stand-in that
         // start.sh runs (the SDK finds it through AWS_ENDPOINT_URL_S3 in test.runsettings).
-        [Fact]
-        public void S3StorageTakesTheCommittedResourceAndTheTemplateCopy()
+        private TransactionManager s3TransactionManager()
         {
             HttpApplicationState application = (HttpApplicationState)Activator.CreateInstance(typeof(HttpApplicationState), true);
             foreach (string key in m_application.AllKeys)
@@ -273,9 +272,29 @@ namespace BusinessService.Tests
             application["amazonAccessKeyID"] = "S3RVER";
             application["amazonSecretAccessKey"] = "S3RVER";
             application["amazonResourceBucket"] = "resources";
-            TransactionManager transactionManager = new TransactionManager(application);
-            AmazonS3Client s3 = new AmazonS3Client("S3RVER", "S3RVER");
+            return new TransactionManager(application);
+        }
 
+        private static string s3Text(AmazonS3Client i_s3, string i_key)
+        {
+            using (StreamReader reader = new StreamReader(i_s3.GetObject("resources", i_key).ResponseStream))
+                return reader.ReadToEnd();
+        }
+
+        // the stand-in keeps its objects between runs
+        private static AmazonS3Client s3Cleared(string i_prefix)
+        {
+            AmazonS3Client s3 = new AmazonS3Client("S3RVER", "S3RVER");
+            foreach (S3Object s3Object in s3.ListObjects(new ListObjectsRequest { BucketName = "resources", Prefix = i_prefix }).S3Objects)
+                s3.DeleteObject("resources", s3Object.Key);
+            return s3;
+        }
+
+        [Fact]
+        public void S3CommitMovesTheUploadedResourceToItsId()
+        {
+            AmazonS3Client s3 = s3Cleared("business1060/");
+            TransactionManager transactionManager = s3TransactionManager();
             SubmitTransaction submit = transactionManager.BeginSubmit(1060, DB);
             submit.UploadResource("http://127.0.0.1:8090/shopfront/albums", "h1.json", false);
             string changelist = "<Changelist><Table name=\"resources\"><Fields><F>resource_id</F><F>changelist_id</F><F>change_type</F><F>resource_name</F></Fields>" +
@@ -283,16 +302,19 @@ namespace BusinessService.Tests
             XmlDocument result = new XmlDocument();
             result.LoadXml(transactionManager.CommitSubmit(submit, 1060, null, changelist, 10));
             string id = ((XmlElement)result.SelectSingleNode("//Rec[@handle='h1']")).GetAttribute("id");
-            using (StreamReader reader = new StreamReader(s3.GetObject("resources", "business1060/resources/" + id + ".json").ResponseStream))
-                Assert.Contains("Summer window", reader.ReadToEnd());
+            Assert.Contains("Summer window", s3Text(s3, "business1060/resources/" + id + ".json"));
+        }
 
+        [Fact]
+        public void S3SaveTemplateCopiesTheTemplatesObjects()
+        {
+            AmazonS3Client s3 = s3Cleared("business1062/");
             s3.PutObject(new PutObjectRequest { BucketName = "resources", Key = "business1061/resources/1.png", ContentBody = "template image" });
-            Assert.True(transactionManager.SaveTemplate(1062, DB, 1061));
+            Assert.True(s3TransactionManager().SaveTemplate(1062, DB, 1061));
             ListObjectsRequest copied = new ListObjectsRequest { BucketName = "resources", Prefix = "business1062/resources/" };
             for (int i = 0; i < 50 && s3.ListObjects(copied).S3Objects.Count == 0; i++)
                 Thread.Sleep(100);
-            using (StreamReader reader = new StreamReader(s3.GetObject("resources", "business1062/resources/1.png").ResponseStream))
-                Assert.Equal("template image", reader.ReadToEnd());
+            Assert.Equal("template image", s3Text(s3, "business1062/resources/1.png"));
         }
     }
 }
