@@ -16,24 +16,26 @@ public class LoginService : WebService
 {
     private static Hashtable m_tokens = new Hashtable();
 
-    private static CryptoManager cryptoManager()
+    private static CryptoManager m_cryptoManager = new CryptoManager(Path.Combine(HttpRuntime.AppDomainAppPath, ConfigurationManager.AppSettings["rsaKeyFile"]));
+
+    private static XmlElement users()
     {
-        return new CryptoManager(Path.Combine(HttpRuntime.AppDomainAppPath, ConfigurationManager.AppSettings["rsaKeyFile"]));
+        XmlDocument users = new XmlDocument();
+        users.Load(Path.Combine(HttpRuntime.AppDomainAppPath, "users.xml"));
+        return users.DocumentElement;
     }
 
     // the user of encrypted token, key, email, password, or null when the token or user is unknown
     private static XmlElement findUser(string i_encryptedData)
     {
-        string[] data = cryptoManager().rsaDecrypt(i_encryptedData);
+        string[] data = m_cryptoManager.rsaDecrypt(i_encryptedData);
         lock (m_tokens)
         {
             if (!m_tokens.ContainsKey(data[0]))
                 return null;
             m_tokens.Remove(data[0]);
         }
-        XmlDocument users = new XmlDocument();
-        users.Load(Path.Combine(HttpRuntime.AppDomainAppPath, "users.xml"));
-        foreach (XmlElement user in users.DocumentElement.ChildNodes)
+        foreach (XmlElement user in users().ChildNodes)
         {
             if (user.GetAttribute("email") == data[2] && user.GetAttribute("password") == data[3])
                 return user;
@@ -44,7 +46,7 @@ public class LoginService : WebService
     [WebMethod]
     public string RequestToken()
     {
-        string token = cryptoManager().createToken();
+        string token = m_cryptoManager.createToken();
         lock (m_tokens)
         {
             m_tokens[token] = true;
@@ -77,13 +79,12 @@ public class LoginService : WebService
     [WebMethod]
     public XmlElement GetCustomersInfo(string i_customerIdList)
     {
-        XmlDocument users = new XmlDocument();
-        users.Load(Path.Combine(HttpRuntime.AppDomainAppPath, "users.xml"));
+        XmlElement allUsers = users();
         XmlDocument document = new XmlDocument();
         document.AppendChild(document.CreateElement("Customers"));
         foreach (string id in i_customerIdList.Split(','))
         {
-            foreach (XmlElement user in users.DocumentElement.ChildNodes)
+            foreach (XmlElement user in allUsers.ChildNodes)
             {
                 if (user.GetAttribute("businessId") != id)
                     continue;

@@ -119,6 +119,7 @@ namespace BusinessService.Tests
             Assert.Equal(result.SelectSingleNode("Table[@name='campaigns']").OuterXml, cached.SelectSingleNode("Table[@name='campaigns']").OuterXml);
         }
 
+        private const string RESOURCE_FIELDS = "<Table name=\"resources\"><Fields><F>resource_id</F><F>changelist_id</F><F>change_type</F><F>resource_name</F></Fields>";
         private const string STATION_FIELDS = "<Fields><F>branch_station_id</F><F>changelist_id</F><F>change_type</F><F>send_notification</F><F>lan_server_enabled</F><F>station_name</F></Fields>";
 
         private static string newStation(string i_handle)
@@ -137,7 +138,7 @@ namespace BusinessService.Tests
             Assert.Equal(100, submit.getUploadProgress());
             Directory.CreateDirectory(Path.Combine(m_resourceDir, "business1054/resources"));
             string changelist = "<Changelist>" +
-                "<Table name=\"resources\"><Fields><F>resource_id</F><F>changelist_id</F><F>change_type</F><F>resource_name</F></Fields>" +
+                RESOURCE_FIELDS +
                 "<New><Rec resource_id=\"h1\"><C>-1</C><C/><C/><C>Albums</C></Rec></New>" +
                 "<Update><Rec><C>3</C><C/><C/><C>Renamed</C></Rec></Update>" +
                 "<Delete><Rec pk=\"1\"/></Delete></Table>" +
@@ -165,7 +166,7 @@ namespace BusinessService.Tests
 
             XmlDocument user = new XmlDocument();
             user.LoadXml("<UserInfo><User businessId=\"1056\" maxMonitors=\"10\"><Privileges><Table name=\"resources\" add=\"0\"/></Privileges></User></UserInfo>");
-            string resource = "<Changelist><Table name=\"resources\"><Fields><F>resource_id</F><F>changelist_id</F><F>change_type</F><F>resource_name</F></Fields>" +
+            string resource = "<Changelist>" + RESOURCE_FIELDS +
                 "<New><Rec resource_id=\"h9\"><C>-1</C><C/><C/><C>Refused</C></Rec></New></Table></Changelist>";
             submit = m_transactionManager.BeginSubmit(1056, DB);
             Assert.Throws<PrivilegeException>(() => m_transactionManager.CommitSubmit(submit, 1056, new Privilege(user.DocumentElement), resource, 10));
@@ -177,7 +178,7 @@ namespace BusinessService.Tests
         {
             Directory.CreateDirectory(Path.Combine(m_resourceDir, "business1055/resources"));
             string cookie = m_transactionManager.BeginSubmit2(1055, null);
-            string changelist = "<Changelist><Table name=\"resources\"><Fields><F>resource_id</F><F>changelist_id</F><F>change_type</F><F>resource_name</F></Fields>" +
+            string changelist = "<Changelist>" + RESOURCE_FIELDS +
                 "<New><Rec resource_id=\"c1\"><C>-1</C><C/><C/><C>By cookie</C></Rec></New></Table></Changelist>";
             string data = Convert.ToBase64String(Encoding.UTF8.GetBytes(changelist)).Replace("=", ".").Replace("+", "_").Replace("/", "-");
             m_transactionManager.BuildCommitData(cookie, data.Substring(0, 40));
@@ -297,7 +298,7 @@ namespace BusinessService.Tests
             TransactionManager transactionManager = s3TransactionManager();
             SubmitTransaction submit = transactionManager.BeginSubmit(1060, DB);
             submit.UploadResource("http://127.0.0.1:8090/shopfront/albums", "h1.json", false);
-            string changelist = "<Changelist><Table name=\"resources\"><Fields><F>resource_id</F><F>changelist_id</F><F>change_type</F><F>resource_name</F></Fields>" +
+            string changelist = "<Changelist>" + RESOURCE_FIELDS +
                 "<New><Rec resource_id=\"h1\"><C>-1</C><C/><C/><C>Albums</C></Rec></New></Table></Changelist>";
             XmlDocument result = new XmlDocument();
             result.LoadXml(transactionManager.CommitSubmit(submit, 1060, null, changelist, 10));

@@ -53,17 +53,23 @@ namespace BusinessService.Tests
                 throw new Exception(i_program + " " + i_arguments + " failed");
         }
 
+        // i_parameters: name, value, name, value, ...
+        private static NpgsqlCommand command(NpgsqlConnection i_connection, string i_sql, object[] i_parameters)
+        {
+            NpgsqlCommand command = new NpgsqlCommand(i_sql, i_connection);
+            for (int i = 0; i < i_parameters.Length; i += 2)
+            {
+                command.Parameters.AddWithValue((string)i_parameters[i], i_parameters[i + 1]);
+            }
+            return command;
+        }
+
         public static void sql(string i_sql, params object[] i_parameters)
         {
             using (NpgsqlConnection connection = new NpgsqlConnection(CONNECTION))
             {
                 connection.Open();
-                NpgsqlCommand command = new NpgsqlCommand(i_sql, connection);
-                for (int i = 0; i < i_parameters.Length; i += 2)
-                {
-                    command.Parameters.AddWithValue((string)i_parameters[i], i_parameters[i + 1]);
-                }
-                command.ExecuteNonQuery();
+                command(connection, i_sql, i_parameters).ExecuteNonQuery();
             }
         }
 
@@ -73,12 +79,7 @@ namespace BusinessService.Tests
             using (NpgsqlConnection connection = new NpgsqlConnection(CONNECTION))
             {
                 connection.Open();
-                NpgsqlCommand command = new NpgsqlCommand(i_sql, connection);
-                for (int i = 0; i < i_parameters.Length; i += 2)
-                {
-                    command.Parameters.AddWithValue((string)i_parameters[i], i_parameters[i + 1]);
-                }
-                using (NpgsqlDataReader reader = command.ExecuteReader())
+                using (NpgsqlDataReader reader = command(connection, i_sql, i_parameters).ExecuteReader())
                 {
                     while (reader.Read())
                         result.Add(Convert.ToString(reader[0]));
