@@ -11,6 +11,9 @@ export DEBIAN_FRONTEND=noninteractive
 apt-get update -qq
 apt-get install -y -qq mono-complete mono-fastcgi-server4 nginx-light postgresql python3-aiosmtpd curl >/dev/null
 command -v npm >/dev/null || apt-get install -y -qq nodejs npm >/dev/null
+# Debian's own nginx service would hold port 80, which the station socket needs (start.sh runs
+# its own nginx on 127.0.0.1:8080)
+systemctl disable --now nginx >/dev/null 2>&1 || { service nginx stop; update-rc.d nginx disable; } >/dev/null 2>&1 || true
 # the local S3 stand-in (@20minutes/s3rver, from npm)
 npm install --prefix "$ROOT/stubs/s3" --no-audit --no-fund --silent
 

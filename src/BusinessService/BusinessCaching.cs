@@ -88,16 +88,16 @@ namespace BusinessService
                         if ((DateTime.Now - dataCaching.lastUse).TotalSeconds > 30)
                         {
                             keys.Add(key);
-                        if(dataCaching.pks != null)
-                        {
-                            dataCaching.pks.Clear();
-                            dataCaching.pks = null;
-                        }
-                        if (dataCaching.data != null)
-                        {
-                            dataCaching.data.RemoveAll();
-                            dataCaching.data = null;
-                        }
+                            if(dataCaching.pks != null)
+                            {
+                                dataCaching.pks.Clear();
+                                dataCaching.pks = null;
+                            }
+                            if (dataCaching.data != null)
+                            {
+                                dataCaching.data.RemoveAll();
+                                dataCaching.data = null;
+                            }
                         }
                     }
                 }

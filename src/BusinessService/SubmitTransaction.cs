@@ -373,6 +373,10 @@ namespace BusinessService
                             string fileDir = m_businessResourceDir + string.Format(@"\business{0}\{1}\new\resources", m_businessId, m_uploadFolder);
                             if (Directory.Exists(fileDir))
                             {
+                                if (!Directory.Exists(resourceDir))
+                                {
+                                    Directory.CreateDirectory(resourceDir);
+                                }
                                 string[] filePaths = Directory.GetFiles(fileDir);
                                 foreach (string filePath in filePaths)
                                 {

@@ -136,7 +136,6 @@ namespace BusinessService.Tests
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(folder, "snapshots/branch_stations/1/shot.png")));
             submit.UploadResource("http://127.0.0.1:8090/shopfront/albums", "h1.json", false);
             Assert.Equal(100, submit.getUploadProgress());
-            Directory.CreateDirectory(Path.Combine(m_resourceDir, "business1054/resources"));
             string changelist = "<Changelist>" +
                 RESOURCE_FIELDS +
                 "<New><Rec resource_id=\"h1\"><C>-1</C><C/><C/><C>Albums</C></Rec></New>" +
@@ -176,7 +175,6 @@ namespace BusinessService.Tests
         [Fact]
         public void CookieSubmitCommitsOncePerCookie()
         {
-            Directory.CreateDirectory(Path.Combine(m_resourceDir, "business1055/resources"));
             string cookie = m_transactionManager.BeginSubmit2(1055, null);
             string changelist = "<Changelist>" + RESOURCE_FIELDS +
                 "<New><Rec resource_id=\"c1\"><C>-1</C><C/><C/><C>By cookie</C></Rec></New></Table></Changelist>";
@@ -234,6 +232,9 @@ namespace BusinessService.Tests
                 "<Contents><Content id=\"1\" name=\"Spot\" duration=\"10\" reparationsPerHour=\"4\" resourceId=\"3\"/></Contents>" +
                 "<Stations><Station id=\"9\" businessId=\"1057\" stationId=\"1\" daysMask=\"127\" hourStart=\"8\" hourEnd=\"20\"/></Stations></Package></Business></Domain>");
             ConcurrentDictionary<int, Business> adInMap = new ConcurrentDictionary<int, Business>();
+            Service.sql("INSERT INTO ad_rates (business_id, ad_rate_id, changelist_id, change_type, ad_rate_map, hour_rate0, hour_rate1, hour_rate2, hour_rate3) VALUES (1057, 1, 1, 1, '0123', 1, 2.5, 4, 8)");
+            Service.sql("INSERT INTO branch_stations (business_id, branch_station_id, changelist_id, change_type, station_name) VALUES (1057, 1, 1, 1, 'Front')");
+            Service.sql("INSERT INTO station_ads (business_id, station_ad_id, changelist_id, change_type, branch_station_id, ad_rate_id, advertising_network) VALUES (1057, 1, 1, 1, 1, 1, 1)");
             string sql = "";
             adDomain.updateAdGlobalAndAdInTables(adInMap, catalogue.DocumentElement, ref sql);
             Assert.Contains("'ads.partner.example'", sql);
@@ -259,6 +260,9 @@ namespace BusinessService.Tests
             XmlElement package = (XmlElement)ads.SelectSingleNode("Domains/Domain[@domain='ads.partner.example']/Business[@id='77'][@adIn='1']/Packages/Package[@id='5']");
             Assert.Equal("Spot", ((XmlElement)package.SelectSingleNode("Contents/Content")).GetAttribute("name"));
             Assert.Equal("1", ((XmlElement)package.SelectSingleNode("Stations/Station[@packageStationId='9']")).GetAttribute("toStationId"));
+            XmlElement rate = (XmlElement)adInMap[1057].GetBusinessAds(adManager.adDomainMap, 1).SelectSingleNode("Rate");
+            Assert.Equal("0123", rate.GetAttribute("map"));
+            Assert.Equal("2.5", rate.GetAttribute("rate1"));
             XmlElement adIn = adInMap[1057].getAdInPackages(adManager.adDomainMap, new XmlDocument(), "ads.partner.example");
             Assert.NotNull(adIn.SelectSingleNode("OutBusinesses/Business[@id='77']/Package[@id='5']/Station[@id='9']"));
         }

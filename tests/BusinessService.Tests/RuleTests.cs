@@ -61,19 +61,6 @@ namespace BusinessService.Tests
         }
 
         [Fact]
-        public void CryptoManagerRoundTripKeepsTheFieldOrderTheCallersRead()
-        {
-            string keyFile = Path.Combine(Path.GetTempPath(), "rsa-" + Guid.NewGuid() + ".xml");
-            CryptoManager cryptoManager = new CryptoManager(keyFile);
-            string token = cryptoManager.createToken();
-            Assert.NotEqual(token, cryptoManager.createToken());
-            string encrypted = cryptoManager.rsaEncrypt(token, "owner@business.example", "secret, with comma", 10);
-            string[] data = new CryptoManager(keyFile).rsaDecrypt(encrypted);
-            Assert.Equal(new string[] { token, "owner@business.example", "secret, with comma", "10" }, data);
-            File.Delete(keyFile);
-        }
-
-        [Fact]
         public void ConnectionCountWithAppVersionFilterCountsTheSameVersion()
         {
             BusinessPlayers businessPlayers = new BusinessPlayers(1, null, null);

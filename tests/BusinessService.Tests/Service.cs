@@ -38,7 +38,7 @@ namespace BusinessService.Tests
             sql("INSERT INTO player_data (business_id, player_data_id, changelist_id, change_type, player_data_value, player_data_public, tree_path) VALUES (@b, 1, 1, 1, '<Player label=\"Clock\"/>', true, '/'), (1002, 1, 1, 1, '<Player label=\"Full\"/>', true, '/')", "b", BUSINESS);
             sql("INSERT INTO branch_stations (business_id, branch_station_id, changelist_id, change_type, station_name, send_notification, lan_server_enabled, lan_server_ip, lan_server_port, campaign_board_id) VALUES " +
                 "(@b, 1, 1, 1, 'Socket', false, false, null, null, 1), (@b, 2, 1, 1, 'Soap', false, true, '127.0.0.1', 9999, null), (@b, 3, 1, 1, 'Silent', true, false, null, null, null), " +
-                "(1002, 1, 1, 1, 'History', false, false, null, null, null)", "b", BUSINESS);
+                "(1002, 1, 1, 1, 'History', false, false, null, null, null), (1003, 1, 1, 1, 'Lobby', false, false, null, null, null), (1003, 2, 1, 1, 'Hall', false, false, null, null, null)", "b", BUSINESS);
             sql("INSERT INTO campaign_boards (business_id, campaign_board_id, changelist_id, change_type, board_id, campaign_id) VALUES (@b, 1, 1, 1, 2, 3)", "b", BUSINESS);
             sql("INSERT INTO global_settings (business_id, global_setting_id, changelist_id, change_type, param_key, param_value) VALUES (@b, 1, 1, 1, 'Notification.Email', 'owner@business.example')", "b", BUSINESS);
             run("bash", Path.Combine(ROOT, "start.sh"));
@@ -86,6 +86,14 @@ namespace BusinessService.Tests
                 }
             }
             return result;
+        }
+
+        // the business's station in getStatus, or null
+        public static XmlElement station(int i_stationId)
+        {
+            XmlDocument status = new XmlDocument();
+            status.LoadXml(soap("StationService.asmx", "getStatus", "i_businessId", BUSINESS, "branchId", 0).InnerText);
+            return (XmlElement)status.SelectSingleNode("//Station[@id='" + i_stationId + "']");
         }
 
         public static string get(string i_path)

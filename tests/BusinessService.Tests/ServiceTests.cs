@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using System.Xml;
 using BusinessService;
 using Xunit;
@@ -42,8 +44,10 @@ namespace BusinessService.Tests
         {
             Assert.Null(Service.soap("DataBaseService.asmx", "RequestData", "i_business", BUSINESS, "i_businessDbName", "VelveTra_BusinessesA",
                 "i_xmlTableRequest", "<Tables><Table name=\"resources\"/></Tables>", "i_fromChangelist", 0, "i_reqDeleted", false));
-            Assert.Equal("false", Service.soap("DataBaseService.asmx", "DeleteAccount", "i_encryptedData", "x").InnerText);
-            Assert.Equal("-1", Service.soap("DataBaseService.asmx", "SaveTemplateAs", "i_encryptedData", "x").InnerText);
+            // data that the service decrypts, naming a user of the master and a business without stations
+            CryptoManager cryptoManager = new CryptoManager(Path.Combine(Service.ROOT, "src/BusinessService/App_Data/rsa.xml"));
+            Assert.Equal("false", Service.soap("DataBaseService.asmx", "DeleteAccount", "i_encryptedData", cryptoManager.rsaEncrypt("token", "owner@business.example", 1004)).InnerText);
+            Assert.Equal("-1", Service.soap("DataBaseService.asmx", "SaveTemplateAs", "i_encryptedData", cryptoManager.rsaEncrypt("token", "owner@business.example", "secret", "VelveTra_BusinessesA", 1004)).InnerText);
         }
 
         [Fact]
@@ -74,36 +78,52 @@ namespace BusinessService.Tests
             Assert.Equal("2", board.GetAttribute("boardId"));
         }
 
+        // one attribute of each element in a SharedDataService result, sorted
+        private static List<string> shared(string i_method, string i_attribute, params object[] i_parameters)
+        {
+            List<string> values = new List<string>();
+            foreach (XmlElement element in Service.soap("SharedDataService.asmx", i_method, i_parameters).FirstChild.ChildNodes)
+                values.Add(element.GetAttribute(i_attribute));
+            values.Sort();
+            return values;
+        }
+
         [Fact]
         public void SharedDataServiceLists()
         {
-            Assert.Equal("Logo", ((XmlElement)Service.soap("SharedDataService.asmx", "GetSharedResources", "i_search", "%Lo%").FirstChild.FirstChild).GetAttribute("resourceName"));
-            Assert.Equal("Clock", ((XmlElement)Service.soap("SharedDataService.asmx", "GetSharedSceneLite", "i_search", "").FirstChild.FirstChild).GetAttribute("label"));
-            Assert.Equal(1, Service.soap("SharedDataService.asmx", "GetSharedSceneLite", "i_search", "").FirstChild.ChildNodes.Count);
-            Assert.Equal(2, Service.soap("SharedDataService.asmx", "GetSharedSceneList", "i_search", "").FirstChild.ChildNodes.Count);
-            Assert.Equal("1", ((XmlElement)Service.soap("SharedDataService.asmx", "GetBusinessResources", "i_businessId", BUSINESS).FirstChild.FirstChild).GetAttribute("resourceId"));
-            Assert.NotNull(Service.soap("SharedDataService.asmx", "GetBusinessScenes", "i_businessId", BUSINESS).FirstChild);
+            Assert.Equal(new List<string> { "Logo" }, shared("GetSharedResources", "resourceName", "i_search", "Lo"));
+            Assert.Equal(new List<string> { "Clock", "Full" }, shared("GetSharedSceneList", "label", "i_search", ""));
+            Assert.Equal(new List<string> { "Clock" }, shared("GetSharedSceneLite", "label", "i_search", ""));
+            Assert.Equal(new List<string> { "Logo" }, shared("GetBusinessResources", "resourceName", "i_businessId", BUSINESS));
+            XmlNode scenes = Service.soap("SharedDataService.asmx", "GetBusinessScenes", "i_businessId", BUSINESS).FirstChild;
+            Assert.Equal(1, scenes.ChildNodes.Count);
+            Assert.Equal("<Player label=\"Clock\"/>", Encoding.UTF8.GetString(Convert.FromBase64String(scenes.FirstChild.InnerText)));
         }
 
         [Fact]
         public void SoapStationGetsItsPendingCommandAndCounts()
         {
-            Service.soap("StationService.asmx", "initPlayer", "i_businessId", BUSINESS, "branchStationId", 2, "i_appVersion", "2.1", "i_airVersiond", "3.5");
+            Service.soap("StationService.asmx", "initPlayer", "i_businessId", BUSINESS, "branchStationId", 2, "i_appVersion", "2.7", "i_airVersiond", "3.5");
+            // a report counts as activity only from the second after the station's start
+            System.Threading.Thread.Sleep(1100);
             Service.soap("StationService.asmx", "multicastCommand2", "i_businessId", BUSINESS, "i_stationList", "2", "i_command", "event", "i_param1", "open");
             string command = Service.soap("StationService.asmx", "updatePlayerStatus", "i_businessId", BUSINESS, "i_branchStationId", 2, "i_status", "playing",
                 "i_totalMemory", 100, "i_wd", "1", "i_runningTime", 5, "i_os", "linux", "i_cachingStatus", "done").InnerText;
             Assert.Equal("event,open", command);
-            XmlDocument status = new XmlDocument();
-            status.LoadXml(Service.soap("StationService.asmx", "getStatus", "i_businessId", BUSINESS, "branchId", 0).InnerText);
-            XmlElement station = (XmlElement)status.SelectSingleNode("//Station[@id='2']");
+            XmlElement station = Service.station(2);
             Assert.Equal("playing", station.GetAttribute("status"));
             Assert.Equal("2", station.GetAttribute("connection"));
             Assert.Contains("businessId=\"1001\"", Service.soap("StationService.asmx", "getSocketStatusList", "i_businessList", "1001").InnerText);
-            Assert.True(Convert.ToInt32(Service.soap("StationService.asmx", "getConnectionCount", "i_password", Service.WEBSERVICE_PASSWORD, "i_duration", 60, "i_appVer", "2.1").InnerText) >= 1);
+            Assert.Equal("1", Service.soap("StationService.asmx", "getConnectionCount", "i_password", Service.WEBSERVICE_PASSWORD, "i_duration", 60, "i_appVer", "2.7").InnerText);
             Assert.Equal("-1", Service.soap("StationService.asmx", "getConnectionCount", "i_password", "wrong", "i_duration", 60, "i_appVer", "2.1").InnerText);
             Assert.Equal("", Service.get("getActivePlayers.ashx?password=wrong"));
             Assert.StartsWith("[", Service.get("getBusinessScreensCount.ashx?duration=0&password=" + Service.WEBSERVICE_PASSWORD));
+
+            Service.sql("INSERT INTO branch_stations (business_id, branch_station_id, changelist_id, change_type, station_name) VALUES (@b, 4, 1, 1, 'Added')", "b", BUSINESS);
+            Service.soap("StationService.asmx", "PopulateBusinessPlayers", "i_password", "wrong", "i_businessId", BUSINESS);
+            Assert.Null(Service.station(4));
             Service.soap("StationService.asmx", "PopulateBusinessPlayers", "i_password", Service.WEBSERVICE_PASSWORD, "i_businessId", BUSINESS);
+            Assert.Equal("Added", Service.station(4).GetAttribute("name"));
         }
 
         [Fact]
@@ -124,8 +144,20 @@ namespace BusinessService.Tests
             Assert.Equal("{\"result\":true}", Service.get("eventParam.ashx?command=setEvent&eventParam=open&encryptedData=" + data));
             Assert.Equal("open", Service.get("eventParam.ashx?command=getEvent&businessId=1001&eventName=door"));
             Assert.Equal(new List<string> { "3" }, Service.query("SELECT changelist_id FROM event_params WHERE business_id=@b AND event_name='door'", "b", BUSINESS));
-            string broadcast = cryptoManager.rsaEncrypt("token", BUSINESS.ToString(), "bell", 3).Replace("=", ".").Replace("+", "_").Replace("/", "-");
-            Assert.Equal("{\"result\":true}", Service.get("eventParam.ashx?command=broadcast&eventParam=ring&encryptedData=" + broadcast));
+
+            // business 1003's socket stations: 1 raises the event, 2 receives it
+            BinaryWriter writer;
+            BinaryReader source, other;
+            using (TcpClient sourceClient = SocketTests.connect(1003, 1, out writer, out source))
+            using (TcpClient otherClient = SocketTests.connect(1003, 2, out writer, out other))
+            {
+                string broadcast = cryptoManager.rsaEncrypt("token", "1003", "bell", 1).Replace("=", ".").Replace("+", "_").Replace("/", "-");
+                Assert.Equal("{\"result\":true}", Service.get("eventParam.ashx?command=broadcast&eventParam=ring&encryptedData=" + broadcast));
+                Assert.Equal("event,bell,ring", SocketTests.receive(other));
+                // the source's next message is a command sent after the broadcast
+                Service.soap("StationService.asmx", "sendCommand", "i_businessId", 1003, "branchStationId", 1, "i_command", "ping");
+                Assert.Equal("ping", SocketTests.receive(source));
+            }
         }
 
         [Fact]

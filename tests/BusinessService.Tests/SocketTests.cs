@@ -36,7 +36,7 @@ namespace BusinessService.Tests
         }
 
         // one message from the server: function name and string arguments
-        private static string receive(BinaryReader i_reader)
+        internal static string receive(BinaryReader i_reader)
         {
             string message = new string(i_reader.ReadChars(i_reader.ReadInt16()));
             int count = i_reader.ReadByte();
@@ -47,25 +47,27 @@ namespace BusinessService.Tests
             return message;
         }
 
-        private static XmlElement station(int i_stationId)
-        {
-            XmlDocument status = new XmlDocument();
-            status.LoadXml(Service.soap("StationService.asmx", "getStatus", "i_businessId", Service.BUSINESS, "branchId", 0).InnerText);
-            return (XmlElement)status.SelectSingleNode("//Station[@id='" + i_stationId + "']");
-        }
-
-        [Fact]
-        public void StationConnectsReportsReceivesCommandsAndIsReleased()
+        // a station that the service has accepted on the player socket
+        internal static TcpClient connect(int i_businessId, int i_stationId, out BinaryWriter o_writer, out BinaryReader o_reader)
         {
             TimeSpan wait = Service.started.AddSeconds(15) - DateTime.Now;
             if (wait > TimeSpan.Zero)
                 Thread.Sleep(wait);
             TcpClient client = new TcpClient("127.0.0.1", 80);
             client.ReceiveTimeout = 20000;
-            BinaryWriter writer = new BinaryWriter(client.GetStream());
-            BinaryReader reader = new BinaryReader(client.GetStream(), Encoding.ASCII);
-            send(writer, "init", Service.BUSINESS, "VelveTra_BusinessesA", 1, "2.1", "3.5", "127.0.0.1");
-            Assert.Equal("init_accepted", receive(reader));
+            o_writer = new BinaryWriter(client.GetStream());
+            o_reader = new BinaryReader(client.GetStream(), Encoding.ASCII);
+            send(o_writer, "init", i_businessId, "VelveTra_BusinessesA", i_stationId, "2.1", "3.5", "127.0.0.1");
+            Assert.Equal("init_accepted", receive(o_reader));
+            return client;
+        }
+
+        [Fact]
+        public void StationConnectsReportsReceivesCommandsAndIsReleased()
+        {
+            BinaryWriter writer;
+            BinaryReader reader;
+            TcpClient client = connect(Service.BUSINESS, 1, out writer, out reader);
             send(writer, "setStatus", "playing");
             send(writer, "setTotalMemory", 2048);
             send(writer, "runningTime", 60);
@@ -77,7 +79,7 @@ namespace BusinessService.Tests
             Service.soap("StationService.asmx", "broadcastCommand", "i_businessId", Service.BUSINESS, "i_command", "refresh");
             Assert.Equal("refresh", receive(reader));
 
-            XmlElement status = station(1);
+            XmlElement status = Service.station(1);
             Assert.Equal("1", status.GetAttribute("socket"));
             Assert.Equal("playing", status.GetAttribute("status"));
             Assert.Equal("2048", status.GetAttribute("totalMemory"));
@@ -87,7 +89,7 @@ namespace BusinessService.Tests
 
             client.Close();
             Thread.Sleep(2000);
-            Assert.Equal("0", station(1).GetAttribute("socket"));
+            Assert.Equal("0", Service.station(1).GetAttribute("socket"));
         }
     }
 }

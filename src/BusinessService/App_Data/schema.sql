@@ -41,7 +41,7 @@ CREATE TABLE IF NOT EXISTS branch_stations (business_id int NOT NULL, branch_sta
 CREATE TABLE IF NOT EXISTS station_ads (business_id int NOT NULL, station_ad_id int NOT NULL, changelist_id int, change_type int DEFAULT 1, branch_station_id int, ad_rate_id int, advertising_network int, PRIMARY KEY (business_id, station_ad_id));
 CREATE TABLE IF NOT EXISTS global_settings (business_id int NOT NULL, global_setting_id int NOT NULL, changelist_id int, change_type int DEFAULT 1, param_key text, param_value text, PRIMARY KEY (business_id, global_setting_id));
 CREATE TABLE IF NOT EXISTS event_params (business_id int NOT NULL, event_param_id int NOT NULL, changelist_id int, change_type int DEFAULT 1, event_name text, event_value text, read_only boolean DEFAULT false, PRIMARY KEY (business_id, event_param_id));
-CREATE TABLE IF NOT EXISTS ad_rates (business_id int NOT NULL, ad_rate_id int NOT NULL, changelist_id int, change_type int DEFAULT 1, ad_rate_map text, PRIMARY KEY (business_id, ad_rate_id));
+CREATE TABLE IF NOT EXISTS ad_rates (business_id int NOT NULL, ad_rate_id int NOT NULL, changelist_id int, change_type int DEFAULT 1, ad_rate_map text, hour_rate0 double precision, hour_rate1 double precision, hour_rate2 double precision, hour_rate3 double precision, PRIMARY KEY (business_id, ad_rate_id));
 CREATE TABLE IF NOT EXISTS ad_in_domains (business_id int NOT NULL, ad_in_domain_id int NOT NULL, changelist_id int, change_type int DEFAULT 1, ad_out_domain text, accept_new_business int, PRIMARY KEY (business_id, ad_in_domain_id));
 CREATE TABLE IF NOT EXISTS ad_in_domain_businesses (business_id int NOT NULL, ad_in_domain_business_id int NOT NULL, changelist_id int, change_type int DEFAULT 1, ad_in_domain_id int, ad_out_business_id int, accept_new_package int, PRIMARY KEY (business_id, ad_in_domain_business_id));
 CREATE TABLE IF NOT EXISTS ad_in_domain_business_packages (business_id int NOT NULL, ad_in_domain_business_package_id int NOT NULL, changelist_id int, change_type int DEFAULT 1, ad_in_domain_business_id int, ad_package_id int, accept_new_station int, suspend_modified_package_date boolean, suspend_modified_content boolean, PRIMARY KEY (business_id, ad_in_domain_business_package_id));
@@ -61,3 +61,8 @@ CREATE TABLE IF NOT EXISTS ad_domain_business_package_contents (ad_package_conte
 CREATE TABLE IF NOT EXISTS ad_domain_business_package_stations (ad_package_station_id int PRIMARY KEY, ad_domain_business_package_id int, ad_out_package_station_id int, days_mask int, hour_start int, hour_end int, to_business_id int, to_station_id int);
 CREATE TABLE IF NOT EXISTS ad_domain_business_stations (ad_domain_business_station_id int PRIMARY KEY, ad_domain_business_id int, ad_out_station_id int, station_name text);
 CREATE TABLE IF NOT EXISTS ad_out_package_station_status (business_id int NOT NULL, ad_out_package_station_id int NOT NULL, accept_status int, PRIMARY KEY (business_id, ad_out_package_station_id));
+
+-- brings a database made by an earlier setup.sh to this schema
+ALTER TABLE ad_rates ADD COLUMN IF NOT EXISTS hour_rate0 double precision, ADD COLUMN IF NOT EXISTS hour_rate1 double precision, ADD COLUMN IF NOT EXISTS hour_rate2 double precision, ADD COLUMN IF NOT EXISTS hour_rate3 double precision;
+ALTER TABLE campaign_timeline_board_viewer_chanels ADD COLUMN IF NOT EXISTS board_template_viewer_id int;
+ALTER TABLE event_params ALTER COLUMN change_type SET DEFAULT 1;
