@@ -59,14 +59,22 @@ namespace BusinessService.Tests
         [Fact]
         public void StationGoingOffSendsOneMail()
         {
-            string mailLog = Path.Combine(Service.ROOT, "run/mail.log");
             DateTime deadline = Service.started.AddSeconds(420);
-            while (!File.ReadAllText(mailLog).Contains("Stations notification") && DateTime.Now < deadline)
+            while (notifications().Count == 0 && DateTime.Now < deadline)
                 Thread.Sleep(10000);
-            string mail = File.ReadAllText(mailLog);
-            Assert.Contains("Subject: Stations notification", mail);
-            Assert.Contains("3. Silent : OFF", mail);
-            Assert.Equal(mail.IndexOf("Subject: Stations notification"), mail.LastIndexOf("Subject: Stations notification"));
+            List<string> mails = notifications();
+            Assert.Single(mails);
+            Assert.Contains("3. Silent : OFF", mails[0]);
+        }
+
+        // the mail sink's notification mails to the test business's address, other businesses' left out
+        private static List<string> notifications()
+        {
+            List<string> mails = new List<string>();
+            foreach (string mail in File.ReadAllText(Path.Combine(Service.ROOT, "run/mail.log")).Split(new[] { "MESSAGE FOLLOWS" }, StringSplitOptions.None))
+                if (mail.Contains("Subject: Stations notification") && mail.Contains("To: owner@business.example"))
+                    mails.Add(mail);
+            return mails;
         }
     }
 }

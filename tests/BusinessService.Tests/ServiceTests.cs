@@ -55,7 +55,7 @@ namespace BusinessService.Tests
         {
             XmlDocument resources = new XmlDocument();
             resources.LoadXml(Service.soap("DataBaseService.asmx", "GetSharedResources", "i_businessResource", "Business_1001:Resource", "i_businessDbName", "VelveTra_BusinessesA", "i_search", "Lo").InnerText);
-            Assert.Equal("Logo", ((XmlElement)resources.DocumentElement.FirstChild).GetAttribute("resourceName"));
+            Assert.Equal("Logo", ((XmlElement)resources.SelectSingleNode("//Resource[@businessId='1001']")).GetAttribute("resourceName"));
             XmlDocument players = new XmlDocument();
             players.LoadXml(Service.soap("DataBaseService.asmx", "GetSharedPlayerData", "i_businessDbName", "VelveTra_BusinessesA", "i_search", "").InnerText);
             Assert.Equal("<Player label=\"Clock\" />", players.SelectSingleNode("//PlayerData[@businessId='1001']").InnerXml);
@@ -82,8 +82,13 @@ namespace BusinessService.Tests
         private static List<string> shared(string i_method, string i_attribute, params object[] i_parameters)
         {
             List<string> values = new List<string>();
+            // the shared lists answer for the whole database: only the tests' own businesses count
             foreach (XmlElement element in Service.soap("SharedDataService.asmx", i_method, i_parameters).FirstChild.ChildNodes)
-                values.Add(element.GetAttribute(i_attribute));
+            {
+                int businessId;
+                if (!int.TryParse(element.GetAttribute("businessId"), out businessId) || businessId >= 1001 && businessId < 1100)
+                    values.Add(element.GetAttribute(i_attribute));
+            }
             values.Sort();
             return values;
         }
