@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Threading;
@@ -197,6 +198,7 @@ namespace BusinessService
             int adOutPackageStationId = (int)i_row["ad_out_package_station_id"];
             AdPackageStation adPackageStation = m_adStationMap.GetOrAdd(adOutPackageStationId, (i) => new AdPackageStation((int)i_row["ad_package_station_id"], adOutPackageStationId));
             adPackageStation.populatePackageStationRow(i_row);
+            m_stations[adPackageStation.stationId] = true;
         }
 
         public void updateAdGlobalAndAdInTables(ConcurrentDictionary<int, Business> i_adInMap, string i_fromSubdomain, int i_fromBusinessId, int i_adOutPackageId, XmlElement i_xmlAdOutPackage, ref string i_sqlStatment, int i_adDomainBusinessId)
@@ -210,10 +212,12 @@ namespace BusinessService
                 string endDate = i_xmlAdOutPackage.GetAttribute("endDate");
 
                 bool packageAddedDB;
+                m_packageDateModified = false;
+                m_packageContentModified = false;
                 if (m_adDomainBusinessPackageId == -1)
                 {
                     packageAddedDB = true;
-                    m_adDomainBusinessPackageId = ++m_lastAdDomainBusinessPackageId;
+                    m_adDomainBusinessPackageId = Interlocked.Increment(ref m_lastAdDomainBusinessPackageId);
                     i_sqlStatment += string.Format("INSERT INTO ad_domain_business_packages (ad_domain_business_package_id, ad_domain_business_id, ad_out_package_id, package_name, start_date, end_date) VALUES ({0}, {1}, {2}, '{3}', '{4}', '{5}');\n",
                         m_adDomainBusinessPackageId, i_adDomainBusinessId, i_adOutPackageId, packageName.Replace("'", "''"), startDate.Replace("'", "''"), endDate.Replace("'", "''"));
                 }
@@ -390,14 +394,14 @@ namespace BusinessService
             string name = i_xmlContent.GetAttribute("name");
             int resourceId = i_xmlContent.GetAttribute("resourceId") != "" ? Convert.ToInt32(i_xmlContent.GetAttribute("resourceId")) : -1;
             int playerDataId = i_xmlContent.GetAttribute("playerDataId") != "" ? Convert.ToInt32(i_xmlContent.GetAttribute("playerDataId")) : -1;
-            double duration = Convert.ToDouble(i_xmlContent.GetAttribute("duration"));
+            double duration = Convert.ToDouble(i_xmlContent.GetAttribute("duration"), CultureInfo.InvariantCulture);
             int reparationsPerHour = Convert.ToInt32(i_xmlContent.GetAttribute("reparationsPerHour"));
 
             if (m_adDomainBusinessPackageContentId == -1)
             {
-                m_adDomainBusinessPackageContentId = ++m_lastAdDomainBusinessPackageContentId;
+                m_adDomainBusinessPackageContentId = Interlocked.Increment(ref m_lastAdDomainBusinessPackageContentId);
                 i_sqlStatment += string.Format("INSERT INTO ad_domain_business_package_contents (ad_package_content_id, ad_domain_business_package_id, ad_out_package_content_id, content_name, duration, reparations_per_hour, content_deleted, resource_id, player_data_id) VALUES ({0}, {1}, {2}, '{3}', {4}, {5}, {6}, {7}, {8});\n",
-                    m_adDomainBusinessPackageContentId, i_adDomainBusinessPackageId, m_adOutPackageContentId, name.Replace("'", "''"), duration, reparationsPerHour, packageContentDeleted ? "TRUE" : "FALSE", resourceId, playerDataId);
+                    m_adDomainBusinessPackageContentId, i_adDomainBusinessPackageId, m_adOutPackageContentId, name.Replace("'", "''"), duration.ToString(CultureInfo.InvariantCulture), reparationsPerHour, packageContentDeleted ? "TRUE" : "FALSE", resourceId, playerDataId);
             }
             else // m_adDomainBusinessPackageContentId != -1
             {
@@ -414,7 +418,12 @@ namespace BusinessService
                 if (m_duration != duration || m_reparationsPerHour != reparationsPerHour)
                 {
                     i_packageContentModified = true;
-                    i_sqlStatment += string.Format("UPDATE ad_domain_business_package_contents SET duration={0}, reparations_per_hour={1} WHERE ad_package_content_id={2};\n", duration, reparationsPerHour, m_adDomainBusinessPackageContentId);
+                    i_sqlStatment += string.Format("UPDATE ad_domain_business_package_contents SET duration={0}, reparations_per_hour={1} WHERE ad_package_content_id={2};\n", duration.ToString(CultureInfo.InvariantCulture), reparationsPerHour, m_adDomainBusinessPackageContentId);
+                }
+
+                if (m_resourceId != resourceId || m_playerDataId != playerDataId)
+                {
+                    i_sqlStatment += string.Format("UPDATE ad_domain_business_package_contents SET resource_id={0}, player_data_id={1} WHERE ad_package_content_id={2};\n", resourceId, playerDataId, m_adDomainBusinessPackageContentId);
                 }
             }
             m_packageContentDeleted = packageContentDeleted;
@@ -448,7 +457,7 @@ namespace BusinessService
 
             XmlElement business = i_doc.CreateElement("Content");
             business.SetAttribute("name", m_name);
-            business.SetAttribute("duration", m_duration.ToString());
+            business.SetAttribute("duration", m_duration.ToString(CultureInfo.InvariantCulture));
             business.SetAttribute("reparationsPerHour", m_reparationsPerHour.ToString());
             if (m_resourceId != -1)
             {
@@ -524,16 +533,14 @@ namespace BusinessService
 
         public void updateGlobalTables(XmlElement i_xmlAdOutPackageStation, ref string i_sqlStatment, int i_adDomainBusinessPackageId, int i_toBusinessId, int i_toStationId)
         {
-            m_adOutBusinessId = i_toBusinessId;
-            m_adOutStationId = i_toStationId;
             int daysMask = Convert.ToInt32(i_xmlAdOutPackageStation.GetAttribute("daysMask"));
             int hourStart = Convert.ToInt32(i_xmlAdOutPackageStation.GetAttribute("hourStart"));
             int hourEnd = Convert.ToInt32(i_xmlAdOutPackageStation.GetAttribute("hourEnd"));
             if (m_adDomainBusinessPackageStationId == -1)
             {
-                m_adDomainBusinessPackageStationId = ++m_lastAdDomainBusinessPackageStationId;
+                m_adDomainBusinessPackageStationId = Interlocked.Increment(ref m_lastAdDomainBusinessPackageStationId);
                 i_sqlStatment += string.Format("INSERT INTO ad_domain_business_package_stations (ad_package_station_id, ad_domain_business_package_id, ad_out_package_station_id, days_mask, hour_start, hour_end, to_business_id, to_station_id) VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7});\n",
-                    m_adDomainBusinessPackageStationId, i_adDomainBusinessPackageId, m_adOutPackageStationId, daysMask, hourStart, hourEnd, m_adOutBusinessId, m_adOutStationId);
+                    m_adDomainBusinessPackageStationId, i_adDomainBusinessPackageId, m_adOutPackageStationId, daysMask, hourStart, hourEnd, i_toBusinessId, i_toStationId);
             }
             else // m_adDomainBusinessPackageStationId != -1
             {
@@ -542,7 +549,13 @@ namespace BusinessService
                     m_packageStationModified = true;
                     i_sqlStatment += string.Format("UPDATE ad_domain_business_package_stations SET days_mask={0}, hour_start={1}, hour_end={2} WHERE ad_package_station_id={3};\n", daysMask, hourStart, hourEnd, m_adDomainBusinessPackageStationId);
                 }
+                if (i_toBusinessId != m_adOutBusinessId || i_toStationId != m_adOutStationId)
+                {
+                    i_sqlStatment += string.Format("UPDATE ad_domain_business_package_stations SET to_business_id={0}, to_station_id={1} WHERE ad_package_station_id={2};\n", i_toBusinessId, i_toStationId, m_adDomainBusinessPackageStationId);
+                }
             }
+            m_adOutBusinessId = i_toBusinessId;
+            m_adOutStationId = i_toStationId;
             m_daysMask = daysMask;
             m_hourStart = hourStart;
             m_hourEnd = hourEnd;

@@ -317,7 +317,7 @@ namespace BusinessService
                 i_sqlStatment += string.Format("INSERT INTO ad_in_domain_business_packages (business_id, ad_in_domain_business_package_id, changelist_id, change_type, ad_in_domain_business_id, ad_package_id, accept_new_station, suspend_modified_package_date, suspend_modified_content) VALUES ({0}, {1}, {2}, 1, {3}, {4}, {5}, false, false);", m_businessId, m_adInDomainBusinessPackageId, i_changelistId, i_adInDomainBusinessId, m_packageId, m_acceptNewStation);
             }
 
-            AdPackage adPackage = i_adDomainBusiness.getAdPackage(m_packageId);
+            AdPackage adPackage = i_adDomainBusiness == null ? null : i_adDomainBusiness.getAdPackage(m_packageId);
             // With the outside package unknown, station statements and queued station deletes wait
             // for a later build.
             if (adPackage == null) return;
@@ -326,10 +326,8 @@ namespace BusinessService
             // that change.
             bool modified = (m_suspendModifiedPackageDate && adPackage.packageDateModified) || 
                             (m_suspendModifiedContent && adPackage.packageContentModified);
-            // The outside package's flags are cleared here, so another accepting package processed
-            // later no longer sees the change.
-            adPackage.packageDateModified = false;
-            adPackage.packageContentModified = false;
+            // The outside package's flags are left for every other accepting package; the next
+            // update of the outside package sets them anew.
 
             foreach (AdInDomainBusinessPackageStation adInPackageStation in m_adInPackageStationMap.Values)
             {

@@ -74,9 +74,10 @@ namespace BusinessService
             // The lock is taken before the transaction begins and is released in finally, so it is
             // released on both commit and rollback.
             i_transactionManager.LockBusinessWriter(m_businessId);
-            Npgsql.NpgsqlTransaction transaction = i_connection.BeginTransaction();
+            Npgsql.NpgsqlTransaction transaction = null;
             try
             {
+                transaction = i_connection.BeginTransaction();
                 ConcurrentDictionary<int, AdRate> adRateMap = new ConcurrentDictionary<int, AdRate>();
                 // change_type 3 rows are excluded here and in the station query below.
                 string sql1 = string.Format("SELECT * FROM ad_rates WHERE business_id={0} AND change_type!=3", m_businessId);
@@ -103,9 +104,10 @@ namespace BusinessService
                         adRateMap.TryGetValue(adRateId, out adRate);
                     }
                     Station station = null;
-                    // GetOrAdd keeps a station that is already loaded, so its rate is set only the
-                    // first time; the name is refreshed on every call.
+                    // GetOrAdd keeps a station that is already loaded; its rate and name are
+                    // refreshed on every call.
                     station = m_stationMap.GetOrAdd(stationId, (int i) => new Station(m_businessId, stationId, adRate));
+                    station.adRate = adRate;
                     station.name = (string)row["station_name"];
                 }
                 string sql2 = string.Format("SELECT changelist_id, ad_in_domain_id, ad_in_domain_business_id, ad_in_domain_business_package_id, ad_in_domain_business_package_station_id FROM globals WHERE business_id={0}", m_businessId);
@@ -141,7 +143,8 @@ namespace BusinessService
             catch (Exception e)
             {
                 AdManager.instance.eventViewer.logException(e);
-                transaction.Rollback();
+                if (transaction != null)
+                    transaction.Rollback();
                 returnValue = false;
             }
             finally

@@ -30,13 +30,18 @@ namespace BusinessService
             m_masterUrl = String.Format("http://{0}/WebService/", webSiteElement.Attributes["domain"].Value);
 
             RegistryKey rKey2;
-            rKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE");
-            rKey2 = rKey2.OpenSubKey("VelveTra");
+            RegistryKey rKey1 = Registry.LocalMachine.OpenSubKey("SOFTWARE");
+            rKey2 = rKey1.OpenSubKey("VelveTra");
             RegistryKey rKey3 = rKey2.OpenSubKey("Postgres");
             m_postgresPassword = (String)rKey3.GetValue("password");
             RegistryKey rKey4 = rKey2.OpenSubKey("Business");
             RegistryKey rKey5 = rKey4.OpenSubKey("WebService");
             m_webservicePassword = rKey5.GetValue("password") as String;
+            rKey5.Close();
+            rKey4.Close();
+            rKey3.Close();
+            rKey2.Close();
+            rKey1.Close();
         }
 
         [WebMethod(EnableSession = true)]
@@ -499,6 +504,7 @@ namespace BusinessService
                 {
                     SubmitTransaction _submitTransaction = Session["SubmitTransaction"] as SubmitTransaction;
                     _submitTransaction.UploadResource(_resourceKey, _appID, _decompress);
+                    _retValue = true;
                 }
             }
             catch (Exception _e)
@@ -564,9 +570,19 @@ namespace BusinessService
                 String[] _data = _cryptoManager.rsaDecrypt(i_encryptedData);
                 String _userEmail = _data[1];
                 _businessId = Convert.ToInt32(_data[2]);
+                String _userPassword = _data[3];
                 Session["businessId"] = _businessId;
 
-                if (_businessId != -1)
+                MasterService.LoginService _loginService = new MasterService.LoginService();
+                _loginService.Url = m_masterUrl + "LoginService.asmx";
+                String _token1 = _loginService.RequestToken();
+                String _token2 = "REPLACE_WITH_MASTER_TOKEN";
+                String _encryptedData1 = _cryptoManager.rsaEncrypt(_token1, _token2, new object[] { _userEmail, _userPassword });
+                if (_businessId == -1 || _loginService.GetBusinessId(_encryptedData1) != _businessId)
+                {
+                    m_eventViewer.log(String.Format("DeleteAccount Fail.\n Invalid user:'{0}' or password", _userEmail), EventViewer.TYPE_WARN);
+                }
+                else
                 {
                     SocketManager _socketManager = Application["socketManager"] as SocketManager;
                     if (_socketManager.allowDeleteBusiness(_businessId))
@@ -595,8 +611,8 @@ namespace BusinessService
             XmlDocument _xmlReturnDocument = new XmlDocument();
             _xmlReturnDocument.AppendChild (_xmlReturnDocument.CreateElement ("Result"));
             _xmlReturnDocument.DocumentElement.SetAttribute("businessResource", i_businessResource);
-            String _query = "SELECT * FROM resources WHERE resource_public=True AND resource_name LIKE '%' || @search || '%'";
-            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UTF8";
+            String _query = "SELECT * FROM resources WHERE change_type!=3 AND resource_public=True AND resource_name LIKE '%' || @search || '%'";
+            String _connectionString = new NpgsqlConnectionStringBuilder("Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Encoding=UTF8") { Database = i_businessDbName }.ConnectionString;
             NpgsqlConnection _connection = null;
             try
             {
@@ -653,9 +669,9 @@ namespace BusinessService
         {
             XmlDocument _xmlReturnDocument = new XmlDocument ();
             _xmlReturnDocument.AppendChild (_xmlReturnDocument.CreateElement ("Result"));
-            String _query = String.Format ("SELECT * FROM player_data WHERE player_data_public=True");
+            String _query = "SELECT * FROM player_data WHERE change_type!=3 AND player_data_public=True AND player_data_value LIKE '%' || @search || '%'";
             NpgsqlConnection _connection = null;
-            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UTF8";
+            String _connectionString = new NpgsqlConnectionStringBuilder("Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Encoding=UTF8") { Database = i_businessDbName }.ConnectionString;
             try
             {
                 _connection = new NpgsqlConnection(_connectionString);
@@ -674,6 +690,7 @@ namespace BusinessService
                 NpgsqlDataAdapter _npgadapter = new NpgsqlDataAdapter();
                 NpgsqlCommandBuilder _npgCmdBuilder = new NpgsqlCommandBuilder (_npgadapter);
                 _npgadapter.SelectCommand = new NpgsqlCommand (_query, _connection);
+                _npgadapter.SelectCommand.Parameters.AddWithValue("search", i_search ?? "");
                 _npgadapter.Fill (_dataSet);
             }
             catch (Exception _e)
@@ -709,9 +726,9 @@ namespace BusinessService
         {
             XmlDocument _xmlReturnDocument = new XmlDocument();
             _xmlReturnDocument.AppendChild(_xmlReturnDocument.CreateElement("Result"));
-            String _query = String.Format("SELECT * FROM player_data WHERE player_data_public=True");
+            String _query = "SELECT * FROM player_data WHERE change_type!=3 AND player_data_public=True AND player_data_value LIKE '%' || @search || '%'";
             NpgsqlConnection _connection = null;
-            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UTF8";
+            String _connectionString = new NpgsqlConnectionStringBuilder("Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Encoding=UTF8") { Database = i_businessDbName }.ConnectionString;
             try
             {
                 _connection = new NpgsqlConnection(_connectionString);
@@ -730,6 +747,7 @@ namespace BusinessService
                 NpgsqlDataAdapter _npgadapter = new NpgsqlDataAdapter();
                 NpgsqlCommandBuilder _npgCmdBuilder = new NpgsqlCommandBuilder(_npgadapter);
                 _npgadapter.SelectCommand = new NpgsqlCommand(_query, _connection);
+                _npgadapter.SelectCommand.Parameters.AddWithValue("search", i_search ?? "");
                 _npgadapter.Fill(_dataSet);
             }
             catch (Exception _e)
@@ -758,7 +776,7 @@ namespace BusinessService
                     XmlElement _playerWrapper = _xmlReturnDocument.CreateElement("PlayerWrapper");
                     _playerWrapper.InnerXml = _dataRow["player_data_value"].ToString();
                     XmlElement _player = _playerWrapper.FirstChild as XmlElement;
-                    String _label = _player.GetAttribute("label");
+                    String _label = _player == null ? "" : _player.GetAttribute("label");
                     _xmlElement.SetAttribute("label", _label);
                 }
                 return _xmlReturnDocument.OuterXml;
@@ -789,7 +807,7 @@ namespace BusinessService
                 WHERE bs.change_type!=3");
 
             NpgsqlConnection _connection = null;
-            String _connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + i_businessDbName + ";Encoding=UTF8";
+            String _connectionString = new NpgsqlConnectionStringBuilder("Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Encoding=UTF8") { Database = i_businessDbName }.ConnectionString;
             try
             {
                 _connection = new NpgsqlConnection(_connectionString);

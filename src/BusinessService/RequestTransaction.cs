@@ -287,9 +287,12 @@ namespace BusinessService
                         {
                             sql += " AND change_type<>3";
                         }
-                        if (where is String && where != "") sql = sql + " AND " + where;
+                        NpgsqlCommand command = new NpgsqlCommand("", i_connection);
+                        if (where is String && where != "") sql = sql + whereSql(where, command);
                         if (orderBy is String && orderBy != "")
                         {
+                            if (!Regex.IsMatch(orderBy, @"^\s*[A-Za-z_]\w*(\s+(ASC|DESC))?(\s*,\s*[A-Za-z_]\w*(\s+(ASC|DESC))?)*\s*$", RegexOptions.IgnoreCase))
+                                throw new ArgumentException("Invalid orderBy: " + orderBy);
                             sql = sql + " ORDER BY " + orderBy;
                         }
                         DataSet dataSet;
@@ -297,7 +300,9 @@ namespace BusinessService
                         xmlTableGot.SetAttribute("name", name);
                         try
                         {
-                            dataSet = GetData(sql, i_connection);
+                            command.CommandText = sql;
+                            dataSet = new DataSet();
+                            new NpgsqlDataAdapter(command).Fill(dataSet);
                         }
                         catch (Npgsql.PostgresException npgSqlException)
                         {
@@ -393,6 +398,23 @@ namespace BusinessService
         private static bool isValidTableName(String i_name)
         {
             return i_name != null && Regex.IsMatch(i_name, "^[A-Za-z_][A-Za-z0-9_]*$");
+        }
+
+        // A where attribute holds "column op number" conditions joined by AND, e.g. "board_id=2";
+        // each number goes to i_command as a parameter. Any other text is refused.
+        private static String whereSql(String i_where, NpgsqlCommand i_command)
+        {
+            String sql = "";
+            foreach (String condition in Regex.Split(i_where, @"\s+AND\s+", RegexOptions.IgnoreCase))
+            {
+                Match match = Regex.Match(condition, @"^\s*([A-Za-z_]\w*)\s*(=|<>|!=|<=|>=|<|>)\s*(-?[0-9]+(\.[0-9]+)?)\s*$");
+                if (!match.Success)
+                    throw new ArgumentException("Invalid where: " + i_where);
+                String parameter = "where" + i_command.Parameters.Count;
+                i_command.Parameters.AddWithValue(parameter, Decimal.Parse(match.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture));
+                sql += " AND " + match.Groups[1].Value + match.Groups[2].Value + "@" + parameter;
+            }
+            return sql;
         }
 
         private Int32 getLastChangelistId(NpgsqlConnection i_connection)

@@ -29,6 +29,9 @@ namespace BusinessService
             RegistryKey rkApp = rkController.OpenSubKey("VelveTra");
             RegistryKey PostgreSql = rkApp.OpenSubKey("Postgres");
             m_postgresPassword = (string) PostgreSql.GetValue("password");
+            PostgreSql.Close();
+            rkApp.Close();
+            rkController.Close();
 
             m_uniKey = Application["uniKey"] as UniKey;
 
@@ -121,7 +124,7 @@ namespace BusinessService
             xmlDoc.AppendChild(xmlDoc.CreateElement("Result"));
 
             string usename = ConfigurationManager.AppSettings["dataBaseName"];
-            string sql = string.Format("SELECT * FROM player_data WHERE player_data_public=True");
+            string sql = "SELECT * FROM player_data WHERE change_type!=3 AND player_data_public=True AND player_data_value LIKE @search";
 
             string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + usename + ";" + "Encoding=UTF8";
 
@@ -143,10 +146,13 @@ namespace BusinessService
                 NpgsqlDataAdapter adapter = new NpgsqlDataAdapter();
                 NpgsqlCommandBuilder cb = new NpgsqlCommandBuilder(adapter);
                 adapter.SelectCommand = new NpgsqlCommand(sql, connection);
+                adapter.SelectCommand.Parameters.AddWithValue("search", "%" + i_search + "%");
                 adapter.Fill(sourceData);
             }
             catch (Exception e)
             {
+                (Application["eventViewer"] as EventViewer).logException(e);
+                return null;
             }
             finally
             {
@@ -185,7 +191,7 @@ namespace BusinessService
                     eleWrapper.InnerXml = dr["player_data_value"].ToString();
 
                     XmlElement elePlayer = eleWrapper.FirstChild as XmlElement;
-                    string label = elePlayer.GetAttribute("label") ;
+                    string label = elePlayer == null ? "" : elePlayer.GetAttribute("label") ;
                     xmlElement.SetAttribute("label", label);
 
                 }
@@ -257,6 +263,8 @@ namespace BusinessService
             }
             catch (Exception e)
             {
+                (Application["eventViewer"] as EventViewer).logException(e);
+                return null;
             }
             finally
             {
@@ -320,6 +328,8 @@ namespace BusinessService
             }
             catch (Exception e)
             {
+                (Application["eventViewer"] as EventViewer).logException(e);
+                return null;
             }
             finally
             {
@@ -336,7 +346,7 @@ namespace BusinessService
                     eleResource.SetAttribute("id", dr["player_data_id"].ToString());
                     eleResource.SetAttribute("treePath", dr["tree_path"].ToString());
                     string text = dr["player_data_value"].ToString();
-                    byte[] bytes = System.Text.Encoding.Default.GetBytes(text);
+                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
                     string xx = Convert.ToBase64String(bytes);
                     if (xx != null)
                         eleResource.InnerText =  xx;

@@ -5,7 +5,7 @@ using System.Collections.Concurrent;
 namespace BusinessService
 {
     /// <summary>
-    /// One station of a business, with an ad rate that is fixed at construction and may be null.
+    /// One station of a business, with an ad rate that may be null.
     /// </summary>
     public class Station
     {
@@ -30,6 +30,7 @@ namespace BusinessService
         public AdRate adRate
         {
             get { return m_adRate; }
+            set { m_adRate = value; }
         }
 
         public XmlElement getXML(XmlDocument i_doc)

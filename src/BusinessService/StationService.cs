@@ -27,6 +27,10 @@ namespace BusinessService
             RegistryKey rkSocketIO = rkApp.OpenSubKey("Business");
             RegistryKey rkMotherClient = rkSocketIO.OpenSubKey("WebService");
             m_webservicePassword = rkMotherClient.GetValue("password") as string;
+            rkMotherClient.Close();
+            rkSocketIO.Close();
+            rkApp.Close();
+            rkController.Close();
         }
 
         [WebMethod(EnableSession = true)]
@@ -83,7 +87,7 @@ namespace BusinessService
             {
                 Session["businessId"] = i_businessId;
                 SocketManager socketManager = Application["socketManager"] as SocketManager;
-                string[] ar = i_stationList.Split(new char[] { ',' });
+                string[] ar = i_stationList.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string str in ar)
                 {
@@ -108,7 +112,7 @@ namespace BusinessService
             {
                 Session["businessId"] = i_businessId;
                 SocketManager socketManager = Application["socketManager"] as SocketManager;
-                string[] ar = i_stationList.Split(new char[] { ',' });
+                string[] ar = i_stationList.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string str in ar)
                 {

@@ -30,7 +30,7 @@ namespace BusinessService
         private Hashtable m_tables;  // table name --> hashtable: (h variable, id)
         private string m_uploadFolder;
 
-        private string m_stationName = "";
+        private Hashtable m_stationNames = new Hashtable(); // branch station id --> name of a station added in this submit
 
         // constructor
         public SubmitTransaction(string i_adNetDomain, string i_businessResourceDir, string i_amazonAccessKeyID, string i_amazonSecretAccessKey, string i_amazonResourceBucket, int i_businessId, Privilege i_privilege, EventViewer i_eventViewer)
@@ -103,6 +103,7 @@ namespace BusinessService
                     S3Request.Key = keyName;
                     S3Request.Headers["x-amz-acl"] = "public-read";
                     S3Util.Upload(S3Request);
+                    S3Util.Dispose();
                 }
                 else
                 {
@@ -357,15 +358,28 @@ namespace BusinessService
                             } while(S3Request != null);
                             try
                             {
-                                DeleteObjectRequest S3Delete = new DeleteObjectRequest();
-                                S3Delete.BucketName = this.m_amazonResourceBucket;
-                                S3Delete.Key = string.Format(@"business{0}/{1}/new/resources", m_businessId, m_uploadFolder);
-                                uploader.DeleteObject(S3Delete);
+                                // the uploaded objects under the folder's prefix go, as the local folder does
+                                ListObjectsRequest S3List = new ListObjectsRequest();
+                                S3List.BucketName = this.m_amazonResourceBucket;
+                                S3List.Prefix = string.Format(@"business{0}/{1}/new/resources", m_businessId, m_uploadFolder);
+                                ListObjectsResponse S3Listed;
+                                do
+                                {
+                                    S3Listed = uploader.ListObjects(S3List);
+                                    foreach (S3Object S3Uploaded in S3Listed.S3Objects)
+                                    {
+                                        DeleteObjectRequest S3Delete = new DeleteObjectRequest();
+                                        S3Delete.BucketName = this.m_amazonResourceBucket;
+                                        S3Delete.Key = S3Uploaded.Key;
+                                        uploader.DeleteObject(S3Delete);
+                                    }
+                                } while (S3Listed.IsTruncated);
                             }
                             catch(Exception e)
                             {
                                 m_eventViewer.logException(e);
                             }
+                            uploader.Dispose();
                         }
                         else
                         {
@@ -473,7 +487,7 @@ namespace BusinessService
                                 m_adNetDomain,
                                 m_adNetCustomerId,
                                 m_adNetCustomerToken,
-                                HttpUtility.UrlEncode(m_stationName))
+                                HttpUtility.UrlEncode((string)m_stationNames[createdBranchStationId]))
                         );
 
                         // retrieved data of form: {"targetId":3779}
@@ -505,8 +519,9 @@ namespace BusinessService
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    m_eventViewer.logException(e);
                 }
             }
 
@@ -786,7 +801,7 @@ namespace BusinessService
                         string realResourceId = this.getPrimaryId(i_connection, i_transaction, "resource_id", hResource);
                         newValue = newValue.Substring(0, Pos1) + "$resource." + realResourceId + newValue.Substring(Pos2);
 
-                        Pos1 = Pos2;
+                        Pos1 += ("$resource." + realResourceId).Length;
                     }
                 }
             }
@@ -970,7 +985,7 @@ namespace BusinessService
 
                         if (table == "branch_stations")
                         {
-                            m_stationName = elmAdd.ChildNodes[5].InnerText;
+                            m_stationNames[Convert.ToInt32(primaryValue)] = elmAdd.ChildNodes[5].InnerText;
                         }
                     }
                 }
@@ -1049,6 +1064,7 @@ namespace BusinessService
                 S3Request.Key = keyName;
                 S3Request.Headers["x-amz-acl"] = "public-read";
                 S3Util.Upload(S3Request);
+                S3Util.Dispose();
                 binaryWriter.Close();
                 memoryStream.Close();
             }
@@ -1084,7 +1100,8 @@ namespace BusinessService
                 m_binaryWriter.Write(data);
                 m_memoryStream.Position = 0;
 
-                using (TransferUtility S3Util = new TransferUtility(m_amazonAccessKeyID, m_amazonSecretAccessKey))
+                // the transfer utility is disposed once its upload has ended
+                TransferUtility S3Util = new TransferUtility(m_amazonAccessKeyID, m_amazonSecretAccessKey);
                 {
                     TransferUtilityUploadRequest S3Request = new TransferUtilityUploadRequest();
                     S3Request.InputStream = m_memoryStream;
@@ -1098,11 +1115,13 @@ namespace BusinessService
                     // Save to Amazon S3 at the specified directory.
                     if (i_async)
                     {
-                        S3Util.UploadAsync(S3Request).ContinueWith(new Action<Task>(onUploadComplete));
+                        S3Util.UploadAsync(S3Request).ContinueWith(new Action<Task>(onUploadComplete)).ContinueWith((i_task) => S3Util.Dispose());
                     }
                     else
                     {
                         S3Util.Upload(S3Request);
+                        onUploadComplete(null);
+                        S3Util.Dispose();
                     }
                 }
             }

@@ -19,7 +19,7 @@ namespace BusinessService
 	/// </summary>
 	public class TransactionManager
 	{
-        private System.Collections.Hashtable    m_sessions = new System.Collections.Hashtable();
+        private System.Collections.Hashtable    m_sessions = System.Collections.Hashtable.Synchronized(new System.Collections.Hashtable());
 		private HttpApplicationState            m_application;
 		private string                          m_adNetDomain;
 		private string                          m_businessResourceDir;
@@ -243,14 +243,19 @@ namespace BusinessService
         public string CommitSubmit2(string i_cookie, int i_maxBusinessPlayers)
         {
             string ret = null;
-            SubmitTransaction submitTransaction = m_sessions[i_cookie] as SubmitTransaction;
+            SubmitTransaction submitTransaction;
+            // The session is taken and removed in one step before committing, so a cookie can
+            // commit only once, even if the commit fails or two commits come together.
+            lock (m_sessions.SyncRoot)
+            {
+                submitTransaction = m_sessions[i_cookie] as SubmitTransaction;
+                if (submitTransaction != null)
+                    m_sessions[i_cookie] = null;
+            }
             if (submitTransaction == null)
             {
                 return null;
             }
-            // The session is removed before committing, so a cookie can commit only once, even if
-            // the commit fails.
-            m_sessions[i_cookie] = null;
             NpgsqlConnection connection = openConnection();
             if (connection == null)
             {
@@ -399,7 +404,7 @@ namespace BusinessService
         public void clearOldCaching()
         {
             Int64 memUsed = 0;
-            lock (m_businessCachingMap.SyncRoot)
+            lock (m_businessCachingMap)
                 foreach (int businessId in m_businessCachingMap.Keys)
                 {
                     BusinessCaching businessCaching = null;
@@ -458,9 +463,34 @@ namespace BusinessService
                             transaction = connection.BeginTransaction();
                             // These UPDATEs set change_type=3 on child rows whose parent is
                             // already deleted (change_type=3), so the deletes below also remove
-                            // the orphans. Grandchildren are marked from parents that were
-                            // themselves just marked. For example, channel players follow
-                            // channels, and channels follow timelines.
+                            // the orphans. Parents are marked before their children, so
+                            // grandchildren are marked from parents that were themselves just
+                            // marked: timelines follow campaigns, channels follow timelines, and
+                            // channel players follow channels.
+                            GetData(string.Format(
+                            @"UPDATE campaign_timelines AS a1 
+                            SET change_type=3
+                            FROM campaigns AS a2
+                            WHERE a1.business_id=a2.business_id and a1.campaign_id=a2.campaign_id 
+                            and a1.change_type!=3 and a2.change_type=3 and
+                            a1.business_id={0} and a2.changelist_id<={1}", businessId, changelistId),
+                            connection);
+                            GetData(string.Format(
+                            @"UPDATE board_template_viewers AS a1 
+                            SET change_type=3
+                            FROM board_templates AS a2
+                            WHERE a1.business_id=a2.business_id and a1.board_template_id=a2.board_template_id 
+                            and a1.change_type!=3 and a2.change_type=3 and
+                            a1.business_id={0} and a2.changelist_id<={1}", businessId, changelistId),
+                            connection);
+                            GetData(string.Format(
+                            @"UPDATE campaign_timeline_chanels AS a1 
+                            SET change_type=3
+                            FROM campaign_timelines AS a2
+                            WHERE a1.business_id=a2.business_id and a1.campaign_timeline_id=a2.campaign_timeline_id 
+                            and a1.change_type!=3 and a2.change_type=3 and
+                            a1.business_id={0} and a2.changelist_id<={1}", businessId, changelistId),
+                            connection);
                             GetData(string.Format(
                                 @"UPDATE catalog_item_resources AS a1 
                             SET change_type=3
@@ -542,14 +572,6 @@ namespace BusinessService
                             a1.business_id={0} and a2.changelist_id<={1}", businessId, changelistId),
                             connection);
                             GetData(string.Format(
-                            @"UPDATE campaign_timeline_chanels AS a1 
-                            SET change_type=3
-                            FROM campaign_timelines AS a2
-                            WHERE a1.business_id=a2.business_id and a1.campaign_timeline_id=a2.campaign_timeline_id 
-                            and a1.change_type!=3 and a2.change_type=3 and
-                            a1.business_id={0} and a2.changelist_id<={1}", businessId, changelistId),
-                            connection);
-                            GetData(string.Format(
                             @"UPDATE campaign_channels AS a1 
                             SET change_type=3
                             FROM campaigns AS a2
@@ -570,22 +592,6 @@ namespace BusinessService
                             SET change_type=3
                             FROM campaign_timelines AS a2
                             WHERE a1.business_id=a2.business_id and a1.campaign_timeline_id=a2.campaign_timeline_id 
-                            and a1.change_type!=3 and a2.change_type=3 and
-                            a1.business_id={0} and a2.changelist_id<={1}", businessId, changelistId),
-                            connection);
-                            GetData(string.Format(
-                            @"UPDATE board_template_viewers AS a1 
-                            SET change_type=3
-                            FROM board_templates AS a2
-                            WHERE a1.business_id=a2.business_id and a1.board_template_id=a2.board_template_id 
-                            and a1.change_type!=3 and a2.change_type=3 and
-                            a1.business_id={0} and a2.changelist_id<={1}", businessId, changelistId),
-                            connection);
-                            GetData(string.Format(
-                            @"UPDATE campaign_timelines AS a1 
-                            SET change_type=3
-                            FROM campaigns AS a2
-                            WHERE a1.business_id=a2.business_id and a1.campaign_id=a2.campaign_id 
                             and a1.change_type!=3 and a2.change_type=3 and
                             a1.business_id={0} and a2.changelist_id<={1}", businessId, changelistId),
                             connection);
@@ -645,7 +651,8 @@ namespace BusinessService
                         {
                             // Rolling back undoes the deletes and the cleanup flag, so this
                             // business is picked up again on the next daily pass.
-                            transaction.Rollback();
+                            if (transaction != null)
+                                transaction.Rollback();
                             m_eventViewer.log("cleanupThread fail\n" + sql, (int)system_event_severity_code.High);
                             m_eventViewer.logException(ex);
                         }
@@ -653,8 +660,9 @@ namespace BusinessService
                         Thread.Sleep(10 * 1000);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    m_eventViewer.logException(ex);
                 }
                 finally
                 {

@@ -67,8 +67,9 @@ namespace BusinessService
                 HttpWebRequest webRequest1 = (HttpWebRequest)HttpWebRequest.Create(loginUrl2);
                 webRequest1.Method = "GET";
                 webRequest1.ContentType = "application/x-www-form-urlencoded";
-                WebResponse webResponse1 = webRequest1.GetResponse();
-                Code = new System.IO.StreamReader(webResponse1.GetResponseStream()).ReadToEnd();
+                using (WebResponse webResponse1 = webRequest1.GetResponse())
+                using (System.IO.StreamReader reader1 = new System.IO.StreamReader(webResponse1.GetResponseStream()))
+                    Code = reader1.ReadToEnd();
 
                 string[] pairs2 = Code.Split('&');
                 string accessToken = "";

@@ -48,6 +48,13 @@ namespace BusinessService
                     return;
                 }
 
+                // the callback is written as script: only a function name, e.g. "cb" or "jQuery.cb_1"
+                if (!System.Text.RegularExpressions.Regex.IsMatch(callback, @"^[A-Za-z_$][\w$]*(\.[A-Za-z_$][\w$]*)*$"))
+                {
+                    context.Response.Write("Error: Invalid callback parameter");
+                    return;
+                }
+
                 // Get LAN server info
                 string servers = socketManager.getLanServer(key);
 

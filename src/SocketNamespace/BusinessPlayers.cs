@@ -83,11 +83,14 @@ public class BusinessPlayers
         get
         {
             int iCount = 0;
-            foreach (DictionaryEntry mc in m_players)
+            lock (m_players)
             {
-                Player player = (Player)mc.Value;
-                if (player.connected)
-                    iCount++;
+                foreach (DictionaryEntry mc in m_players)
+                {
+                    Player player = (Player)mc.Value;
+                    if (player.connected)
+                        iCount++;
+                }
             }
 
             return iCount;
@@ -100,11 +103,14 @@ public class BusinessPlayers
     public int getLongConnections(DateTime i_time)
     {
     	int iCount = 0;
-        foreach (DictionaryEntry mc in m_players)
+        lock (m_players)
         {
-            Player player = (Player)mc.Value;
-            if (player.getLongConnections(i_time))
-                iCount++;
+            foreach (DictionaryEntry mc in m_players)
+            {
+                Player player = (Player)mc.Value;
+                if (player.getLongConnections(i_time))
+                    iCount++;
+            }
         }
 
         return iCount;
@@ -115,11 +121,14 @@ public class BusinessPlayers
     public int getActivePlayers()
     {
     	int iCount = 0;
-		foreach (DictionaryEntry mc in m_players)
+		lock (m_players)
 		{
-			Player player = (Player)mc.Value;
-			if (player.getActivePlayer())
-				iCount++;
+			foreach (DictionaryEntry mc in m_players)
+			{
+				Player player = (Player)mc.Value;
+				if (player.getActivePlayer())
+					iCount++;
+			}
 		}
     	  
         return iCount;
@@ -144,11 +153,14 @@ public class BusinessPlayers
     {
     
 		int iCount = 0;
-		foreach (DictionaryEntry mc in m_players)
+		lock (m_players)
 		{
-			Player player = (Player)mc.Value;
-			if (player.isConnected(i_duration, i_appVer))
-				iCount++;
+			foreach (DictionaryEntry mc in m_players)
+			{
+				Player player = (Player)mc.Value;
+				if (player.isConnected(i_duration, i_appVer))
+					iCount++;
+			}
 		}
 		return iCount;
     } 
@@ -254,7 +266,7 @@ public class BusinessPlayers
      */
     public void broadcastCommand(string i_command, params object[] i_params)
     {
-        lock (m_players.SyncRoot)
+        lock (m_players)
         {
     	    foreach (DictionaryEntry mc in m_players)
 		    {
@@ -310,15 +322,18 @@ public class BusinessPlayers
 		try
 		{
 			conn = m_socketManager.openConnection();
-			
+			// One transaction that first locks the business's globals row, so writers of the same
+			// business take their turn and each reads the counters that the one before wrote.
+			NpgsqlTransaction transaction = conn.BeginTransaction();
+
+			sql = string.Format("SELECT changelist_id,event_param_id  from globals where business_id={0} FOR UPDATE", m_businessId);
+			DataSet dsGlobals = m_socketManager.GetData(conn, sql);
+
 			//check if already exist 
 			sql = string.Format("SELECT * FROM event_params WHERE business_id={0} AND event_name='{1}' AND change_type!=3", 
 										m_businessId, s);
 			DataSet ds = m_socketManager.GetData(conn, sql);
 
-
-			sql = string.Format("SELECT changelist_id,event_param_id  from globals where business_id={0}", m_businessId);
-			DataSet dsGlobals = m_socketManager.GetData(conn, sql);
 			// The business-wide change counter goes up by one on every write, both insert and
 			// update. For example, a stored 41 makes this write tag its row with 42.
 			int changelistId = (int) dsGlobals.Tables[0].Rows[0]["changelist_id"]+1;
@@ -339,7 +354,8 @@ public class BusinessPlayers
 			{
 				DataRow dr = ds.Tables[0].Rows[0];
 				// Read-only events are left alone. The early return also skips the broadcast
-				// below, although the finally block still closes the connection.
+				// below, although the finally block still closes the connection, which ends the
+				// transaction.
 				if ((bool)dr["read_only"])
 					return;
 				int eventParamId = (int)dr["event_param_id"];
@@ -356,6 +372,7 @@ public class BusinessPlayers
 			// The insert or update and the globals update go in one command text, so the new row
 			// and the advanced counters are written together.
 			m_socketManager.GetData(conn, sql);
+			transaction.Commit();
 		}
 		catch (Exception e)
 		{
@@ -411,15 +428,16 @@ public class BusinessPlayers
 			DataSet ds = m_socketManager.GetData(conn, sql);
 
 			// Anything other than exactly one live row, whether none or duplicates, returns null.
-			// Database errors also return null because they are swallowed.
+			// Database errors also return null, after they are logged.
 			if (ds.Tables[0].Rows.Count == 1)
 			{
 				DataRow dr = ds.Tables[0].Rows[0];
 				param = (string)dr["event_value"];
 			}
 		}
-		catch (Exception )
+		catch (Exception e)
 		{
+			m_eventViewer.logException(e);
 		}
 		finally
 		{
@@ -465,7 +483,7 @@ public class BusinessPlayers
     	// Players are copied under the lock and then the XML is built outside it. Player.getStatus
     	// may close sockets, so this keeps the table lock short.
     	ArrayList playerList = new ArrayList();
-    	lock  (m_players.SyncRoot)
+    	lock  (m_players)
     	{
     	    foreach (DictionaryEntry mc in m_players)
         	{
@@ -490,7 +508,7 @@ public class BusinessPlayers
     {
     	XmlElement el = i_doc.CreateElement("Stations");
     	ArrayList playerList = new ArrayList();
-    	lock  (m_players.SyncRoot)
+    	lock  (m_players)
     	{
     	    foreach (DictionaryEntry mc in m_players)
         	{
@@ -549,7 +567,7 @@ public class BusinessPlayers
 		el.AppendChild(elStations);
 	
     	ArrayList playerList = new ArrayList();
-    	lock  (m_players.SyncRoot)
+    	lock  (m_players)
     	{
     	    foreach (DictionaryEntry mc in m_players)
         	{
@@ -601,7 +619,7 @@ public class BusinessPlayers
      */
     public void forceNewBuild(string i_version)
     {
-        lock (m_players.SyncRoot)
+        lock (m_players)
         {
     	    foreach (DictionaryEntry mc in m_players)
 		    {
@@ -625,7 +643,7 @@ public class BusinessPlayers
     	bool sendNotification = false;
     	string message = "<HTML>";
  
-        lock (m_players.SyncRoot)
+        lock (m_players)
         {
     	    foreach (DictionaryEntry mc in m_players)
 		    {

@@ -27,7 +27,7 @@ namespace SocketNamespace
         private DelegateInit m_delegateInit;
         private Hashtable m_ipMap = new Hashtable();
 
-        private Hashtable m_businessPlayersCollection; //businessId, BusinessPlayers
+        private Hashtable m_businessPlayersCollection = new Hashtable(); //businessId, BusinessPlayers
         private EventViewer m_eventViewer;
         private string m_postgresPassword;
         private string m_encryptionKey = "ENCRYPTION_KEY_PLACEHOLDER";
@@ -49,6 +49,7 @@ namespace SocketNamespace
             m_postgresPassword = (string)postgresKey.GetValue("password");
 
             m_playerLicenses = Convert.ToInt32(i_uniKey.xmlConfig.Attributes["playerLicenses"].Value);
+            m_eventViewer = i_eventViewer;
             
             XmlElement sourceInstalled = null;
             foreach (XmlElement element in i_uniKey.xmlConfig.SelectSingleNode("Master/Sources").ChildNodes)
@@ -65,7 +66,6 @@ namespace SocketNamespace
 
             m_delegateInit = new DelegateInit(this.onSocketPacket);
 
-            m_eventViewer = i_eventViewer;
             populatePlayers();
             new Thread(new ParameterizedThreadStart(socketThread)).Start(socketDomain);
             new Thread(new ParameterizedThreadStart(stationsHistoryThread)).Start();
@@ -173,13 +173,20 @@ namespace SocketNamespace
                     if (sql != "")
                     {
                         NpgsqlConnection sqlConnection = openConnection();
-                        GetData(sqlConnection, sql);
-                        closeConnection(sqlConnection);
+                        try
+                        {
+                            GetData(sqlConnection, sql);
+                        }
+                        finally
+                        {
+                            closeConnection(sqlConnection);
+                        }
                     }
 
                 }
                 catch (Exception e)
                 {
+                    m_eventViewer.logException(e);
                 }
 			}
         }
@@ -189,8 +196,15 @@ namespace SocketNamespace
             Dictionary<int, DataRow> historyMap = new Dictionary<int, DataRow>();
             NpgsqlConnection databaseConnection = openConnection();
             string sql = "SELECT * FROM stations_legacy_history WHERE date=CURRENT_DATE";
-            DataSet dataSet = GetData(databaseConnection, sql);
-            closeConnection(databaseConnection);
+            DataSet dataSet;
+            try
+            {
+                dataSet = GetData(databaseConnection, sql);
+            }
+            finally
+            {
+                closeConnection(databaseConnection);
+            }
             foreach (DataRow dataRow in dataSet.Tables[0].Rows)
             {
                 int businessId = (int)dataRow["business_id"];
@@ -216,6 +230,7 @@ namespace SocketNamespace
             }
             catch (Exception e)
             {
+                m_eventViewer.logException(e);
                 return;
             }
             finally
@@ -229,7 +244,7 @@ namespace SocketNamespace
                 {
                     int businessId = (int)row["business_id"];
                     int branchStationId = (int)row["branch_station_id"];
-                    string stationName = (string)row["station_name"];
+                    string stationName = Convert.ToString(row["station_name"]);
                     bool sendNotification = !((row["send_notification"]) is DBNull) && (bool)row["send_notification"];
                     BusinessPlayers businessPlayers = m_businessPlayersCollection[businessId] as BusinessPlayers;
                     if (businessPlayers == null)
@@ -241,6 +256,7 @@ namespace SocketNamespace
             }
             catch (Exception e)
             {
+                m_eventViewer.logException(e);
             }
         }
 
@@ -250,7 +266,12 @@ namespace SocketNamespace
             BusinessPlayers businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
             if (businessPlayers == null)
             {
-                m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
+                lock (m_businessPlayersCollection)
+                {
+                    businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
+                    if (businessPlayers == null)
+                        m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
+                }
             }
             NpgsqlConnection databaseConnection = openConnection();
             if (databaseConnection == null)
@@ -278,7 +299,7 @@ namespace SocketNamespace
                 foreach (DataRow row in table.Rows)
                 {
                     int branchStationId = (int)row["branch_station_id"];
-                    string stationName = (string)row["station_name"];
+                    string stationName = Convert.ToString(row["station_name"]);
                     bool sendNotification = !((row["send_notification"]) is DBNull) && (bool)row["send_notification"];
                     businessPlayers.addPlayer(branchStationId, stationName, sendNotification);
                 }
@@ -294,7 +315,7 @@ namespace SocketNamespace
             int result = 0;
             if (m_businessPlayersCollection != null)
             {
-                lock (m_businessPlayersCollection.SyncRoot)
+                lock (m_businessPlayersCollection)
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
@@ -317,7 +338,9 @@ namespace SocketNamespace
             {
                 lock (m_businessPlayersCollection)
                 {
-                    m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
+                    businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
+                    if (businessPlayers == null)
+                        m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
                 }
             }
 
@@ -513,7 +536,9 @@ namespace SocketNamespace
             {
                 lock (m_businessPlayersCollection)
                 {
-                    m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
+                    businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
+                    if (businessPlayers == null)
+                        m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
                 }
             }
             if (false == businessPlayers.register(i_branchStationId, 1, i_socketPacket, i_appVersion, i_airVersion, i_localAddress))
@@ -641,7 +666,7 @@ namespace SocketNamespace
             document.AppendChild(document.CreateElement("IPs"));
             if (m_businessPlayersCollection != null)
             {
-                lock (m_businessPlayersCollection.SyncRoot)
+                lock (m_businessPlayersCollection)
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
@@ -668,7 +693,7 @@ namespace SocketNamespace
             document.AppendChild(document.CreateElement("SocketStatus"));
             if (m_businessPlayersCollection != null)
             {
-                lock (m_businessPlayersCollection.SyncRoot)
+                lock (m_businessPlayersCollection)
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
@@ -693,7 +718,7 @@ namespace SocketNamespace
 
             if (m_businessPlayersCollection != null)
             {
-                lock (m_businessPlayersCollection.SyncRoot)
+                lock (m_businessPlayersCollection)
                 {
                     foreach (string businessId in i_businessList)
                     {
@@ -734,7 +759,7 @@ namespace SocketNamespace
             int result = 0;
             if (m_businessPlayersCollection != null)
             {
-                lock (m_businessPlayersCollection.SyncRoot)
+                lock (m_businessPlayersCollection)
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
@@ -751,7 +776,7 @@ namespace SocketNamespace
             string result = "";
             if (m_businessPlayersCollection != null)
             {
-                lock (m_businessPlayersCollection.SyncRoot)
+                lock (m_businessPlayersCollection)
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
@@ -771,7 +796,7 @@ namespace SocketNamespace
             string result = "";
             if (m_businessPlayersCollection != null)
             {
-                lock (m_businessPlayersCollection.SyncRoot)
+                lock (m_businessPlayersCollection)
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
@@ -796,7 +821,7 @@ namespace SocketNamespace
             string result = "";
             if (m_businessPlayersCollection != null)
             {
-                lock (m_businessPlayersCollection.SyncRoot)
+                lock (m_businessPlayersCollection)
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
@@ -963,6 +988,8 @@ namespace SocketNamespace
                 }
                 catch (Exception e)
                 {
+                    m_eventViewer.logException(e);
+                    return null;
                 }
                 finally
                 {

@@ -18,7 +18,7 @@ namespace SocketNamespace
 
         public SocketPacket(Socket i_socket, DelegateInit i_delegateInit, EventViewer i_eventViewer)
         {
-            m_instances++;
+            System.Threading.Interlocked.Increment(ref m_instances);
             m_socket = i_socket;
             m_delegateInit = i_delegateInit;
             m_eventViewer = i_eventViewer;
@@ -114,9 +114,14 @@ namespace SocketNamespace
                     return;
                 }
 
+                // The bytes not yet read move to the start of the buffer and the new data follows
+                // them, so consumed bytes are dropped and none still unread is overwritten.
+                byte[] unread = m_streamReader.ReadBytes((int)(m_memoryStream.Length - m_memoryStream.Position));
+                m_memoryStream.SetLength(0);
+                m_streamWriter.Write(unread);
                 m_streamWriter.Write(dataBuffer, 0, iBytesRead);
 
-                m_memoryStream.Position -= iBytesRead;
+                m_memoryStream.Position = 0;
                 if (m_memoryStream.Position < 0)
                 {
                     trace("m_memoryStream.Position < 0", 0);
@@ -321,8 +326,8 @@ namespace SocketNamespace
                 }
                 catch (Exception e)
                 {
-                    trace("onReceive init fail count=" + m_functionArgs.Length.ToString() + "\n" + e.Message + "\n" + e.StackTrace, 0);
-                    if (m_functionArgs.Length > 5)
+                    trace("onReceive init fail count=" + (m_functionArgs == null ? 0 : m_functionArgs.Length).ToString() + "\n" + e.Message + "\n" + e.StackTrace, 0);
+                    if (m_functionArgs != null && m_functionArgs.Length > 5)
                     {
                         trace(String.Format("params: {0}, {1}, {2}, {3}, {4}, {5}", m_functionArgs[0], m_functionArgs[1], m_functionArgs[2], m_functionArgs[3], m_functionArgs[4], m_functionArgs[5]), 0);
                     }
@@ -450,6 +455,7 @@ namespace SocketNamespace
             {
                 Socket socket = m_socket;
                 m_socket = null;
+                System.Threading.Interlocked.Decrement(ref m_instances);
 
                 try
                 {
@@ -499,7 +505,6 @@ namespace SocketNamespace
             {
                 m_delegateClose();
                 m_delegateClose = null;
-                m_instances--;
             }
         }
 

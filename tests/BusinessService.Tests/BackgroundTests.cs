@@ -24,6 +24,9 @@ namespace BusinessService.Tests
             Assert.DoesNotContain("cleanupThread fail", serviceLog());
             Assert.Equal(new List<string> { "True", "False" }, Service.query("SELECT cleanup FROM changelists WHERE business_id=@b ORDER BY changelist_id", "b", Service.BUSINESS));
             Assert.Equal(new List<string> { "1", "3" }, Service.query("SELECT resource_id FROM resources WHERE business_id=@b ORDER BY resource_id", "b", Service.BUSINESS));
+            // the deleted campaign's timeline, channel and channel player go with it
+            Assert.Empty(Service.query("SELECT 'timeline' FROM campaign_timelines WHERE business_id=@b UNION ALL SELECT 'channel' FROM campaign_timeline_chanels WHERE business_id=@b " +
+                "UNION ALL SELECT 'player' FROM campaign_timeline_chanel_players WHERE business_id=@b", "b", Service.BUSINESS));
         }
 
         private static string serviceLog()

@@ -50,7 +50,7 @@ namespace BusinessService.Tests
                 Service.sql("INSERT INTO changelists (business_id, changelist_id) VALUES (@b, 1), (@b, 2)", "b", business);
                 Service.sql("INSERT INTO resources (business_id, resource_id, changelist_id, change_type, resource_name) VALUES (@b, 1, 1, 1, 'One'), (@b, 2, 2, 3, 'Gone'), (@b, 3, 2, 2, 'Three')", "b", business);
             }
-            foreach (int business in new int[] { 1051, 1055, 1056, 1057, 1060, 1061 })
+            foreach (int business in new int[] { 1051, 1055, 1056, 1057, 1058, 1060, 1061 })
             {
                 Service.sql("INSERT INTO globals (business_id, changelist_id, resource_id, branch_station_id) VALUES (@b, 1, 1, 0)", "b", business);
                 Service.sql("INSERT INTO changelists (business_id, changelist_id) VALUES (@b, 1)", "b", business);
@@ -141,9 +141,13 @@ namespace BusinessService.Tests
                 "<New><Rec resource_id=\"h1\"><C>-1</C><C/><C/><C>Albums</C></Rec></New>" +
                 "<Update><Rec><C>3</C><C/><C/><C>Renamed</C></Rec></Update>" +
                 "<Delete><Rec pk=\"1\"/></Delete></Table>" +
-                "<Table name=\"branch_stations\">" + STATION_FIELDS + "<New>" + newStation("s1") + "</New></Table></Changelist>";
+                "<Table name=\"branch_stations\">" + STATION_FIELDS + "<New>" + newStation("s1") + "</New></Table>" +
+                "<Table name=\"event_params\"><Fields><F>event_param_id</F><F>changelist_id</F><F>change_type</F><F>event_name</F><F>event_value</F></Fields>" +
+                "<New><Rec event_param_id=\"e1\"><C>-1</C><C/><C/><C>show</C><C>\"$hResource.picture1\",\"$hResource.picture2\"</C></Rec></New></Table></Changelist>";
             XmlDocument result = new XmlDocument();
             result.LoadXml(m_transactionManager.CommitSubmit(submit, 1054, null, changelist, 10));
+            // each resource handle in an event's value becomes its new id
+            Assert.Equal(new List<string> { "\"$resource.12\",\"$resource.13\"" }, Service.query("SELECT event_value FROM event_params WHERE business_id=1054"));
             Assert.Equal("3", result.DocumentElement.GetAttribute("lastChangelistId"));
             string resourceId = ((XmlElement)result.SelectSingleNode("//Table[@name='resource_id']/Rec[@handle='h1']")).GetAttribute("id");
             Assert.Equal("11", resourceId);
@@ -223,20 +227,41 @@ namespace BusinessService.Tests
         }
 
         [Fact]
+        public void WithoutAnInstalledSourceStationCallsFindNoStation()
+        {
+            string uniKeyFile = Path.Combine(m_resourceDir, "unikey-no-source.xml");
+            File.WriteAllText(uniKeyFile, "<UniKey playerLicenses=\"2\"><Master><Website domain=\"127.0.0.1:8080\"/><Sources><Source install=\"false\"><PlayerSocket domain=\"127.0.0.2\"/></Source></Sources></Master></UniKey>");
+            SocketManager socketManager = new SocketManager(new EventViewer("BusinessServiceTests"), new UniKey(uniKeyFile));
+            socketManager.sendCommand(1050, 1, "ping");
+            Assert.Equal("", socketManager.getStatus(1050));
+        }
+
+        [Fact]
         public void AdCatalogueWritesTheAdInRowsAndListsTheBusinessAds()
         {
             AdManager adManager = new AdManager(new EventViewer("BusinessServiceTests"));
             AdDomain adDomain = adManager.adDomainMap.GetOrAdd("ads.partner.example", (i) => new AdDomain(-1, i));
             XmlDocument catalogue = new XmlDocument();
             catalogue.LoadXml("<Domain><Business id=\"77\" name=\"Partner\"><Package id=\"5\" name=\"Spring\" startDate=\"2026-01-01\" endDate=\"2026-12-31\">" +
-                "<Contents><Content id=\"1\" name=\"Spot\" duration=\"10\" reparationsPerHour=\"4\" resourceId=\"3\"/></Contents>" +
+                "<Contents><Content id=\"1\" name=\"Spot\" duration=\"10.5\" reparationsPerHour=\"4\" resourceId=\"3\"/></Contents>" +
                 "<Stations><Station id=\"9\" businessId=\"1057\" stationId=\"1\" daysMask=\"127\" hourStart=\"8\" hourEnd=\"20\"/></Stations></Package></Business></Domain>");
             ConcurrentDictionary<int, Business> adInMap = new ConcurrentDictionary<int, Business>();
             Service.sql("INSERT INTO ad_rates (business_id, ad_rate_id, changelist_id, change_type, ad_rate_map, hour_rate0, hour_rate1, hour_rate2, hour_rate3) VALUES (1057, 1, 1, 1, '0123', 1, 2.5, 4, 8)");
             Service.sql("INSERT INTO branch_stations (business_id, branch_station_id, changelist_id, change_type, station_name) VALUES (1057, 1, 1, 1, 'Front')");
             Service.sql("INSERT INTO station_ads (business_id, station_ad_id, changelist_id, change_type, branch_station_id, ad_rate_id, advertising_network) VALUES (1057, 1, 1, 1, 1, 1, 1)");
             string sql = "";
-            adDomain.updateAdGlobalAndAdInTables(adInMap, catalogue.DocumentElement, ref sql);
+            // on a server whose culture writes decimal commas
+            System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                adDomain.updateAdGlobalAndAdInTables(adInMap, catalogue.DocumentElement, ref sql);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Contains("'Spot', 10.5, 4,", sql);
             Assert.Contains("'ads.partner.example'", sql);
             Assert.Contains("'Partner'", sql);
             Assert.Contains("'Spot'", sql);
@@ -263,8 +288,51 @@ namespace BusinessService.Tests
             XmlElement rate = (XmlElement)adInMap[1057].GetBusinessAds(adManager.adDomainMap, 1).SelectSingleNode("Rate");
             Assert.Equal("0123", rate.GetAttribute("map"));
             Assert.Equal("2.5", rate.GetAttribute("rate1"));
+            // the station's rate changed in the database is the one the next reload gives
+            Service.sql("INSERT INTO ad_rates (business_id, ad_rate_id, changelist_id, change_type, ad_rate_map) VALUES (1057, 2, 1, 1, '3210')");
+            Service.sql("UPDATE station_ads SET ad_rate_id=2 WHERE business_id=1057");
+            using (NpgsqlConnection connection = new NpgsqlConnection(Service.CONNECTION))
+            {
+                connection.Open();
+                Assert.True(adInMap[1057].updateAdInTables(m_transactionManager, connection));
+            }
+            Assert.Equal("3210", ((XmlElement)adInMap[1057].GetBusinessAds(adManager.adDomainMap, 1).SelectSingleNode("Rate")).GetAttribute("map"));
             XmlElement adIn = adInMap[1057].getAdInPackages(adManager.adDomainMap, new XmlDocument(), "ads.partner.example");
             Assert.NotNull(adIn.SelectSingleNode("OutBusinesses/Business[@id='77']/Package[@id='5']/Station[@id='9']"));
+
+            // a later catalogue gives the content another resource and the station another target
+            catalogue.LoadXml(catalogue.OuterXml.Replace("resourceId=\"3\"", "resourceId=\"4\"").Replace("stationId=\"1\"", "stationId=\"2\""));
+            sql = "";
+            adDomain.updateAdGlobalAndAdInTables(adInMap, catalogue.DocumentElement, ref sql);
+            Assert.Contains("SET resource_id=4, player_data_id=-1 ", sql);
+            Assert.Contains("SET to_business_id=1057, to_station_id=2 ", sql);
+        }
+
+        [Fact]
+        public void AdInPackageOfAnOutsideBusinessNoLongerInTheDomainIsWritten()
+        {
+            new AdManager(new EventViewer("BusinessServiceTests"));
+            Business business = new Business(1058);
+            business.updateAdInTables("gone.example", 88, 6, 10, false, false);
+            using (NpgsqlConnection connection = new NpgsqlConnection(Service.CONNECTION))
+            {
+                connection.Open();
+                Assert.True(business.updateAdInTables(m_transactionManager, connection));
+            }
+            Assert.Equal(new List<string> { "6" }, Service.query("SELECT ad_package_id FROM ad_in_domain_business_packages WHERE business_id=1058"));
+        }
+
+        [Fact]
+        public void AdPackageLoadedFromItsRowsGivesTheAdsOfItsStation()
+        {
+            System.Data.DataTable table = new System.Data.DataTable();
+            foreach (string column in "ad_out_business_id ad_domain_business_id ad_out_package_id ad_domain_business_package_id ad_out_package_station_id ad_package_station_id days_mask hour_start hour_end to_business_id to_station_id".Split(' '))
+                table.Columns.Add(column, typeof(int));
+            table.Columns.Add("business_name", typeof(string));
+            table.Rows.Add(77, 1, 5, 1, 9, 1, 127, 8, 20, 1057, 1, "Partner");
+            AdDomain adDomain = new AdDomain(1, "ads.loaded.example");
+            adDomain.populatePackageStationRow(table.Rows[0]);
+            Assert.NotNull(adDomain.getBusiness(77).getAdPackage(5).GetBusinessAds(new XmlDocument(), new AdInDomainBusinessPackage(1057, 1, 5, 1), 1057, 1));
         }
 
         // Job 26: with the amazon settings set, files go to the bucket of the S3 stand-in that
@@ -302,12 +370,16 @@ namespace BusinessService.Tests
             TransactionManager transactionManager = s3TransactionManager();
             SubmitTransaction submit = transactionManager.BeginSubmit(1060, DB);
             submit.UploadResource("http://127.0.0.1:8090/shopfront/albums", "h1.json", false);
+            Assert.Equal(100, submit.getUploadProgress());
+            string uploaded = "business1060/" + submit.GetUploadFolder() + "/";
             string changelist = "<Changelist>" + RESOURCE_FIELDS +
                 "<New><Rec resource_id=\"h1\"><C>-1</C><C/><C/><C>Albums</C></Rec></New></Table></Changelist>";
             XmlDocument result = new XmlDocument();
             result.LoadXml(transactionManager.CommitSubmit(submit, 1060, null, changelist, 10));
             string id = ((XmlElement)result.SelectSingleNode("//Rec[@handle='h1']")).GetAttribute("id");
             Assert.Contains("Summer window", s3Text(s3, "business1060/resources/" + id + ".json"));
+            // the uploaded objects are gone from the upload folder
+            Assert.Empty(s3.ListObjects(new ListObjectsRequest { BucketName = "resources", Prefix = uploaded }).S3Objects);
         }
 
         [Fact]

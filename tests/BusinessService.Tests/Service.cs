@@ -35,10 +35,15 @@ namespace BusinessService.Tests
             sql("INSERT INTO globals (business_id, changelist_id) VALUES (@b, 2), (1002, 0)", "b", BUSINESS);
             sql("INSERT INTO resources (business_id, resource_id, changelist_id, change_type, resource_name, resource_type, resource_public, tree_path) VALUES (@b, 1, 1, 1, 'Logo', 'png', true, '/'), (@b, 2, 1, 3, 'Old', 'png', false, '/'), (@b, 3, 2, 3, 'Recent', 'png', false, '/')", "b", BUSINESS);
             sql("INSERT INTO changelists (business_id, changelist_id, saved_time) VALUES (@b, 1, now() - interval '11 days'), (@b, 2, now())", "b", BUSINESS);
-            sql("INSERT INTO player_data (business_id, player_data_id, changelist_id, change_type, player_data_value, player_data_public, tree_path) VALUES (@b, 1, 1, 1, '<Player label=\"Clock\"/>', true, '/'), (1002, 1, 1, 1, '<Player label=\"Full\"/>', true, '/')", "b", BUSINESS);
+            sql("INSERT INTO player_data (business_id, player_data_id, changelist_id, change_type, player_data_value, player_data_public, tree_path) VALUES (@b, 1, 1, 1, '<Player label=\"Clock\"/>', true, '/'), (1002, 1, 1, 1, '<Player label=\"Full\"/>', true, '/'), (1002, 2, 1, 3, '<Player label=\"Gone\"/>', true, '/')", "b", BUSINESS);
             sql("INSERT INTO branch_stations (business_id, branch_station_id, changelist_id, change_type, station_name, send_notification, lan_server_enabled, lan_server_ip, lan_server_port, campaign_board_id) VALUES " +
                 "(@b, 1, 1, 1, 'Socket', false, false, null, null, 1), (@b, 2, 1, 1, 'Soap', false, true, '127.0.0.1', 9999, null), (@b, 3, 1, 1, 'Silent', true, false, null, null, null), " +
-                "(1002, 1, 1, 1, 'History', false, false, null, null, null), (1003, 1, 1, 1, 'Lobby', false, false, null, null, null), (1003, 2, 1, 1, 'Hall', false, false, null, null, null)", "b", BUSINESS);
+                "(1002, 1, 1, 1, 'History', false, false, null, null, null), (1003, 1, 1, 1, 'Lobby', false, false, null, null, null), (1003, 2, 1, 1, 'Hall', false, false, null, null, null), (1003, 3, 1, 1, 'Split', false, false, null, null, null)", "b", BUSINESS);
+            // a campaign deleted over ten days ago, with its timeline, channel and channel player still live
+            sql("INSERT INTO campaigns (business_id, campaign_id, changelist_id, change_type) VALUES (@b, 5, 1, 3)", "b", BUSINESS);
+            sql("INSERT INTO campaign_timelines (business_id, campaign_timeline_id, changelist_id, change_type, campaign_id) VALUES (@b, 6, 1, 1, 5)", "b", BUSINESS);
+            sql("INSERT INTO campaign_timeline_chanels (business_id, campaign_timeline_chanel_id, changelist_id, change_type, campaign_timeline_id) VALUES (@b, 7, 1, 1, 6)", "b", BUSINESS);
+            sql("INSERT INTO campaign_timeline_chanel_players (business_id, campaign_timeline_chanel_player_id, changelist_id, change_type, campaign_timeline_chanel_id) VALUES (@b, 8, 1, 1, 7)", "b", BUSINESS);
             sql("INSERT INTO campaign_boards (business_id, campaign_board_id, changelist_id, change_type, board_id, campaign_id) VALUES (@b, 1, 1, 1, 2, 3)", "b", BUSINESS);
             sql("INSERT INTO global_settings (business_id, global_setting_id, changelist_id, change_type, param_key, param_value) VALUES (@b, 1, 1, 1, 'Notification.Email', 'owner@business.example')", "b", BUSINESS);
             run("bash", Path.Combine(ROOT, "start.sh"));

@@ -46,7 +46,7 @@ namespace BusinessService.Tests
                 "i_xmlTableRequest", "<Tables><Table name=\"resources\"/></Tables>", "i_fromChangelist", 0, "i_reqDeleted", false));
             // data that the service decrypts, naming a user of the master and a business without stations
             CryptoManager cryptoManager = new CryptoManager(Path.Combine(Service.ROOT, "src/BusinessService/App_Data/rsa.xml"));
-            Assert.Equal("false", Service.soap("DataBaseService.asmx", "DeleteAccount", "i_encryptedData", cryptoManager.rsaEncrypt("token", "owner@business.example", 1004)).InnerText);
+            Assert.Equal("false", Service.soap("DataBaseService.asmx", "DeleteAccount", "i_encryptedData", cryptoManager.rsaEncrypt("token", "owner@business.example", 1004, "secret")).InnerText);
             Assert.Equal("-1", Service.soap("DataBaseService.asmx", "SaveTemplateAs", "i_encryptedData", cryptoManager.rsaEncrypt("token", "owner@business.example", "secret", "VelveTra_BusinessesA", 1004)).InnerText);
         }
 
@@ -60,8 +60,9 @@ namespace BusinessService.Tests
             players.LoadXml(Service.soap("DataBaseService.asmx", "GetSharedPlayerData", "i_businessDbName", "VelveTra_BusinessesA", "i_search", "").InnerText);
             Assert.Equal("<Player label=\"Clock\" />", players.SelectSingleNode("//PlayerData[@businessId='1001']").InnerXml);
             XmlDocument scenes = new XmlDocument();
-            scenes.LoadXml(Service.soap("DataBaseService.asmx", "GetSharedSceneList", "i_businessDbName", "VelveTra_BusinessesA", "i_search", "").InnerText);
+            scenes.LoadXml(Service.soap("DataBaseService.asmx", "GetSharedSceneList", "i_businessDbName", "VelveTra_BusinessesA", "i_search", "Clo").InnerText);
             Assert.Equal("Clock", ((XmlElement)scenes.SelectSingleNode("//PlayerData[@businessId='1001']")).GetAttribute("label"));
+            Assert.Null(scenes.SelectSingleNode("//PlayerData[@businessId='1002']"));
         }
 
         [Fact]
@@ -99,6 +100,7 @@ namespace BusinessService.Tests
             Assert.Equal(new List<string> { "Logo" }, shared("GetSharedResources", "resourceName", "i_search", "Lo"));
             Assert.Equal(new List<string> { "Clock", "Full" }, shared("GetSharedSceneList", "label", "i_search", ""));
             Assert.Equal(new List<string> { "Clock" }, shared("GetSharedSceneLite", "label", "i_search", ""));
+            Assert.Equal(new List<string> { "Clock" }, shared("GetSharedSceneList", "label", "i_search", "Clo"));
             Assert.Equal(new List<string> { "Logo" }, shared("GetBusinessResources", "resourceName", "i_businessId", BUSINESS));
             XmlNode scenes = Service.soap("SharedDataService.asmx", "GetBusinessScenes", "i_businessId", BUSINESS).FirstChild;
             Assert.Equal(1, scenes.ChildNodes.Count);

@@ -63,6 +63,26 @@ namespace BusinessService.Tests
         }
 
         [Fact]
+        public void AnInitArrivingInTwoPiecesIsAccepted()
+        {
+            MemoryStream message = new MemoryStream();
+            send(new BinaryWriter(message), "init", 1003, "VelveTra_BusinessesA", 3, "2.1", "3.5", "127.0.0.1");
+            byte[] bytes = message.ToArray();
+            TimeSpan wait = Service.started.AddSeconds(15) - DateTime.Now;
+            if (wait > TimeSpan.Zero)
+                Thread.Sleep(wait);
+            using (TcpClient client = new TcpClient("127.0.0.1", 80))
+            {
+                client.ReceiveTimeout = 20000;
+                // the first piece ends inside the signature, so the second comes while bytes are unread
+                client.GetStream().Write(bytes, 0, 4);
+                Thread.Sleep(500);
+                client.GetStream().Write(bytes, 4, bytes.Length - 4);
+                Assert.Equal("init_accepted", receive(new BinaryReader(client.GetStream(), Encoding.ASCII)));
+            }
+        }
+
+        [Fact]
         public void StationConnectsReportsReceivesCommandsAndIsReleased()
         {
             BinaryWriter writer;
