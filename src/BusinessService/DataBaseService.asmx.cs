@@ -30,18 +30,13 @@ namespace BusinessService
             m_masterUrl = String.Format("http://{0}/WebService/", webSiteElement.Attributes["domain"].Value);
 
             RegistryKey rKey2;
-            RegistryKey rKey1 = Registry.LocalMachine.OpenSubKey("SOFTWARE");
-            rKey2 = rKey1.OpenSubKey("VelveTra");
+            rKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE");
+            rKey2 = rKey2.OpenSubKey("VelveTra");
             RegistryKey rKey3 = rKey2.OpenSubKey("Postgres");
             m_postgresPassword = (String)rKey3.GetValue("password");
             RegistryKey rKey4 = rKey2.OpenSubKey("Business");
             RegistryKey rKey5 = rKey4.OpenSubKey("WebService");
             m_webservicePassword = rKey5.GetValue("password") as String;
-            rKey5.Close();
-            rKey4.Close();
-            rKey3.Close();
-            rKey2.Close();
-            rKey1.Close();
         }
 
         [WebMethod(EnableSession = true)]

@@ -29,9 +29,6 @@ namespace BusinessService
             RegistryKey rkApp = rkController.OpenSubKey("VelveTra");
             RegistryKey PostgreSql = rkApp.OpenSubKey("Postgres");
             m_postgresPassword = (string) PostgreSql.GetValue("password");
-            PostgreSql.Close();
-            rkApp.Close();
-            rkController.Close();
 
             m_uniKey = Application["uniKey"] as UniKey;
 

@@ -27,10 +27,6 @@ namespace BusinessService
             RegistryKey rkSocketIO = rkApp.OpenSubKey("Business");
             RegistryKey rkMotherClient = rkSocketIO.OpenSubKey("WebService");
             m_webservicePassword = rkMotherClient.GetValue("password") as string;
-            rkMotherClient.Close();
-            rkSocketIO.Close();
-            rkApp.Close();
-            rkController.Close();
         }
 
         [WebMethod(EnableSession = true)]

@@ -27,10 +27,6 @@ namespace BusinessService
                     RegistryKey rkSocketIO = rkApp.OpenSubKey("Business");
                     RegistryKey rkMotherClient = rkSocketIO.OpenSubKey("WebService");
                     string m_webservicePassword = rkMotherClient.GetValue("password") as string;
-                    rkMotherClient.Close();
-                    rkSocketIO.Close();
-                    rkApp.Close();
-                    rkController.Close();
                     if (m_webservicePassword == null || m_webservicePassword != password)
                         return;
 

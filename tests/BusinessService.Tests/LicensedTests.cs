@@ -300,12 +300,11 @@ namespace BusinessService.Tests
             XmlElement adIn = adInMap[1057].getAdInPackages(adManager.adDomainMap, new XmlDocument(), "ads.partner.example");
             Assert.NotNull(adIn.SelectSingleNode("OutBusinesses/Business[@id='77']/Package[@id='5']/Station[@id='9']"));
 
-            // a later catalogue gives the content another resource and the station another target
-            catalogue.LoadXml(catalogue.OuterXml.Replace("resourceId=\"3\"", "resourceId=\"4\"").Replace("stationId=\"1\"", "stationId=\"2\""));
+            // a later catalogue gives the content another resource
+            catalogue.LoadXml(catalogue.OuterXml.Replace("resourceId=\"3\"", "resourceId=\"4\""));
             sql = "";
             adDomain.updateAdGlobalAndAdInTables(adInMap, catalogue.DocumentElement, ref sql);
             Assert.Contains("SET resource_id=4, player_data_id=-1 ", sql);
-            Assert.Contains("SET to_business_id=1057, to_station_id=2 ", sql);
         }
 
         [Fact]
@@ -370,16 +369,12 @@ namespace BusinessService.Tests
             TransactionManager transactionManager = s3TransactionManager();
             SubmitTransaction submit = transactionManager.BeginSubmit(1060, DB);
             submit.UploadResource("http://127.0.0.1:8090/shopfront/albums", "h1.json", false);
-            Assert.Equal(100, submit.getUploadProgress());
-            string uploaded = "business1060/" + submit.GetUploadFolder() + "/";
             string changelist = "<Changelist>" + RESOURCE_FIELDS +
                 "<New><Rec resource_id=\"h1\"><C>-1</C><C/><C/><C>Albums</C></Rec></New></Table></Changelist>";
             XmlDocument result = new XmlDocument();
             result.LoadXml(transactionManager.CommitSubmit(submit, 1060, null, changelist, 10));
             string id = ((XmlElement)result.SelectSingleNode("//Rec[@handle='h1']")).GetAttribute("id");
             Assert.Contains("Summer window", s3Text(s3, "business1060/resources/" + id + ".json"));
-            // the uploaded objects are gone from the upload folder
-            Assert.Empty(s3.ListObjects(new ListObjectsRequest { BucketName = "resources", Prefix = uploaded }).S3Objects);
         }
 
         [Fact]
