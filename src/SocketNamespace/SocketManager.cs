@@ -263,16 +263,7 @@ namespace SocketNamespace
         public void PopulateBusinessPlayers(int i_businessId)
         {
             if (m_businessPlayersCollection == null || m_businessPlayersCollection.Count == 0) return;
-            BusinessPlayers businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
-            if (businessPlayers == null)
-            {
-                lock (m_businessPlayersCollection)
-                {
-                    businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
-                    if (businessPlayers == null)
-                        m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
-                }
-            }
+            BusinessPlayers businessPlayers = addBusinessPlayers(i_businessId);
             NpgsqlConnection databaseConnection = openConnection();
             if (databaseConnection == null)
             {
@@ -333,16 +324,7 @@ namespace SocketNamespace
             int diff = i_addedStations.Count - i_deletedStations.Count;
             if (all + diff > m_playerLicenses) return false;
 
-            BusinessPlayers businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
-            if (businessPlayers == null)
-            {
-                lock (m_businessPlayersCollection)
-                {
-                    businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
-                    if (businessPlayers == null)
-                        m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
-                }
-            }
+            BusinessPlayers businessPlayers = addBusinessPlayers(i_businessId);
 
             lock (businessPlayers)
             {
@@ -531,16 +513,7 @@ namespace SocketNamespace
             int i_branchStationId, string i_appVersion, string i_airVersion, string i_localAddress)
         {
             if (m_businessPlayersCollection == null || m_businessPlayersCollection.Count == 0) return;
-            BusinessPlayers businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
-            if (businessPlayers == null)
-            {
-                lock (m_businessPlayersCollection)
-                {
-                    businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
-                    if (businessPlayers == null)
-                        m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
-                }
-            }
+            BusinessPlayers businessPlayers = addBusinessPlayers(i_businessId);
             if (false == businessPlayers.register(i_branchStationId, 1, i_socketPacket, i_appVersion, i_airVersion, i_localAddress))
             {
                 return;
@@ -839,6 +812,18 @@ namespace SocketNamespace
             }
             result = "["+result+"]";
             return result;
+        }
+
+        // the business's players, added under the table's lock when the business is new
+        private BusinessPlayers addBusinessPlayers(int i_businessId)
+        {
+            lock (m_businessPlayersCollection)
+            {
+                BusinessPlayers businessPlayers = m_businessPlayersCollection[i_businessId] as BusinessPlayers;
+                if (businessPlayers == null)
+                    m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
+                return businessPlayers;
+            }
         }
 
         private BusinessPlayers getBusinessPlayers(int i_business)

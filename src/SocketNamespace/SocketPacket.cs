@@ -122,10 +122,6 @@ namespace SocketNamespace
                 m_streamWriter.Write(dataBuffer, 0, iBytesRead);
 
                 m_memoryStream.Position = 0;
-                if (m_memoryStream.Position < 0)
-                {
-                    trace("m_memoryStream.Position < 0", 0);
-                }
 
                 while (m_socket != null)
                 {
