@@ -37,9 +37,9 @@ namespace SocketNamespace
 
         }
 
-        public void init(DelegateReceive i_delegatReceive, DelegateClose i_delegateClose)
+        public void init(DelegateReceive i_delegateReceive, DelegateClose i_delegateClose)
         {
-            m_delegatReceive = i_delegatReceive;
+            m_delegateReceive = i_delegateReceive;
             m_delegateClose = i_delegateClose;
         }
 
@@ -50,26 +50,26 @@ namespace SocketNamespace
             {
                 if (m_socket.Connected == false)
                 {
-                    trace("WaitForData() m_socket.Connected==false", 0);
+                    trace("WaitForData() m_socket.Connected==false", EventViewer.TYPE_ERROR);
                     close();
                     return;
                 }
 
                 if (m_socket.RemoteEndPoint == null)
                 {
-                    trace("WaitForData m_socket.RemoteEndPoint==null", 1);
+                    trace("WaitForData m_socket.RemoteEndPoint==null", EventViewer.TYPE_WARN);
                 }
 
                 m_socket.BeginReceive(dataBuffer, 0, dataBuffer.Length, SocketFlags.None, m_pfnWorkerCallBack, null);
             }
             catch (SocketException se)
             {
-                trace("WaitForData(), " + se.Message, 1);
+                trace("WaitForData(), " + se.Message, EventViewer.TYPE_WARN);
                 close();
             }
             catch (Exception ex)
             {
-                trace("WaitForData() \n" + ex.Message + "\n" + ex.StackTrace, 1);
+                trace("WaitForData() \n" + ex.Message + "\n" + ex.StackTrace, EventViewer.TYPE_WARN);
                 close();
             }
         }
@@ -127,7 +127,7 @@ namespace SocketNamespace
                 {
                     if (m_socket.RemoteEndPoint == null)
                     {
-                        trace("OnDataReceived m_socket.RemoteEndPoint==null", 1);
+                        trace("OnDataReceived m_socket.RemoteEndPoint==null", EventViewer.TYPE_WARN);
                     }
 
                     switch (m_state)
@@ -146,7 +146,7 @@ namespace SocketNamespace
                             }
                             else
                             {
-                                trace("fail in State.kSignatureLength", 1);
+                                trace("fail in State.kSignatureLength", EventViewer.TYPE_WARN);
                                 close();
                                 return;
                             }
@@ -165,7 +165,7 @@ namespace SocketNamespace
                             }
                             else
                             {
-                                trace("fail in State.kSignatureName", 1);
+                                trace("fail in State.kSignatureName", EventViewer.TYPE_WARN);
                                 close();
                                 return;
                             }
@@ -289,17 +289,17 @@ namespace SocketNamespace
             }
             catch (ObjectDisposedException e)
             {
-                trace("ObjectDisposedException=" + e.Message + "\n" + e.StackTrace, 0);
+                trace("ObjectDisposedException=" + e.Message + "\n" + e.StackTrace, EventViewer.TYPE_ERROR);
                 close();
             }
             catch (SocketException e)
             {
-                trace("SocketException=" + e.Message + "\n" + e.StackTrace, 0);
+                trace("SocketException=" + e.Message + "\n" + e.StackTrace, EventViewer.TYPE_ERROR);
                 close();
             }
             catch (Exception e)
             {
-                trace("Exception=" + e.Message + "\n" + e.StackTrace, 0);
+                trace("Exception=" + e.Message + "\n" + e.StackTrace, EventViewer.TYPE_ERROR);
                 close();
             }
         }
@@ -312,20 +312,20 @@ namespace SocketNamespace
                 try
                 {
                     m_initialized = true;
-                    string version = m_functionArgs.Length > 4 ? m_functionArgs[4].ToString() : "N/A";
-                    string scannerIp = m_functionArgs.Length > 5 ? m_functionArgs[5].ToString() : null;
+                    string airVersion = m_functionArgs.Length > 4 ? m_functionArgs[4].ToString() : "N/A";
+                    string localAddress = m_functionArgs.Length > 5 ? m_functionArgs[5].ToString() : null;
                     m_businessId = m_functionArgs[0].ToString();
                     m_branchStationId = m_functionArgs[2].ToString();
-                    m_delegateInit(this, (int)m_functionArgs[0], (string)m_functionArgs[1], (int)m_functionArgs[2], (string)m_functionArgs[3], version, scannerIp);
+                    m_delegateInit(this, (int)m_functionArgs[0], (string)m_functionArgs[1], (int)m_functionArgs[2], (string)m_functionArgs[3], airVersion, localAddress);
                     send("init_accepted");
                     return true;
                 }
                 catch (Exception e)
                 {
-                    trace("onReceive init fail count=" + (m_functionArgs == null ? 0 : m_functionArgs.Length).ToString() + "\n" + e.Message + "\n" + e.StackTrace, 0);
+                    trace("onReceive init fail count=" + (m_functionArgs == null ? 0 : m_functionArgs.Length).ToString() + "\n" + e.Message + "\n" + e.StackTrace, EventViewer.TYPE_ERROR);
                     if (m_functionArgs != null && m_functionArgs.Length > 5)
                     {
-                        trace(String.Format("params: {0}, {1}, {2}, {3}, {4}, {5}", m_functionArgs[0], m_functionArgs[1], m_functionArgs[2], m_functionArgs[3], m_functionArgs[4], m_functionArgs[5]), 0);
+                        trace(String.Format("params: {0}, {1}, {2}, {3}, {4}, {5}", m_functionArgs[0], m_functionArgs[1], m_functionArgs[2], m_functionArgs[3], m_functionArgs[4], m_functionArgs[5]), EventViewer.TYPE_ERROR);
                     }
                     return false;
                 }
@@ -333,15 +333,15 @@ namespace SocketNamespace
 
             if (m_initialized)
             {
-                if (m_delegatReceive != null)
+                if (m_delegateReceive != null)
                 {
                     try
                     {
-                        m_delegatReceive(m_functionName, m_functionArgs);
+                        m_delegateReceive(m_functionName, m_functionArgs);
                     }
                     catch (Exception e)
                     {
-                        trace("onReceive function fail\n" + e.Message + "\n" + e.StackTrace, 0);
+                        trace("onReceive function fail\n" + e.Message + "\n" + e.StackTrace, EventViewer.TYPE_ERROR);
                         return false;
                     }
                 }
@@ -349,7 +349,7 @@ namespace SocketNamespace
             }
             else
             {
-                trace("socket meesage was send before init: " + m_functionName, 1);
+                trace("socket meesage was send before init: " + m_functionName, EventViewer.TYPE_WARN);
                 return false;
             }
         }
@@ -387,7 +387,7 @@ namespace SocketNamespace
             }
             catch (Exception)
             {
-                trace("send fail", 1);
+                trace("send fail", EventViewer.TYPE_WARN);
             }
         }
 
@@ -440,7 +440,7 @@ namespace SocketNamespace
             }
             if (m_eventViewer != null)
             {
-                m_eventViewer.log(String.Format("Socket: OnDataReceived()\nip={0}\n{1}\n", ip, data), 0);
+                m_eventViewer.log(String.Format("Socket: OnDataReceived()\nip={0}\n{1}\n", ip, data), EventViewer.TYPE_ERROR);
             }
         }
 
@@ -459,7 +459,7 @@ namespace SocketNamespace
                 }
                 catch (Exception e)
                 {
-                    trace("socket.Shutdown\n" + e.Message, 1);
+                    trace("socket.Shutdown\n" + e.Message, EventViewer.TYPE_WARN);
                 }
 
                 try
@@ -468,7 +468,7 @@ namespace SocketNamespace
                 }
                 catch (Exception e)
                 {
-                    trace("socket.Close\n" + e.Message, 1);
+                    trace("socket.Close\n" + e.Message, EventViewer.TYPE_WARN);
                 }
 
                 try
@@ -477,7 +477,7 @@ namespace SocketNamespace
                 }
                 catch (Exception e)
                 {
-                    trace("socket.Dispose\n" + e.Message, 1);
+                    trace("socket.Dispose\n" + e.Message, EventViewer.TYPE_WARN);
                 }
             }
 
@@ -496,7 +496,7 @@ namespace SocketNamespace
             }
 
             m_delegateInit = null;
-            m_delegatReceive = null;
+            m_delegateReceive = null;
             if (m_delegateClose != null)
             {
                 m_delegateClose();
@@ -516,7 +516,7 @@ namespace SocketNamespace
 
         // Callbacks
         private DelegateInit m_delegateInit;
-        private DelegateReceive m_delegatReceive;
+        private DelegateReceive m_delegateReceive;
         private DelegateClose m_delegateClose;
 
         // Asynchronous callback
