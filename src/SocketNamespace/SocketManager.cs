@@ -79,7 +79,7 @@ namespace SocketNamespace
             IPAddress ipAddress = getIpAddress(socketDomain);
             if (ipAddress == null)
             {
-                m_eventViewer.log(string.Format("getIpAddress {0} Fail", socketDomain), 0);
+                m_eventViewer.log(string.Format("getIpAddress {0} Fail", socketDomain), EventViewer.TYPE_ERROR);
                 return;
             }
             m_mainSocket = createSocketListener(ipAddress, 80);
@@ -92,11 +92,11 @@ namespace SocketNamespace
                 Thread.Sleep(1000);
                 if (m_mainSocket.Poll(1, SelectMode.SelectError))
                 {
-                    m_eventViewer.log("SocketListener Poll status Fail", 0);
+                    m_eventViewer.log("SocketListener Poll status Fail", EventViewer.TYPE_ERROR);
                     m_mainSocket = null;
                 }
             }
-            m_eventViewer.log("SocketListener Fail", 0);
+            m_eventViewer.log("SocketListener Fail", EventViewer.TYPE_ERROR);
             System.Diagnostics.Process.Start(@"C:\Windows\System32\iisreset.exe");
         }
 
@@ -219,7 +219,7 @@ namespace SocketNamespace
             NpgsqlConnection databaseConnection = openConnection();
             if (databaseConnection == null)
             {
-                m_eventViewer.log("Postgres populatePlayers fail", 0);
+                m_eventViewer.log("Postgres populatePlayers fail", EventViewer.TYPE_ERROR);
                 return;
             }
             DataSet dataSet;
@@ -267,7 +267,7 @@ namespace SocketNamespace
             NpgsqlConnection databaseConnection = openConnection();
             if (databaseConnection == null)
             {
-                m_eventViewer.log("Postgres PopulateBusinessPlayers fail", 0);
+                m_eventViewer.log("Postgres PopulateBusinessPlayers fail", EventViewer.TYPE_ERROR);
                 return;
             }
             DataSet dataSet;
@@ -310,8 +310,8 @@ namespace SocketNamespace
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
-                        BusinessPlayers player = entry.Value as BusinessPlayers;
-                        result += player.RegisteredCount;
+                        BusinessPlayers businessPlayers = entry.Value as BusinessPlayers;
+                        result += businessPlayers.RegisteredCount;
                     }
                 }
             }
@@ -361,7 +361,7 @@ namespace SocketNamespace
             }
             catch (Exception e)
             {
-                m_eventViewer.log("Postgres SocketManager openConnection Fail", 0);
+                m_eventViewer.log("Postgres SocketManager openConnection Fail", EventViewer.TYPE_ERROR);
                 m_eventViewer.logException(e);
                 connection = null;
             }
@@ -372,10 +372,10 @@ namespace SocketNamespace
         {
             DataSet dataSet = new DataSet();
             NpgsqlDataAdapter dataAdapter = new NpgsqlDataAdapter();
-            NpgsqlCommandBuilder bulder = new NpgsqlCommandBuilder(dataAdapter);
+            NpgsqlCommandBuilder builder = new NpgsqlCommandBuilder(dataAdapter);
             dataAdapter.SelectCommand = new NpgsqlCommand(i_command, i_connection);
             dataAdapter.Fill(dataSet);
-            return dataSet;;
+            return dataSet;
         }
 
         public void closeConnection(NpgsqlConnection i_connection)
@@ -383,10 +383,10 @@ namespace SocketNamespace
             i_connection.Close();
         }
 
-        Socket createSocketListener(IPAddress i_soketIp, int i_soketPort)
+        Socket createSocketListener(IPAddress i_socketIp, int i_socketPort)
         {
             Socket result = null;
-            IPEndPoint ipPointMain = new IPEndPoint(i_soketIp, i_soketPort);
+            IPEndPoint ipPointMain = new IPEndPoint(i_socketIp, i_socketPort);
             try
             {
                 result = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -401,7 +401,7 @@ namespace SocketNamespace
             try
             {
                 result.Bind(ipPointMain);
-                m_eventViewer.log("Bind mainSocket success", 2);
+                m_eventViewer.log("Bind mainSocket success", EventViewer.TYPE_INFO);
                 success = true;
             }
             catch (SocketException e)
@@ -455,7 +455,7 @@ namespace SocketNamespace
             Socket socket = asyn.AsyncState as Socket;
             if (socket == null)
             {
-                m_eventViewer.log("OnPlayerConnect() m_mainSocket==null", 1);
+                m_eventViewer.log("OnPlayerConnect() m_mainSocket==null", EventViewer.TYPE_WARN);
                 return;
             }
             Socket workerSocket = null;
@@ -465,29 +465,29 @@ namespace SocketNamespace
             }
             catch(ObjectDisposedException e)
             {
-                m_eventViewer.log("OnPlayerConnect() ObjectDisposedException !!!", 1);
+                m_eventViewer.log("OnPlayerConnect() ObjectDisposedException !!!", EventViewer.TYPE_WARN);
                 m_eventViewer.logException(e);
                 return;
             }
             catch (SocketException e)
             {
-                m_eventViewer.log("OnPlayerConnect() SocketException !!!", 1);
+                m_eventViewer.log("OnPlayerConnect() SocketException !!!", EventViewer.TYPE_WARN);
                 m_eventViewer.logException(e);
             }
             catch (Exception e)
             {
-                m_eventViewer.log("OnPlayerConnect() Exception !!!", 1);
+                m_eventViewer.log("OnPlayerConnect() Exception !!!", EventViewer.TYPE_WARN);
                 m_eventViewer.logException(e);
             }
             try
             {
                 if (workerSocket != null)
                 {
-                    SocketPacket packetInstance = new SocketPacket(workerSocket, m_delegateInit, m_eventViewer);
+                    new SocketPacket(workerSocket, m_delegateInit, m_eventViewer);
                 }
                 else
                 {
-                    m_eventViewer.log("OnPlayerConnect() socket==null", 1);
+                    m_eventViewer.log("OnPlayerConnect() socket==null", EventViewer.TYPE_WARN);
                 }
             }
             catch (Exception e)
@@ -536,7 +536,7 @@ namespace SocketNamespace
                 }
                 if (ipAbused.addBusiness(i_businessId))
                 {
-                    m_eventViewer.log(string.Format("Abused ip={0}", ip), 1);
+                    m_eventViewer.log(string.Format("Abused ip={0}", ip), EventViewer.TYPE_WARN);
                     return true;
                 }
             }
@@ -591,7 +591,7 @@ namespace SocketNamespace
             return null;
         }
 
-        public string initPlayer(int i_businessId, int i_branchStationId, string i_appVersion, string i_airVersiond, string i_localAddress)
+        public string initPlayer(int i_businessId, int i_branchStationId, string i_appVersion, string i_airVersion, string i_localAddress)
         {
             {
                 if (m_businessPlayersCollection == null || m_businessPlayersCollection.Count == 0) return null;
@@ -603,7 +603,7 @@ namespace SocketNamespace
                         m_businessPlayersCollection[i_businessId] = businessPlayers = new BusinessPlayers(i_businessId, this, m_eventViewer);
                     }
                 }
-                if (false == businessPlayers.register(i_branchStationId, 2, null, i_appVersion, i_airVersiond, i_localAddress))
+                if (false == businessPlayers.register(i_branchStationId, 2, null, i_appVersion, i_airVersion, i_localAddress))
                 {
                     return null;
                 }
@@ -736,8 +736,8 @@ namespace SocketNamespace
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
-                        BusinessPlayers player = entry.Value as BusinessPlayers;
-                        result += player.getConnectionCount(i_duration, i_appVer);
+                        BusinessPlayers businessPlayers = entry.Value as BusinessPlayers;
+                        result += businessPlayers.getConnectionCount(i_duration, i_appVer);
                     }
                 }
             }
@@ -753,8 +753,8 @@ namespace SocketNamespace
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
-                        BusinessPlayers player = entry.Value as BusinessPlayers;
-                        if (player.ConnectedCount>0)
+                        BusinessPlayers businessPlayers = entry.Value as BusinessPlayers;
+                        if (businessPlayers.ConnectedCount>0)
                         {
                             result += entry.Key + ",";
                         }
@@ -773,14 +773,14 @@ namespace SocketNamespace
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
-                        BusinessPlayers player = entry.Value as BusinessPlayers;
-                        if (player.ConnectedCount > 0)
+                        BusinessPlayers businessPlayers = entry.Value as BusinessPlayers;
+                        if (businessPlayers.ConnectedCount > 0)
                         {
                             if(result!="")
                             {
                                 result += ",";
                             }
-                            result += entry.Key + ":" + player.getLongConnections(i_time);
+                            result += entry.Key + ":" + businessPlayers.getLongConnections(i_time);
                         }
                     }
                 }
@@ -798,14 +798,14 @@ namespace SocketNamespace
                 {
                     foreach (DictionaryEntry entry in m_businessPlayersCollection)
                     {
-                        BusinessPlayers player = entry.Value as BusinessPlayers;
-                        if (player.ConnectedCount > 0)
+                        BusinessPlayers businessPlayers = entry.Value as BusinessPlayers;
+                        if (businessPlayers.ConnectedCount > 0)
                         {
                             if(result!="")
                             {
                                 result += ",";
                             }
-                            result += entry.Key + ":" + player.getActivePlayers();
+                            result += entry.Key + ":" + businessPlayers.getActivePlayers();
                         }
                     }
                 }
@@ -828,8 +828,7 @@ namespace SocketNamespace
 
         private BusinessPlayers getBusinessPlayers(int i_business)
         {
-            BusinessPlayers result = m_businessPlayersCollection[i_business] as BusinessPlayers;
-            return result;
+            return m_businessPlayersCollection[i_business] as BusinessPlayers;
         }
 
         public void logSubmit(int i_business, string i_appVersion, string i_appType)
@@ -962,7 +961,7 @@ namespace SocketNamespace
                 NpgsqlConnection databaseConnection = openConnection();
                 if (databaseConnection == null)
                 {
-                    m_eventViewer.log("Postgres getLanServer fail", 0);
+                    m_eventViewer.log("Postgres getLanServer fail", EventViewer.TYPE_ERROR);
                     return null;
                 }
                 DataSet dataSet = null;
@@ -1005,7 +1004,7 @@ namespace SocketNamespace
                 NpgsqlConnection databaseConnection = openConnection();
                 if (databaseConnection == null)
                 {
-                    m_eventViewer.log("Postgres notificationThread fail", 0);
+                    m_eventViewer.log("Postgres notificationThread fail", EventViewer.TYPE_ERROR);
                     continue;
                 }
                 DataSet globalSettingsDataSet;
@@ -1019,7 +1018,7 @@ namespace SocketNamespace
                 }
                 catch (Exception e)
                 {
-                    m_eventViewer.log("Postgres notificationThread", 0);
+                    m_eventViewer.log("Postgres notificationThread", EventViewer.TYPE_ERROR);
                     continue;
                 }
                 finally
@@ -1077,7 +1076,7 @@ namespace SocketNamespace
                 }
                 catch(Exception e)
                 {
-                    m_eventViewer.log("notificationThread", 0);
+                    m_eventViewer.log("notificationThread", EventViewer.TYPE_ERROR);
                     m_eventViewer.logException(e);
                 }
             }
