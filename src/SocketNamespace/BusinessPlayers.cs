@@ -315,7 +315,7 @@ public class BusinessPlayers
 
 		// Values are pasted straight into the SQL text, so every string value must go through
 		// sqlEscape first.
-		string s = sqlEscape(i_eventName);
+		string eventName = sqlEscape(i_eventName);
 		string sql;
 
 		NpgsqlConnection conn = null;
@@ -331,7 +331,7 @@ public class BusinessPlayers
 
 			//check if already exist 
 			sql = string.Format("SELECT * FROM event_params WHERE business_id={0} AND event_name='{1}' AND change_type!=3", 
-										m_businessId, s);
+										m_businessId, eventName);
 			DataSet ds = m_socketManager.GetData(conn, sql);
 
 			// The business-wide change counter goes up by one on every write, both insert and
@@ -344,7 +344,7 @@ public class BusinessPlayers
 				int eventParamId = (int) dsGlobals.Tables[0].Rows[0]["event_param_id"]+1;
 				// add new record in Event Param
 				sql =  string.Format("INSERT INTO event_params (business_id,event_param_id,changelist_id,event_name,event_value) VALUES ({0},{1},{2},'{3}','{4}');\n",
-										m_businessId, eventParamId, changelistId, s, sqlEscape(i_eventParam));
+										m_businessId, eventParamId, changelistId, eventName, sqlEscape(i_eventParam));
 				
 				// update global data
 				sql += string.Format("UPDATE globals SET changelist_id={0}, event_param_id={1} WHERE business_id={2};\n"
@@ -415,7 +415,7 @@ public class BusinessPlayers
     public string getEvent(string i_eventName)
     {
 		string param = null;
-    	string s = sqlEscape(i_eventName);
+    	string eventName = sqlEscape(i_eventName);
        
 		NpgsqlConnection conn = null;
 		try
@@ -424,7 +424,7 @@ public class BusinessPlayers
 
 			//check if already exist 
 			string sql = string.Format("SELECT * FROM event_params WHERE business_id={0} AND event_name='{1}' AND change_type!=3", 
-										m_businessId, s);
+										m_businessId, eventName);
 			DataSet ds = m_socketManager.GetData(conn, sql);
 
 			// Anything other than exactly one live row, whether none or duplicates, returns null.
@@ -493,8 +493,8 @@ public class BusinessPlayers
     	
     	foreach (Player player in playerList)
     	{
-    		XmlElement el2 = player.getStatus(i_doc);
-			el.AppendChild(el2);
+    		XmlElement xmlStation = player.getStatus(i_doc);
+			el.AppendChild(xmlStation);
     	}
     	
         return el;
@@ -520,8 +520,8 @@ public class BusinessPlayers
     	{
     		if (player.connected)
     		{
-	    		XmlElement el2 = player.getStationIp(i_doc);
-				el.AppendChild(el2);
+	    		XmlElement xmlStation = player.getStationIp(i_doc);
+				el.AppendChild(xmlStation);
 				counter++;
     		}
     	}
@@ -577,8 +577,8 @@ public class BusinessPlayers
     	
     	foreach (Player player in playerList)
     	{
-    		XmlElement el2 = player.getStatus(i_doc);
-			elStations.AppendChild(el2);
+    		XmlElement xmlStation = player.getStatus(i_doc);
+			elStations.AppendChild(xmlStation);
     	}
     	
         return el;

@@ -209,11 +209,9 @@ public class Player
     	el.SetAttribute("status", m_status);
 
     	int uptime = (int)((DateTime.Now - m_socketStartTime).TotalSeconds);
-		TimeSpan ts3 = TimeSpan.FromSeconds(uptime);
-    	el.SetAttribute("startTime", ts3.ToString());
+    	el.SetAttribute("startTime", TimeSpan.FromSeconds(uptime).ToString());
     	
-		TimeSpan ts4 = TimeSpan.FromSeconds(m_runningTime);
-    	el.SetAttribute("runningTime", ts4.ToString());
+    	el.SetAttribute("runningTime", TimeSpan.FromSeconds(m_runningTime).ToString());
     	
     	el.SetAttribute("os", m_os);
 
@@ -222,8 +220,7 @@ public class Player
     	// Seconds since the last report. It is written as a plain number, for example "125", not
     	// in time format.
     	int lastUpdate = (int)((DateTime.Now - m_receiveTime).TotalSeconds);
-		TimeSpan ts2 = TimeSpan.FromSeconds(lastUpdate);
-    	el.SetAttribute("lastUpdate", ts2.TotalSeconds.ToString());
+    	el.SetAttribute("lastUpdate", lastUpdate.ToString());
  
      	el.SetAttribute("totalMemory", m_totalMemory.ToString());
      	el.SetAttribute("peakMemory", m_peakMemory.ToString());
@@ -297,11 +294,11 @@ public class Player
 			// Lets the check updates command reach only clients on other systems with an air
 			// version of at least 3.5. For example, "3.4" gives 3004, which is less than 3500, so
 			// it is skipped.
-			string s = m_os.ToLower();
-			if (s.IndexOf("linux") != -1)
+			string os = m_os.ToLower();
+			if (os.IndexOf("linux") != -1)
 				return;
 			
-			if (s.IndexOf("mac") != -1)
+			if (os.IndexOf("mac") != -1)
 				return;
 			// filter for application that wont be update because those added check update
 			if (m_airVersion == null || m_airVersion.Length < 3)
