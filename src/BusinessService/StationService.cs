@@ -24,9 +24,9 @@ namespace BusinessService
 
             RegistryKey rkController = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE");
             RegistryKey rkApp = rkController.OpenSubKey("VelveTra");
-            RegistryKey rkSocketIO = rkApp.OpenSubKey("Business");
-            RegistryKey rkMotherClient = rkSocketIO.OpenSubKey("WebService");
-            m_webservicePassword = rkMotherClient.GetValue("password") as string;
+            RegistryKey rkBusiness = rkApp.OpenSubKey("Business");
+            RegistryKey rkWebService = rkBusiness.OpenSubKey("WebService");
+            m_webservicePassword = rkWebService.GetValue("password") as string;
         }
 
         [WebMethod(EnableSession = true)]

@@ -47,13 +47,13 @@ namespace BusinessService
 
             // The constructor needs HKLM\SOFTWARE\VelveTra\Postgres with a "password" value. If
             // any key is missing, construction throws.
-            RegistryKey localHost = Registry.LocalMachine.OpenSubKey("SOFTWARE");
-            RegistryKey velveTraKey = localHost.OpenSubKey("VelveTra");
-            RegistryKey mysqlKey = velveTraKey.OpenSubKey("Postgres");
-            m_postgresPassword = (string)mysqlKey.GetValue("password");
-            mysqlKey.Close();
+            RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE");
+            RegistryKey velveTraKey = softwareKey.OpenSubKey("VelveTra");
+            RegistryKey postgresKey = velveTraKey.OpenSubKey("Postgres");
+            m_postgresPassword = (string)postgresKey.GetValue("password");
+            postgresKey.Close();
             velveTraKey.Close();
-            localHost.Close();
+            softwareKey.Close();
 
             // Starts the daily purge loop. It runs for the lifetime of the process.
             Thread t = new Thread(new ParameterizedThreadStart(cleanupThread));

@@ -24,10 +24,10 @@ namespace BusinessService
 
                     RegistryKey rkController = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE");
                     RegistryKey rkApp = rkController.OpenSubKey("VelveTra");
-                    RegistryKey rkSocketIO = rkApp.OpenSubKey("Business");
-                    RegistryKey rkMotherClient = rkSocketIO.OpenSubKey("WebService");
-                    string m_webservicePassword = rkMotherClient.GetValue("password") as string;
-                    if (m_webservicePassword == null || m_webservicePassword != password)
+                    RegistryKey rkBusiness = rkApp.OpenSubKey("Business");
+                    RegistryKey rkWebService = rkBusiness.OpenSubKey("WebService");
+                    string webservicePassword = rkWebService.GetValue("password") as string;
+                    if (webservicePassword == null || webservicePassword != password)
                         return;
 
                     SocketManager socketManager = (SocketManager)HttpContext.Current.Application["SocketManager"];
