@@ -29,14 +29,14 @@ namespace BusinessService
             XmlElement webSiteElement = m_uniKey.xmlConfig.SelectSingleNode("Master/Website") as XmlElement;
             m_masterUrl = String.Format("http://{0}/WebService/", webSiteElement.Attributes["domain"].Value);
 
-            RegistryKey rKey2;
-            rKey2 = Registry.LocalMachine.OpenSubKey("SOFTWARE");
-            rKey2 = rKey2.OpenSubKey("VelveTra");
-            RegistryKey rKey3 = rKey2.OpenSubKey("Postgres");
-            m_postgresPassword = (String)rKey3.GetValue("password");
-            RegistryKey rKey4 = rKey2.OpenSubKey("Business");
-            RegistryKey rKey5 = rKey4.OpenSubKey("WebService");
-            m_webservicePassword = rKey5.GetValue("password") as String;
+            RegistryKey velveTraKey;
+            velveTraKey = Registry.LocalMachine.OpenSubKey("SOFTWARE");
+            velveTraKey = velveTraKey.OpenSubKey("VelveTra");
+            RegistryKey postgresKey = velveTraKey.OpenSubKey("Postgres");
+            m_postgresPassword = (String)postgresKey.GetValue("password");
+            RegistryKey businessKey = velveTraKey.OpenSubKey("Business");
+            RegistryKey webServiceKey = businessKey.OpenSubKey("WebService");
+            m_webservicePassword = webServiceKey.GetValue("password") as String;
         }
 
         [WebMethod(EnableSession = true)]
@@ -292,9 +292,9 @@ namespace BusinessService
 
                 MasterService.LoginService _loginService = new MasterService.LoginService();
                 _loginService.Url = m_masterUrl + "LoginService.asmx";
-			    String _token1 = _loginService.RequestToken();
-                String _encryptedData1 = _cryptoManager.rsaEncrypt(_token1, _token, new object[] { _userEmail, _userPassword });
-                XmlElement _xmlUser = _loginService.GetBusinessUserInfo(_encryptedData1);
+			    String _masterToken = _loginService.RequestToken();
+                String _masterData = _cryptoManager.rsaEncrypt(_masterToken, _token, new object[] { _userEmail, _userPassword });
+                XmlElement _xmlUser = _loginService.GetBusinessUserInfo(_masterData);
                 if (_xmlUser == null)
                 {
                     m_eventViewer.log(String.Format("SubmitData Fail.\n Invalid user:'{0}' or password", _userEmail), EventViewer.TYPE_WARN);
@@ -356,10 +356,10 @@ namespace BusinessService
                 MasterService.LoginService _loginService = new MasterService.LoginService();
                 _loginService.Url = m_masterUrl + "LoginService.asmx";
                 m_eventViewer.log("url=" + _loginService.Url, EventViewer.TYPE_INFO);
-                String _token1 = _loginService.RequestToken();
-                String _token2 = "REPLACE_WITH_MASTER_TOKEN";
-                String _encryptedData1 = _cryptoManager.rsaEncrypt(_token1, _token2, new object[] { _userEmail, _userPassword });
-                _businessId = _loginService.GetBusinessId(_encryptedData1);
+                String _masterToken = _loginService.RequestToken();
+                String _masterKey = "REPLACE_WITH_MASTER_TOKEN";
+                String _masterData = _cryptoManager.rsaEncrypt(_masterToken, _masterKey, new object[] { _userEmail, _userPassword });
+                _businessId = _loginService.GetBusinessId(_masterData);
                 Session["businessId"] = _businessId;
                 if (_businessId == -1)
                 {
@@ -404,10 +404,10 @@ namespace BusinessService
 
                 MasterService.LoginService _loginService = new MasterService.LoginService();
                 _loginService.Url = m_masterUrl + "LoginService.asmx";
-                String _token1 = _loginService.RequestToken();
-                String _token2 = "REPLACE_WITH_MASTER_TOKEN";
-                String _encryptedData1 = _cryptoManager.rsaEncrypt(_token1, _token2, new object[] { _userEmail, _userPassword });
-                _businessId = _loginService.GetBusinessId(_encryptedData1);
+                String _masterToken = _loginService.RequestToken();
+                String _masterKey = "REPLACE_WITH_MASTER_TOKEN";
+                String _masterData = _cryptoManager.rsaEncrypt(_masterToken, _masterKey, new object[] { _userEmail, _userPassword });
+                _businessId = _loginService.GetBusinessId(_masterData);
                 Session["businessId"] = _businessId;
                 if (_businessId == -1)
                 {
@@ -446,10 +446,10 @@ namespace BusinessService
 
                 MasterService.LoginService _loginService = new MasterService.LoginService();
                 _loginService.Url = m_masterUrl + "LoginService.asmx";
-                String _token1 = _loginService.RequestToken();
-                String _token2 = "REPLACE_WITH_MASTER_TOKEN";
-                String _encryptedData1 = _cryptoManager.rsaEncrypt(_token1, _token2, new object[] { _userEmail, _userPassword });
-                _businessId = _loginService.GetBusinessId(_encryptedData1);
+                String _masterToken = _loginService.RequestToken();
+                String _masterKey = "REPLACE_WITH_MASTER_TOKEN";
+                String _masterData = _cryptoManager.rsaEncrypt(_masterToken, _masterKey, new object[] { _userEmail, _userPassword });
+                _businessId = _loginService.GetBusinessId(_masterData);
                 Session["businessId"] = _businessId;
                 if (_businessId == -1)
                 {
@@ -486,10 +486,10 @@ namespace BusinessService
 
                 MasterService.LoginService _loginService = new MasterService.LoginService();
                 _loginService.Url = m_masterUrl + "LoginService.asmx";
-                String _token1 = _loginService.RequestToken();
-                String _token2 = "REPLACE_WITH_MASTER_TOKEN";
-                String _encryptedData1 = _cryptoManager.rsaEncrypt(_token1, _token2, new object[] { _userEmail, _userPassword });
-                _businessId = _loginService.GetBusinessId(_encryptedData1);
+                String _masterToken = _loginService.RequestToken();
+                String _masterKey = "REPLACE_WITH_MASTER_TOKEN";
+                String _masterData = _cryptoManager.rsaEncrypt(_masterToken, _masterKey, new object[] { _userEmail, _userPassword });
+                _businessId = _loginService.GetBusinessId(_masterData);
                 Session["businessId"] = _businessId;
                 if (_businessId == -1)
                 {
@@ -570,10 +570,10 @@ namespace BusinessService
 
                 MasterService.LoginService _loginService = new MasterService.LoginService();
                 _loginService.Url = m_masterUrl + "LoginService.asmx";
-                String _token1 = _loginService.RequestToken();
-                String _token2 = "REPLACE_WITH_MASTER_TOKEN";
-                String _encryptedData1 = _cryptoManager.rsaEncrypt(_token1, _token2, new object[] { _userEmail, _userPassword });
-                if (_businessId == -1 || _loginService.GetBusinessId(_encryptedData1) != _businessId)
+                String _masterToken = _loginService.RequestToken();
+                String _masterKey = "REPLACE_WITH_MASTER_TOKEN";
+                String _masterData = _cryptoManager.rsaEncrypt(_masterToken, _masterKey, new object[] { _userEmail, _userPassword });
+                if (_businessId == -1 || _loginService.GetBusinessId(_masterData) != _businessId)
                 {
                     m_eventViewer.log(String.Format("DeleteAccount Fail.\n Invalid user:'{0}' or password", _userEmail), EventViewer.TYPE_WARN);
                 }
