@@ -27,7 +27,7 @@ namespace BusinessService
         private string m_amazonResourceBucket;
         private string m_xmlData;
         private Privilege m_privilege;
-        private Hashtable m_tables;  // table name --> hashtable: (h variable, id)
+        private Hashtable m_tables;  // id field name --> hashtable: (h variable, id)
         private string m_uploadFolder;
 
         private Hashtable m_stationNames = new Hashtable(); // branch station id --> name of a station added in this submit
@@ -157,22 +157,22 @@ namespace BusinessService
 
         public string SubmitData(NpgsqlConnection i_connection, int i_businessId, Privilege i_privilege, string i_xmlData, SocketManager i_socketManager, int i_maxBusinessPlayers)
         {
+            ArrayList addedStations = new ArrayList();    // array of branch station ids
             ArrayList deletedStations = new ArrayList();    // array of branch station ids
-            ArrayList updatedStations = new ArrayList();    // array of branch station ids
 
             if (i_businessId != m_businessId)
             {
-                this.m_eventViewer.log(string.Format("SubmitData() {0}!={1}", i_businessId, m_businessId), 0);
+                this.m_eventViewer.log(string.Format("SubmitData() {0}!={1}", i_businessId, m_businessId), EventViewer.TYPE_ERROR);
                 return null;
             }
             else if (i_xmlData == null || i_xmlData == "")
             {
-                this.m_eventViewer.log("SubmitData(null)", 1);
+                this.m_eventViewer.log("SubmitData(null)", EventViewer.TYPE_WARN);
                 return null;
             }
 
             XmlDocument xmlResult = new XmlDocument();
-            NpgsqlTransaction i_transaction = i_connection.BeginTransaction();
+            NpgsqlTransaction transaction = i_connection.BeginTransaction();
 
             // generate station targets and make sure that stations have a (non-zero) target assigned
             try
@@ -184,7 +184,7 @@ namespace BusinessService
                     string stationsCmd = string.Format(@"select * from branch_stations where change_type!=3 and station_name!='' 
                     and (adnet_target_id is null or adnet_target_id=0)
                     and business_id={0}", m_businessId);
-                    DataSet ds = GetData(stationsCmd, i_connection, i_transaction);
+                    DataSet ds = GetData(stationsCmd, i_connection, transaction);
                     if (ds.Tables[0].Rows.Count > 0)
                     {
                         string labels = "";
@@ -224,7 +224,7 @@ namespace BusinessService
             }
             catch (Exception ex)
             {
-                this.m_eventViewer.log("Generate target token fail", 0);
+                this.m_eventViewer.log("Generate target token fail", EventViewer.TYPE_ERROR);
                 m_eventViewer.logException(ex);
             }
             // end generate station targets            
@@ -239,46 +239,46 @@ namespace BusinessService
                 xmlData.InnerXml = i_xmlData;
 
                 // create new changelist
-                int changelistId = this.GetNextId(i_connection, i_transaction, "changelist_id");
+                int changelistId = this.GetNextId(i_connection, transaction, "changelist_id");
                 string existingCommand = string.Format("INSERT INTO changelists (business_id,changelist_id) VALUES ({0},{1})", m_businessId, changelistId);
-                this.GetData(existingCommand, i_connection, i_transaction);
+                this.GetData(existingCommand, i_connection, transaction);
                 xmlResult.DocumentElement.SetAttribute("lastChangelistId", changelistId.ToString());
 
                 // update the database table
                 foreach (XmlElement elmTable in xmlData.DocumentElement)
                 {
-                    this.updateTable(i_socketManager, i_connection, i_transaction, i_privilege, changelistId, elmTable, updatedStations);
+                    this.updateTable(i_socketManager, i_connection, transaction, i_privilege, changelistId, elmTable, deletedStations);
                 }
 
                 // get mapping (real id --> hashcode)
                 foreach (DictionaryEntry de in m_tables)
                 {
-                    XmlElement elment = xmlResult.CreateElement("Table");
-                    xmlResult.DocumentElement.AppendChild(elment);
+                    XmlElement xmlTable = xmlResult.CreateElement("Table");
+                    xmlResult.DocumentElement.AppendChild(xmlTable);
 
-                    string k = de.Key.ToString();
-                    elment.SetAttribute("name", k);
+                    string idField = de.Key.ToString();
+                    xmlTable.SetAttribute("name", idField);
 
 
                     Hashtable value = de.Value as Hashtable;
                     foreach (DictionaryEntry de2 in value)
                     {
-                        XmlElement elment2 = xmlResult.CreateElement("Rec");
-                        elment.AppendChild(elment2);
+                        XmlElement xmlRec = xmlResult.CreateElement("Rec");
+                        xmlTable.AppendChild(xmlRec);
 
-                        string k2 = de2.Key.ToString();
-                        string v2 = de2.Value.ToString();
-                        elment2.SetAttribute("handle", k2);
-                        elment2.SetAttribute("id", v2);
+                        string handle = de2.Key.ToString();
+                        string id = de2.Value.ToString();
+                        xmlRec.SetAttribute("handle", handle);
+                        xmlRec.SetAttribute("id", id);
 
-                        if (k == "branch_station_id")
+                        if (idField == "branch_station_id")
                         {
-                            deletedStations.Add(Convert.ToInt32(v2));
+                            addedStations.Add(Convert.ToInt32(id));
                         }
                     }
 
                     // move the uploaded files to resources directory; rename them at the same time
-                    if (k == "resource_id")
+                    if (idField == "resource_id")
                     {
                         if(m_amazonAccessKeyID != null)
                         {
@@ -291,9 +291,9 @@ namespace BusinessService
                             do
                             {
                                 ListObjectsResponse S3Respond = uploader.ListObjects(S3Request);
-                                for(int S3 = 0; S3 < S3Respond.S3Objects.Count; ++S3)
+                                for(int i = 0; i < S3Respond.S3Objects.Count; ++i)
                                 {
-                                    string fileKeyName = S3Respond.S3Objects[S3].Key;
+                                    string fileKeyName = S3Respond.S3Objects[i].Key;
                                     int slashName = fileKeyName.LastIndexOf('/');       // Remove the directory from the file-name.
                                     string fileName = fileKeyName.Substring(slashName + 1);
                                     int dot = fileName.IndexOf('.');
@@ -310,7 +310,7 @@ namespace BusinessService
                                         S3Copy.DestinationKey = targetFileName;
                                         S3Copy.CannedACL = S3CannedACL.BucketOwnerFullControl;
                                         S3Copy.CannedACL = S3CannedACL.PublicRead;
-                                        CopyObjectResponse move = uploader.CopyObject(S3Copy);
+                                        uploader.CopyObject(S3Copy);
                                     }
                                 }
 
@@ -328,9 +328,9 @@ namespace BusinessService
                             do
                             {
                                 ListObjectsResponse S3Respond = uploader.ListObjects(S3Request);
-                                for(int S3 = 0; S3 < S3Respond.S3Objects.Count; ++S3)
+                                for(int i = 0; i < S3Respond.S3Objects.Count; ++i)
                                 {
-                                    string sourceFileKeyName = S3Respond.S3Objects[S3].Key;
+                                    string sourceFileKeyName = S3Respond.S3Objects[i].Key;
                                     int slashName = sourceFileKeyName.LastIndexOf('/');     // Remove the directory from the file-name.
                                     string fileName = sourceFileKeyName.Substring(slashName + 1);
                                     int dot = fileName.IndexOf('.');
@@ -347,7 +347,7 @@ namespace BusinessService
                                         S3Copy.DestinationKey = destinationFileKeyName;
                                         S3Copy.CannedACL = S3CannedACL.BucketOwnerFullControl;
                                         S3Copy.CannedACL = S3CannedACL.PublicRead;
-                                        CopyObjectResponse move = uploader.CopyObject(S3Copy);
+                                        uploader.CopyObject(S3Copy);
                                     }
                                 }
 
@@ -441,11 +441,11 @@ namespace BusinessService
                                 }
                             }
                         }
-                    }   // End-if (resource_id == k)
+                    }   // End-if (resource_id == idField)
                 }
 
                 // eventually commit data to online players as well as delete station shortly afterwards
-                bool succeed = i_socketManager.updatePlayerCollection(i_businessId, deletedStations, updatedStations, i_maxBusinessPlayers);
+                bool succeed = i_socketManager.updatePlayerCollection(i_businessId, addedStations, deletedStations, i_maxBusinessPlayers);
                 if (!succeed)
                     throw new LicensesException();
 
@@ -468,10 +468,10 @@ namespace BusinessService
                     }
                 }
 
-                i_transaction.Rollback();
+                transaction.Rollback();
                 throw;
             }
-            i_transaction.Commit();
+            transaction.Commit();
             removeUploadFolder();
 
             // try to update adnetworks only after submit has been committed!
@@ -480,7 +480,7 @@ namespace BusinessService
                 // inform ad network about new access codes
                 try
                 {
-                    foreach (int createdBranchStationId in deletedStations)
+                    foreach (int createdBranchStationId in addedStations)
                     {
                         WebClient wc = new WebClient();
                         string accessCodes = wc.DownloadString(string.Format("https://{0}/adNetTarget.ashx?command=createTarget&customerId={1}&customerToken={2}&targetLabel={3}",
@@ -492,15 +492,15 @@ namespace BusinessService
 
                         // retrieved data of form: {"targetId":3779}
                         System.Web.Script.Serialization.JavaScriptSerializer serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
-                        Dictionary<string, object> accessCodes2 = serializer.Deserialize<Dictionary<string, object>>(accessCodes);
+                        Dictionary<string, object> accessCodeValues = serializer.Deserialize<Dictionary<string, object>>(accessCodes);
 
-                        int targetId = (int)accessCodes2["targetId"];
+                        int targetId = (int)accessCodeValues["targetId"];
 
                         // (business_id,branch_station_id) is primary key for branch_stations
                         string cmd = string.Format("UPDATE branch_stations SET adnet_target_id={0} WHERE business_id={1} and branch_station_id={2}", targetId, m_businessId, createdBranchStationId);
                         GetData(cmd, i_connection);
                     }
-                    foreach (int deletedBranchStationId in updatedStations)
+                    foreach (int deletedBranchStationId in deletedStations)
                     {
                         // retrieve target id for branch station
                         string cmd = string.Format("SELECT * FROM branch_stations WHERE business_id={0} AND branch_station_id={1}", m_businessId, deletedBranchStationId);
@@ -546,9 +546,9 @@ namespace BusinessService
                 do
                 {
                     ListObjectsResponse S3Respond = uploader.ListObjects(S3Request);
-                    for(int S3 = 0; S3 < S3Respond.S3Objects.Count; ++S3)
+                    for(int i = 0; i < S3Respond.S3Objects.Count; ++i)
                     {
-                        string fileKeyName = S3Respond.S3Objects[S3].Key;
+                        string fileKeyName = S3Respond.S3Objects[i].Key;
                         int slashName = fileKeyName.LastIndexOf('/');       // Remove the directory from the file-name.
                         string fileName = fileKeyName.Substring(slashName + 1);
                         string destinationFileKeyName = iconKeyName + "/" + fileName;
@@ -559,7 +559,7 @@ namespace BusinessService
                         S3Copy.DestinationKey = destinationFileKeyName;
                         S3Copy.CannedACL = S3CannedACL.BucketOwnerFullControl;
                         S3Copy.CannedACL = S3CannedACL.PublicRead;
-                        CopyObjectResponse move = uploader.CopyObject(S3Copy);
+                        uploader.CopyObject(S3Copy);
                     }
 
                     if(S3Respond.IsTruncated)
@@ -668,7 +668,7 @@ namespace BusinessService
             }
             catch (Exception)
             {
-                this.m_eventViewer.log(existingCommand, 1);
+                this.m_eventViewer.log(existingCommand, EventViewer.TYPE_WARN);
                 throw;
             }
         }
@@ -807,7 +807,7 @@ namespace BusinessService
             }
             catch (Exception)
             {
-                this.m_eventViewer.log("Fail in fixDataIds\n" + i_field + "\n" + i_value, 0);
+                this.m_eventViewer.log("Fail in fixDataIds\n" + i_field + "\n" + i_value, EventViewer.TYPE_ERROR);
                 throw;
             }
 
@@ -907,7 +907,7 @@ namespace BusinessService
                         }
                         catch (Exception ex)
                         {
-                            this.m_eventViewer.log("Search and Replace", 0);
+                            this.m_eventViewer.log("Search and Replace", EventViewer.TYPE_ERROR);
                             this.m_eventViewer.logException(ex);
                         }
                         existingCommand += string.Format(" WHERE business_id='{0}' AND {1}='{2}'", m_businessId, pkey, elmUpdate.ChildNodes[0].InnerText.Replace("'", "''"));
@@ -1026,7 +1026,7 @@ namespace BusinessService
             }
             catch (Exception)
             {
-                this.m_eventViewer.log("Error in command:\n" + existingCommand, 0);
+                this.m_eventViewer.log("Error in command:\n" + existingCommand, EventViewer.TYPE_ERROR);
                 throw;
             }
         }
