@@ -41,8 +41,8 @@ namespace BusinessService
             business.SetAttribute("id", m_adOutBusinessId.ToString());
             foreach (AdOutPackage adOutPackage in m_adOutPackageMap.Values)
             {
-                XmlElement business2 = adOutPackage.getAdOut(i_doc);
-                business.AppendChild(business2);
+                XmlElement package = adOutPackage.getAdOut(i_doc);
+                business.AppendChild(package);
             }
             return business;
         }
@@ -242,8 +242,8 @@ namespace BusinessService
                 m_startDate = startDate;
                 m_endDate = endDate;
 
-                XmlNodeList is1 = i_xmlAdOutPackage.SelectSingleNode("Contents").ChildNodes;
-                foreach (XmlElement xmlAdPackageContent in is1)
+                XmlNodeList xmlNodes = i_xmlAdOutPackage.SelectSingleNode("Contents").ChildNodes;
+                foreach (XmlElement xmlAdPackageContent in xmlNodes)
                 {
                     int adOutPackageContentId = Convert.ToInt32(xmlAdPackageContent.GetAttribute("id"));
                     AdPackageContent adPackageContent;
@@ -262,8 +262,8 @@ namespace BusinessService
                     adPackageContent.updateGlobalTables(xmlAdPackageContent, ref i_sqlStatment, m_adDomainBusinessPackageId, ref m_packageContentModified);
                 }
 
-                is1 = i_xmlAdOutPackage.SelectSingleNode("Stations").ChildNodes;
-                foreach (XmlElement xmlAdPackageStation in is1)
+                xmlNodes = i_xmlAdOutPackage.SelectSingleNode("Stations").ChildNodes;
+                foreach (XmlElement xmlAdPackageStation in xmlNodes)
                 {
                     int adOutPackageStationId = Convert.ToInt32(xmlAdPackageStation.GetAttribute("id"));
                     bool stationAdded = xmlAdPackageStation.GetAttribute("changeType") == "3";
@@ -455,19 +455,19 @@ namespace BusinessService
             if (m_packageContentDeleted)
                 return null;
 
-            XmlElement business = i_doc.CreateElement("Content");
-            business.SetAttribute("name", m_name);
-            business.SetAttribute("duration", m_duration.ToString(CultureInfo.InvariantCulture));
-            business.SetAttribute("reparationsPerHour", m_reparationsPerHour.ToString());
+            XmlElement content = i_doc.CreateElement("Content");
+            content.SetAttribute("name", m_name);
+            content.SetAttribute("duration", m_duration.ToString(CultureInfo.InvariantCulture));
+            content.SetAttribute("reparationsPerHour", m_reparationsPerHour.ToString());
             if (m_resourceId != -1)
             {
-                business.SetAttribute("resourceId", m_resourceId.ToString());
+                content.SetAttribute("resourceId", m_resourceId.ToString());
             }
             if (m_playerDataId != -1)
             {
-                business.SetAttribute("playerDataId", m_playerDataId.ToString());
+                content.SetAttribute("playerDataId", m_playerDataId.ToString());
             }
-            return business;
+            return content;
         }
     }
 

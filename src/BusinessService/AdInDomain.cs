@@ -37,8 +37,8 @@ namespace BusinessService
             if (i_row["ad_out_business_id"] is DBNull) return;
             int adOutBusinessId = (int)i_row["ad_out_business_id"];
             // New businesses inherit the domain's acceptance value as their package acceptance.
-            AdInDomainBusiness adBusines = m_adInBusinessMap.GetOrAdd(adOutBusinessId, (i) => new AdInDomainBusiness(m_businessId, (int)i_row["ad_in_domain_business_id"], adOutBusinessId, m_acceptNewBusiness));
-            adBusines.populateAdInRow(i_row);
+            AdInDomainBusiness adInBusiness = m_adInBusinessMap.GetOrAdd(adOutBusinessId, (i) => new AdInDomainBusiness(m_businessId, (int)i_row["ad_in_domain_business_id"], adOutBusinessId, m_acceptNewBusiness));
+            adInBusiness.populateAdInRow(i_row);
         }
 
         public void updateAdInTables(int i_fromBusinessId, int i_fromPackageId, int i_adOutPackageStationId, bool i_packageDeleted, bool i_packageStationDeleted)

@@ -54,13 +54,13 @@ namespace BusinessService
         {
             // The station id is looked up in the out package, and its modified flag is read on the
             // next line, so the lookup must find a station.
-            AdPackageStation o_adPackageStation = i_adPackage.getAdPackageStation(m_adOutPackageStationId);
-            if (o_adPackageStation.packageStationModified == true)
+            AdPackageStation adPackageStation = i_adPackage.getAdPackageStation(m_adOutPackageStationId);
+            if (adPackageStation.packageStationModified == true)
             {
                 // A modified source station forces suspension even when the caller passed false,
                 // and the flag is cleared so the same modification only triggers this once.
                 i_suspend = true;
-                o_adPackageStation.packageStationModified = false;
+                adPackageStation.packageStationModified = false;
             }
 
             // Lets check if we need to build a new ad incoming business package station
@@ -101,12 +101,12 @@ namespace BusinessService
         /// </returns>
         public XmlElement getAdInPackages(XmlDocument i_doc)
         {
-            XmlElement o_stationElement = i_doc.CreateElement("Station");
-            o_stationElement.SetAttribute("id", m_adOutPackageStationId.ToString());
+            XmlElement xmlStation = i_doc.CreateElement("Station");
+            xmlStation.SetAttribute("id", m_adOutPackageStationId.ToString());
             // Exports the out station id, not this entry's own id, together with the current
             // status.
-            o_stationElement.SetAttribute("status", m_status.ToString());
-            return o_stationElement;
+            xmlStation.SetAttribute("status", m_status.ToString());
+            return xmlStation;
         }
 
         /// <summary>

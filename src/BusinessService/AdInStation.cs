@@ -18,15 +18,15 @@ namespace BusinessService
         {
             // Adds an entry for every content id in the out package; ids already present keep
             // their existing entry, and ids no longer in the package are never removed.
-            foreach (int i in i_adContentMap.Keys)
+            foreach (int contentId in i_adContentMap.Keys)
             {
-                AdStationContent o = m_adStationContentMap.GetOrAdd(i, (key) => new AdStationContent());
+                m_adStationContentMap.GetOrAdd(contentId, (key) => new AdStationContent());
             }
         }
 
         public void buildStatment(ref string i_sqlStatment)
         {
-            foreach (AdStationContent i in m_adStationContentMap.Values)
+            foreach (AdStationContent adStationContent in m_adStationContentMap.Values)
             {
 
             }

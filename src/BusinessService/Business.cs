@@ -55,8 +55,8 @@ namespace BusinessService
         public void updateAdInTables(string i_fromDomain, int i_fromBusinessId, int i_fromPackageId, int i_adOutPackageStationId, bool i_packageDeleted, bool i_packageStationDeleted)
         {
             // A domain not yet loaded is created with id -1, so it has no stored row yet.
-            AdInDomain i_triggeredAdInDomain = m_adInDomainMap.GetOrAdd(i_fromDomain, (string i) => new AdInDomain(m_businessId, -1, i_fromDomain));
-            i_triggeredAdInDomain.updateAdInTables(i_fromBusinessId, i_fromPackageId, i_adOutPackageStationId, i_packageDeleted, i_packageStationDeleted);
+            AdInDomain adInDomain = m_adInDomainMap.GetOrAdd(i_fromDomain, (string i) => new AdInDomain(m_businessId, -1, i_fromDomain));
+            adInDomain.updateAdInTables(i_fromBusinessId, i_fromPackageId, i_adOutPackageStationId, i_packageDeleted, i_packageStationDeleted);
         }
         public void updateAdOut(XmlElement i_xmlAdOutBusiness, ref string i_sqlStatment2)
         {
@@ -80,9 +80,9 @@ namespace BusinessService
                 transaction = i_connection.BeginTransaction();
                 ConcurrentDictionary<int, AdRate> adRateMap = new ConcurrentDictionary<int, AdRate>();
                 // change_type 3 rows are excluded here and in the station query below.
-                string sql1 = string.Format("SELECT * FROM ad_rates WHERE business_id={0} AND change_type!=3", m_businessId);
-                DataSet dataSet1 = i_transactionManager.GetData(sql1, i_connection, transaction);
-                foreach (DataRow row in dataSet1.Tables[0].Rows)
+                string adRatesSql = string.Format("SELECT * FROM ad_rates WHERE business_id={0} AND change_type!=3", m_businessId);
+                DataSet adRatesDataSet = i_transactionManager.GetData(adRatesSql, i_connection, transaction);
+                foreach (DataRow row in adRatesDataSet.Tables[0].Rows)
                 {
                     // Only rates with a stored ad_rate_map are kept; a station pointing at any
                     // other rate ends up with a null rate.
@@ -92,29 +92,28 @@ namespace BusinessService
                         adRateMap[adRateId] = new AdRate(row);
                     }
                 }
-                string sql4 = string.Format("SELECT * FROM station_ads AS a1 \r\n                    INNER JOIN branch_stations AS a2\r\n                    ON a1.business_id=a2.business_id AND a1.branch_station_id=a2.branch_station_id\r\n                    WHERE a1.business_id={0}\r\n                      AND a1.change_type!=3 AND a2.change_type!=3 AND advertising_network!=0", m_businessId);
-                DataSet dataSet4 = i_transactionManager.GetData(sql4, i_connection, transaction);
-                foreach (DataRow row in dataSet4.Tables[0].Rows)
+                string stationAdsSql = string.Format("SELECT * FROM station_ads AS a1 \r\n                    INNER JOIN branch_stations AS a2\r\n                    ON a1.business_id=a2.business_id AND a1.branch_station_id=a2.branch_station_id\r\n                    WHERE a1.business_id={0}\r\n                      AND a1.change_type!=3 AND a2.change_type!=3 AND advertising_network!=0", m_businessId);
+                DataSet stationAdsDataSet = i_transactionManager.GetData(stationAdsSql, i_connection, transaction);
+                foreach (DataRow row in stationAdsDataSet.Tables[0].Rows)
                 {
                     int stationId = (int)row["branch_station_id"];
                     AdRate adRate = null;
                     if (!(row["ad_rate_id"] is DBNull))
                     {
-                        int adRateId = row["ad_rate_id"] is DBNull ? -1 : (int)row["ad_rate_id"];
+                        int adRateId = (int)row["ad_rate_id"];
                         adRateMap.TryGetValue(adRateId, out adRate);
                     }
-                    Station station = null;
                     // GetOrAdd keeps a station that is already loaded; its rate and name are
                     // refreshed on every call.
-                    station = m_stationMap.GetOrAdd(stationId, (int i) => new Station(m_businessId, stationId, adRate));
+                    Station station = m_stationMap.GetOrAdd(stationId, (int i) => new Station(m_businessId, stationId, adRate));
                     station.adRate = adRate;
                     station.name = (string)row["station_name"];
                 }
-                string sql2 = string.Format("SELECT changelist_id, ad_in_domain_id, ad_in_domain_business_id, ad_in_domain_business_package_id, ad_in_domain_business_package_station_id FROM globals WHERE business_id={0}", m_businessId);
-                DataSet dataSet2 = i_transactionManager.GetData(sql2, i_connection, transaction);
-                if (dataSet2.Tables[0].Rows.Count > 0)
+                string globalsSql = string.Format("SELECT changelist_id, ad_in_domain_id, ad_in_domain_business_id, ad_in_domain_business_package_id, ad_in_domain_business_package_station_id FROM globals WHERE business_id={0}", m_businessId);
+                DataSet globalsDataSet = i_transactionManager.GetData(globalsSql, i_connection, transaction);
+                if (globalsDataSet.Tables[0].Rows.Count > 0)
                 {
-                    DataRow row = dataSet2.Tables[0].Rows[0];
+                    DataRow row = globalsDataSet.Tables[0].Rows[0];
                     // The globals counters are handed to buildStatment by ref so that it can
                     // advance them. The new values are written back only when it produced SQL.
                     int changelistId = (int)row["changelist_id"] + 1;
@@ -122,20 +121,20 @@ namespace BusinessService
                     int adInBusinessId = (int)row["ad_in_domain_business_id"];
                     int adInPackageId = (int)row["ad_in_domain_business_package_id"];
                     int adInPackageStationId = (int)row["ad_in_domain_business_package_station_id"];
-                    string sql3 = "";
+                    string adInSql = "";
                     foreach (AdInDomain adInDomain in m_adInDomainMap.Values)
                     {
-                        adInDomain.buildStatment(ref sql3, changelistId,
+                        adInDomain.buildStatment(ref adInSql, changelistId,
                             ref adInDomainId, ref adInBusinessId, ref adInPackageId, ref adInPackageStationId);
                     }
                     // When no domain produced SQL, neither globals nor the changelist id is
                     // written.
-                    if (sql3 != "")
+                    if (adInSql != "")
                     {
-                        i_transactionManager.GetData(sql3, i_connection, transaction);
-                        string sql7 = string.Format("UPDATE globals SET changelist_id={0}, ad_in_domain_id={1}, ad_in_domain_business_id={2}, ad_in_domain_business_package_id={3}, ad_in_domain_business_package_station_id={4} WHERE business_id={5}",
+                        i_transactionManager.GetData(adInSql, i_connection, transaction);
+                        string globalsUpdateSql = string.Format("UPDATE globals SET changelist_id={0}, ad_in_domain_id={1}, ad_in_domain_business_id={2}, ad_in_domain_business_package_id={3}, ad_in_domain_business_package_station_id={4} WHERE business_id={5}",
                                         changelistId, adInDomainId, adInBusinessId, adInPackageId, adInPackageStationId, m_businessId);
-                        i_transactionManager.GetData(sql7, i_connection, transaction);
+                        i_transactionManager.GetData(globalsUpdateSql, i_connection, transaction);
                     }
                 }
                 transaction.Commit();
@@ -163,13 +162,13 @@ namespace BusinessService
             // This keeps the last two dot-separated labels, e.g. "a.b.example.com" gives
             // "example.com". With only one dot, the inner LastIndexOf gets a negative start index
             // and throws.
-            string adInDomain = i_subdomain.Substring(i_subdomain.LastIndexOf('.', i_subdomain.LastIndexOf('.') - 1) + 1);
-            AdInDomain i_adInDomain;
-            if (!m_adInDomainMap.TryGetValue(adInDomain, out i_adInDomain))
+            string fromDomain = i_subdomain.Substring(i_subdomain.LastIndexOf('.', i_subdomain.LastIndexOf('.') - 1) + 1);
+            AdInDomain adInDomain;
+            if (!m_adInDomainMap.TryGetValue(fromDomain, out adInDomain))
                 return null;
             // When the domain yields no element, the Business element is created lazily below, but
             // only if some station yields XML.
-            XmlElement xmlBusiness = i_adInDomain.getAdInPackages(adDomain, i_doc);
+            XmlElement xmlBusiness = adInDomain.getAdInPackages(adDomain, i_doc);
 
             if (xmlBusiness != null)
             {
@@ -204,16 +203,16 @@ namespace BusinessService
         {
             // Uses the same last-two-labels rule as getAdInPackages. Stations are committed only
             // when the domain is known to this business.
-            string adInDomain = i_subdomain.Substring(i_subdomain.LastIndexOf('.', i_subdomain.LastIndexOf('.') - 1) + 1);
-            AdInDomain i_adInDomain;
-            if (!m_adInDomainMap.TryGetValue(adInDomain, out i_adInDomain))
+            string fromDomain = i_subdomain.Substring(i_subdomain.LastIndexOf('.', i_subdomain.LastIndexOf('.') - 1) + 1);
+            AdInDomain adInDomain;
+            if (!m_adInDomainMap.TryGetValue(fromDomain, out adInDomain))
                 return;
 
-            i_adInDomain.commitAdInPackages();
+            adInDomain.commitAdInPackages();
             foreach (int id in m_stationMap.Keys)
             {
                 Station station = m_stationMap[id];
-                station.commint();
+                station.commit();
             }
         }
         public XmlElement GetBusinessAds(ConcurrentDictionary<string, AdDomain> i_adDomainMap, int i_stationId)
@@ -250,22 +249,22 @@ namespace BusinessService
 
             foreach (String domain in i_adDomainMap.Keys)
             {
-                string adInDomain = domain.Substring(domain.LastIndexOf('.', domain.LastIndexOf('.') - 1) + 1);
+                string fromDomain = domain.Substring(domain.LastIndexOf('.', domain.LastIndexOf('.') - 1) + 1);
 
-                AdInDomain i_adInDomain = null;
-                ConcurrentDictionary<int, AdInDomainBusiness> i_adInBusinessMap = null;
-                if (m_adInDomainMap.TryGetValue(adInDomain, out i_adInDomain))
+                AdInDomain adInDomain = null;
+                ConcurrentDictionary<int, AdInDomainBusiness> adInBusinessMap = null;
+                if (m_adInDomainMap.TryGetValue(fromDomain, out adInDomain))
                 {
-                    i_adInBusinessMap = i_adInDomain.adInBusinessMap;
+                    adInBusinessMap = adInDomain.adInBusinessMap;
                 }
                 // A blocked domain is skipped only for per-station requests; the business-wide
                 // view still lists it.
-                if(i_stationId != -1 && i_adInDomain != null && i_adInDomain.blocked)
+                if(i_stationId != -1 && adInDomain != null && adInDomain.blocked)
                 {
                     continue;
                 }
                 AdDomain adDomain = i_adDomainMap[domain];
-                XmlElement xmlDomain = adDomain.GetBusinessAds(doc, m_businessId, i_adInBusinessMap, m_adOutBusinessMap, i_stationId); 
+                XmlElement xmlDomain = adDomain.GetBusinessAds(doc, m_businessId, adInBusinessMap, m_adOutBusinessMap, i_stationId); 
                 if(xmlDomain != null)
                 {
                     xmlDomains.AppendChild(xmlDomain);

@@ -43,7 +43,7 @@ namespace BusinessService
         /// <summary>
         /// Records the current name as the committed one.
         /// </summary>
-        public void commint()
+        public void commit()
         {
             m_oldStationName = m_stationName;
         }
