@@ -105,10 +105,10 @@ namespace BusinessService
                 {
                     // Assumes the second column is the row's own id; it is used to locate the
                     // copied row.
-                    string bnamerentIdColumnName = i_columns[1].ColumnName;
-                    string oldCategoryValueId = i_row[bnamerentIdColumnName].ToString();
+                    string idColumnName = i_columns[1].ColumnName;
+                    string oldCategoryValueId = i_row[idColumnName].ToString();
                     string update = string.Format("UPDATE {0} SET {1} = '{2}'WHERE business_id='{3}' AND {4}='{5}'",
-                        i_tableName, column.ColumnName, columnData.ToString().Replace("'", "''"), m_businessId, bnamerentIdColumnName, oldCategoryValueId.Replace("'", "''"));
+                        i_tableName, column.ColumnName, columnData.ToString().Replace("'", "''"), m_businessId, idColumnName, oldCategoryValueId.Replace("'", "''"));
                     i_updateArray.Add(update);
                 }
                 else
@@ -214,7 +214,7 @@ namespace BusinessService
 					copyRequest.DestinationKey = businessKey;
 					// Copies are made publicly readable.
 					copyRequest.CannedACL = Amazon.S3.S3CannedACL.PublicRead;
-					Amazon.S3.Model.CopyObjectResponse copyResponse = client.CopyObject(copyRequest);
+					client.CopyObject(copyRequest);
 				}
 				// Listing is paged; the marker continues it until the response is no longer
 				// truncated.

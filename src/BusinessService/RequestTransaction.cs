@@ -18,8 +18,6 @@ namespace BusinessService
             : base(i_businessResourceDir, i_businessId, i_eventViewer)
         {
             m_businessCachingMap = i_businessCachingMap;
-            m_businessId = i_businessId;
-            m_eventViewer = i_eventViewer;
         }
         public String RequestData(NpgsqlConnection i_connection, String i_xmlTableRequest, Int32 i_fromChangelist, Boolean i_reqDeleted)
         {
@@ -220,7 +218,7 @@ namespace BusinessService
                                     if (firstFail)
                                     {
                                         firstFail = false;
-                                        m_eventViewer.log("RequestData2 Optimization fail on table: " + name, 1);
+                                        m_eventViewer.log("RequestData2 Optimization fail on table: " + name, EventViewer.TYPE_WARN);
                                     }
                                 }
 
@@ -372,11 +370,11 @@ namespace BusinessService
                             xmlCount.InnerXml = "0"; // count modules
                         }
 
-                        XmlDocument xmlDoc2 = new XmlDocument();
-                        String stationBlockedXml = String.Format(m_xmlBlocking1, blockedInfo == "blocked" ? "Please contact support via http://chat.example" : "Please contact your Admin");
-                        xmlDoc2.LoadXml(stationBlockedXml);
+                        XmlDocument xmlBlockedDoc = new XmlDocument();
+                        String stationBlockedXml = String.Format(m_xmlBlocking, blockedInfo == "blocked" ? "Please contact support via http://chat.example" : "Please contact your Admin");
+                        xmlBlockedDoc.LoadXml(stationBlockedXml);
 
-                        XmlElement xmlResPlayerData = xmlDoc2.DocumentElement;
+                        XmlElement xmlResPlayerData = xmlBlockedDoc.DocumentElement;
                         foreach (XmlElement xmlRec in xmlResPlayerData)
                         {
                             XmlNode xmlNode = xmlDoc.ImportNode(xmlRec, true);
@@ -437,9 +435,7 @@ namespace BusinessService
         }
         public Int32 GetLastChangelistId(NpgsqlConnection i_connection) // wrapper method to be called from other classes
         {
-            Int32 changelistId = 0;
-            changelistId = getLastChangelistId(i_connection);
-            return changelistId;
+            return getLastChangelistId(i_connection);
         }
 
         public XmlElement getSqlCaching(Int32 i_businessId, String i_key)
@@ -481,7 +477,7 @@ namespace BusinessService
             businessCaching.setSqlCaching(i_key, i_result, i_pks);
         }
 
-        private static string m_xmlBlocking1 = @"
+        private static string m_xmlBlocking = @"
 <Result lastChangelistId=""2000004"">
     <Table name=""campaigns"">
         <Rec>

@@ -11,7 +11,7 @@ using System.Xml;
 namespace BusinessService
 {
     /// <summary>
-    /// Summary description for myWebService
+    /// Public resources and scenes of the businesses, and the resources and scenes of one business.
     /// </summary>
     [WebService(Namespace = "http://tempuri.org/")]
     [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
@@ -27,8 +27,8 @@ namespace BusinessService
         {
             RegistryKey rkController = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE");
             RegistryKey rkApp = rkController.OpenSubKey("VelveTra");
-            RegistryKey PostgreSql = rkApp.OpenSubKey("Postgres");
-            m_postgresPassword = (string) PostgreSql.GetValue("password");
+            RegistryKey rkPostgres = rkApp.OpenSubKey("Postgres");
+            m_postgresPassword = (string) rkPostgres.GetValue("password");
 
             m_uniKey = Application["uniKey"] as UniKey;
 
@@ -39,7 +39,7 @@ namespace BusinessService
         [WebMethod]
         public XmlElement GetSharedResources(string i_search)
         {
-            string usename = ConfigurationManager.AppSettings["dataBaseName"];
+            string dataBaseName = ConfigurationManager.AppSettings["dataBaseName"];
 
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.AppendChild(xmlDoc.CreateElement("Result"));
@@ -47,7 +47,7 @@ namespace BusinessService
             string sql = "SELECT * FROM resources WHERE change_type!=3 AND resource_public=True AND resource_name LIKE @search";
 
 
-            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database="+ usename + ";" + "Encoding=UTF8";
+            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database="+ dataBaseName + ";" + "Encoding=UTF8";
 
             NpgsqlConnection connection = null;
             try
@@ -120,10 +120,10 @@ namespace BusinessService
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.AppendChild(xmlDoc.CreateElement("Result"));
 
-            string usename = ConfigurationManager.AppSettings["dataBaseName"];
+            string dataBaseName = ConfigurationManager.AppSettings["dataBaseName"];
             string sql = "SELECT * FROM player_data WHERE change_type!=3 AND player_data_public=True AND player_data_value LIKE @search";
 
-            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + usename + ";" + "Encoding=UTF8";
+            string connectionString = "Server=localhost;User Id=postgres;Password=" + m_postgresPassword + ";Database=" + dataBaseName + ";" + "Encoding=UTF8";
 
             NpgsqlConnection connection = null;
             try
@@ -158,18 +158,18 @@ namespace BusinessService
 
             try
             {
-                ArrayList lst = new ArrayList();
-                Hashtable ht = new Hashtable();
+                ArrayList playerDataList = new ArrayList();
+                Hashtable businessIncluded = new Hashtable();
                 string customerIdList = "";
                 foreach (DataRow dr in sourceData.Tables[0].Rows) //loop though the result set
                 {
                     int businessId = (int) dr["business_id"];
                     XmlElement xmlElement = xmlDoc.CreateElement("PlayerData");
-                    lst.Add(xmlElement);
+                    playerDataList.Add(xmlElement);
 
-                    if(ht[businessId]==null)
+                    if(businessIncluded[businessId]==null)
                     {
-                        ht[businessId] = true;
+                        businessIncluded[businessId] = true;
                         if (customerIdList!="")
                             customerIdList+=",";
                         customerIdList += businessId.ToString();
@@ -204,16 +204,16 @@ namespace BusinessService
                     int businessId = Convert.ToInt32(eleBusiness.GetAttribute("id"));
                     bool lite = eleBusiness.GetAttribute("lite") == "1";
                     if(i_lite && !lite)
-                        ht[businessId] = false;
+                        businessIncluded[businessId] = false;
                         
                 }
 
 
                 //remove from the export scene list the ones that are not lite
-                foreach (XmlElement ele in lst)
+                foreach (XmlElement ele in playerDataList)
                 {
-                    int business_id = Convert.ToInt32(ele.GetAttribute("businessId"));
-                    if((bool)ht[business_id])
+                    int businessId = Convert.ToInt32(ele.GetAttribute("businessId"));
+                    if((bool)businessIncluded[businessId])
                     {
                         xmlDoc.DocumentElement.AppendChild(ele);
                     }
@@ -344,9 +344,9 @@ namespace BusinessService
                     eleResource.SetAttribute("treePath", dr["tree_path"].ToString());
                     string text = dr["player_data_value"].ToString();
                     byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
-                    string xx = Convert.ToBase64String(bytes);
-                    if (xx != null)
-                        eleResource.InnerText =  xx;
+                    string base64 = Convert.ToBase64String(bytes);
+                    if (base64 != null)
+                        eleResource.InnerText =  base64;
                 }
 
                 return xmlDoc.DocumentElement;

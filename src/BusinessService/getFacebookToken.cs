@@ -48,34 +48,34 @@ namespace BusinessService
                // if no code parameter redirect to LoginDialog url
                 if (code == "" || code == null) 
                 {
-                    string loginUrl1Template = "https://www.facebook.com/dialog/oauth?client_id={0}&redirect_uri={2}&scope={3}&response_type=token";
-                    string loginUrl1 = string.Format(loginUrl1Template, appID, appSecret, redirect, scope);
+                    string loginDialogUrlTemplate = "https://www.facebook.com/dialog/oauth?client_id={0}&redirect_uri={2}&scope={3}&response_type=token";
+                    string loginDialogUrl = string.Format(loginDialogUrlTemplate, appID, appSecret, redirect, scope);
                     context.Response.ContentType = "text/html";
-                    context.Response.Write("<a href=" + loginUrl1 + ">Login With Facebook</a>");
+                    context.Response.Write("<a href=" + loginDialogUrl + ">Login With Facebook</a>");
 
                     //this redict to the handler with parameters serSingOnServer?access_token"
                     context.Response.Write("<script>if(window.location.hash) {var hash = window.location.hash.substring(1);var url = '" + redirect + "?';window.location.href = url+hash;}</script>");
                     return;
                 }
 
-                string loginUrl2Template = "https://graph.facebook.com/oauth/access_token?client_id={0}&client_secret={1}&grant_type=fb_exchange_token&fb_exchange_token={2}";
-                string loginUrl2 = string.Format(loginUrl2Template, appID, appSecret, code);
+                string accessTokenUrlTemplate = "https://graph.facebook.com/oauth/access_token?client_id={0}&client_secret={1}&grant_type=fb_exchange_token&fb_exchange_token={2}";
+                string accessTokenUrl = string.Format(accessTokenUrlTemplate, appID, appSecret, code);
 
                 //sent request for access token
                 ServicePointManager.Expect100Continue = false;
-                string Code = "";
-                HttpWebRequest webRequest1 = (HttpWebRequest)HttpWebRequest.Create(loginUrl2);
-                webRequest1.Method = "GET";
-                webRequest1.ContentType = "application/x-www-form-urlencoded";
-                using (WebResponse webResponse1 = webRequest1.GetResponse())
-                using (System.IO.StreamReader reader1 = new System.IO.StreamReader(webResponse1.GetResponseStream()))
-                    Code = reader1.ReadToEnd();
+                string responseText = "";
+                HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(accessTokenUrl);
+                webRequest.Method = "GET";
+                webRequest.ContentType = "application/x-www-form-urlencoded";
+                using (WebResponse webResponse = webRequest.GetResponse())
+                using (System.IO.StreamReader reader = new System.IO.StreamReader(webResponse.GetResponseStream()))
+                    responseText = reader.ReadToEnd();
 
-                string[] pairs2 = Code.Split('&');
+                string[] responsePairs = responseText.Split('&');
                 string accessToken = "";
-                foreach (string pair2 in pairs2)
+                foreach (string responsePair in responsePairs)
                 {
-                    string[] param = pair2.Split('=');
+                    string[] param = responsePair.Split('=');
                     if (param.Length >= 2)
                     {
                         string paramName = param[0].Trim(new char[] { '?', ' ' });
